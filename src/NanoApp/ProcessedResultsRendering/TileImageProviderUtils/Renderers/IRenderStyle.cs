@@ -1,0 +1,9 @@
+using System.Drawing;
+
+namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils.Renderers
+{
+    public interface IRenderStyle
+    {
+        void Render(Bitmap output);
+    }
+}

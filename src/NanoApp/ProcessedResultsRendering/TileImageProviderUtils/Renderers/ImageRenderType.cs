@@ -1,0 +1,10 @@
+namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils.Renderers
+{
+    public enum ImageRenderType
+    {
+        None,
+        Phase,
+        Texture,
+        Reference,
+    }
+}

@@ -1,0 +1,15 @@
+using Rendario.Applications.NanoMineral.ProcessingTypes;
+using NanoMineralModel.Classification;
+using NanoMineralModel.Classification.Pyramids;
+
+namespace NanoAppLib.Classification.Pyramids
+{
+    public class PyramidInfoLoader : IPyramidInfoLoader
+    {
+        public IPyramidInfo LoadFromPath(string path)
+        {
+            var parameter = Pyramid<byte>.GetPyramidParameters(path);
+            return new PyramidInfo(path, parameter);
+        }
+    }
+}

@@ -1,0 +1,106 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using NanoMineralModel;
+
+namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils
+{
+	public class EmptyTileManager : IEmptyTileManager
+	{
+		private const long SizeLimit = 3890;
+
+		private readonly ConcurrentDictionary<string, TileContent> _checkedTiles =
+				new ConcurrentDictionary<string, TileContent>();
+
+		
+		public void Clear()
+		{
+			_checkedTiles.Clear();
+		}
+
+		public bool IsTileContentAllBlack(LayerToShow layer, int level, int column, int row)
+		{
+			if (layer == null)
+			{
+				return true;
+			}
+
+			if (layer.PyramidInfo == null)
+			{
+				return true;
+			}
+
+			var tileTiffFileName = layer.PyramidInfo.PathToTile(level, column, row);
+			if (tileTiffFileName == null)
+			{
+				return true;
+			}
+
+			if (FindPreviousResult(tileTiffFileName, out var isKnownToBeAllBlack))
+			{
+				return isKnownToBeAllBlack;
+			}
+
+			return IsTheTileAllBlack(tileTiffFileName);
+		}
+		
+		private bool FindPreviousResult(string tileTiffFileName, out bool isKnownToBeAllBlack)
+		{
+			isKnownToBeAllBlack = false;
+			if (_checkedTiles.TryGetValue(tileTiffFileName, out var checkedOrStarted))
+			{
+				if (checkedOrStarted.CachedContents != TileContent.TileContents.Unknown)
+				{
+					isKnownToBeAllBlack = checkedOrStarted.IsTheTileContentAllBlack;
+					return true;
+				}
+			}
+
+			return false;
+		}
+
+		private bool IsTheTileAllBlack(string tileTiffFileName)
+		{
+			var newGuy = new TileContent(tileTiffFileName);
+			var first = _checkedTiles.TryAdd(tileTiffFileName, newGuy);
+			if (!first)
+			{
+				// another thread registered this tile first
+				Trace.Assert(_checkedTiles.TryGetValue(tileTiffFileName, out newGuy));
+				if (newGuy.CachedContents != TileContent.TileContents.Unknown)
+				{
+					return newGuy.IsTheTileContentAllBlack;
+				}
+			}
+
+			Trace.Assert(newGuy != null);
+
+			// synchronises the workload for this particular file.
+			lock (newGuy)
+			{
+				if (!first)
+				{
+					if (newGuy.CachedContents == TileContent.TileContents.Unknown)
+					{
+						// don't "block the world" if something bad happens
+						return false;
+					}
+					
+					return newGuy.IsTheTileContentAllBlack;
+				}
+				
+				if (newGuy.LoadPreviousTileIsBlackFromCacheFile())
+				{
+					return newGuy.IsTheTileContentAllBlack;
+				}
+				
+				if (newGuy.AnalyseTileContents())
+				{
+					// the file exists, so store the result to avoid the same analysis next program execution
+					newGuy.SaveAnalysis(); 
+				} 
+				return newGuy.IsTheTileContentAllBlack;
+			}
+		}
+		
+	}
+}

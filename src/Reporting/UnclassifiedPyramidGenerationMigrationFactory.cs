@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.NanoMineral.BasicTypes;
+using Rendario.Applications.NanoMineral.BasicTypes.Models;
+using Rendario.Applications.NanoMineral.Database;
+using Rendario.Applications.NanoMineral.ProcessingTypes;
+using Rendario.Applications.NanoMineral.ProcessingTypes.GrayScalePyramid;
+using Rendario.Applications.NanoMineral.Utils;
+using NanoMineralModel;
+using NanoMineralModel.Classification.Pyramids;
+
+// ReSharper disable once CheckNamespace
+namespace NanoAppLib.Reporting
+{
+	public class UnclassifiedPyramidGenerationMigrationFactory : IUnclassifiedPyramidGenerationMigrationFactory
+	{
+		private readonly IXRayDbContextFactoryFactory _dbContextFactoryFactory;
+		private readonly Factory _grayScalePyramidFactory;
+		private readonly PyramidImageCache _pyramidImageCache;
+		private readonly IDbReadWriteSynchroniser _synchroniser;
+
+		public UnclassifiedPyramidGenerationMigrationFactory(IXRayDbContextFactoryFactory dbContextFactory,
+			Factory grayScalePyramidFactory,
+			PyramidImageCache pyramidImageCache,
+			IDbReadWriteSynchroniser synchroniser)
+		{
+			_dbContextFactoryFactory = dbContextFactory;
+			_grayScalePyramidFactory = grayScalePyramidFactory;
+			_pyramidImageCache = pyramidImageCache;
+			_synchroniser = synchroniser;
+		}
+
+		public IUnclassifiedPyramidGenerationMigration Create(IMeasurementDataSource measurementDataSource, PyramidDataPaths pyramidDataPaths)
+		{
+			return new MapsUnclassifiedPyramidGenerationMigration(
+				_dbContextFactoryFactory,
+				_grayScalePyramidFactory,
+				measurementDataSource,
+				_pyramidImageCache,
+				pyramidDataPaths, 
+				_synchroniser);
+		}
+	}
+
+	public class QemScanUnclassifiedPyramidGenerationMigration : IUnclassifiedPyramidGenerationMigration
+	{
+		private readonly Factory _grayScalePyramidFactory;
+		private readonly PyramidImageCache _pyramidImageCache;
+		private readonly PyramidDataPaths _pyramidDataPaths;
+		private readonly IMeasurementResults _measurementResults;
+
+		public QemScanUnclassifiedPyramidGenerationMigration(Factory grayScalePyramidFactory,
+			PyramidDataPaths pyramidDataPaths,
+			PyramidImageCache pyramidImageCache,
+			IMeasurementResults measurementResults)
+		{
+			_grayScalePyramidFactory = grayScalePyramidFactory;
+			_pyramidImageCache = pyramidImageCache;
+			_pyramidDataPaths = pyramidDataPaths;
+			_measurementResults = measurementResults;
+		}
+
+
+		public void UpgradeIfRequired(IMessageDisplayer messageDisplayer, CancellationTokenSource cancel)
+		{
+			if (Directory.Exists(_pyramidDataPaths.PathToUnclassifiedLayerPyramid()))
+			{
+				return;
+			}
+
+			messageDisplayer.ShowBusyMessage("Please wait...", "Optimising Modal Calculation Performance. This may take a few minutes...", true);
+
+			var tempDirectoryWhileGenerating = _pyramidDataPaths.PathToUnclassifiedLayerPyramid() + "_generating";
+			var size = _measurementResults.ProcessedImages.MineralogySize;
+			var k = size.Height * size.Width;
+			try
+			{
+
+				var buffer = new UpdateQueue<double>(_grayScalePyramidFactory(tempDirectoryWhileGenerating, size, _pyramidImageCache));
+				for (var x = 0; x < size.Width; x++)
+				{
+					for (var y = 0; y < size.Height; y++)
+					{
+						var point = new Point(x, y);
+						{
+							if (_measurementResults.ProcessedImages.GetAnalysisConfidence(point) == 0)
+							{
+								buffer.Add(new ImageRegion(point), 1);
+
+							}
+
+							messageDisplayer.SetBusyProgress(((y + (x * size.Height)) * 100) / k);
+						}
+					}
+
+
+				}
+
+				buffer.Flush();
+			}
+			catch
+			{
+				if (Directory.Exists(tempDirectoryWhileGenerating))
+				{
+					Directory.Delete(tempDirectoryWhileGenerating, recursive: true);
+				}
+				throw;
+			}
+			finally
+			{
+				messageDisplayer.CloseBusyMessage();
+			}
+
+			Directory.Move(tempDirectoryWhileGenerating, _pyramidDataPaths.PathToUnclassifiedLayerPyramid());
+		}
+	}
+
+	public class MapsUnclassifiedPyramidGenerationMigration : IUnclassifiedPyramidGenerationMigration
+	{
+		private readonly IXRayDbContextFactoryFactory _dbContextFactoryFactory;
+		private readonly Factory _grayScalePyramidFactory;
+		private readonly IMeasurementDataSource _measurementDataSource;
+		private readonly PyramidImageCache _pyramidImageCache;
+		private readonly PyramidDataPaths _pyramidDataPaths;
+		private readonly IDbReadWriteSynchroniser _synchroniser;
+
+		public MapsUnclassifiedPyramidGenerationMigration(IXRayDbContextFactoryFactory dbContextFactoryFactory, 
+			Factory grayScalePyramidFactory, 
+			IMeasurementDataSource measurementDataSource, 
+			PyramidImageCache pyramidImageCache,
+			PyramidDataPaths pyramidDataPaths, IDbReadWriteSynchroniser synchroniser)
+		{
+			_dbContextFactoryFactory = dbContextFactoryFactory;
+			_grayScalePyramidFactory = grayScalePyramidFactory;
+			_measurementDataSource = measurementDataSource;
+			_pyramidImageCache = pyramidImageCache;
+			_pyramidDataPaths = pyramidDataPaths;
+			_synchroniser = synchroniser;
+		}
+
+		public void UpgradeIfRequired(IMessageDisplayer messageDisplayer, CancellationTokenSource cancel)
+		{
+			if(Directory.Exists(_pyramidDataPaths.PathToUnclassifiedLayerPyramid()))
+			{
+				return;
+			}
+
+			messageDisplayer.ShowBusyMessage("Please wait...", "Optimising Modal Calculation Performance. This may take a few minutes...", true);
+
+			var tempDirectoryWhileGenerating = _pyramidDataPaths.PathToUnclassifiedLayerPyramid() + "_generating";
+			var dbContextFactory = _dbContextFactoryFactory.CreateFactoryForMeasurementDb(_measurementDataSource.DataFolder);
+
+			SQLiteConnection connection = null;
+			try
+			{
+				using (var db = dbContextFactory.Connect(DbConnectMode.Read, out connection))
+				{
+					// clean in case of failure
+					if (Directory.Exists(tempDirectoryWhileGenerating))
+					{
+						Directory.Delete(tempDirectoryWhileGenerating, recursive: true);
+					}
+
+					var id = _measurementDataSource.Guid();
+					var tileSet = db.TileSets.Single(t => t.Id == id);
+					var stitchInformation = db.GetStitchInformation(tileSet);
+					var size = stitchInformation.StitchedImageSize;
+					var k = stitchInformation.TilesById.Count;
+
+					var pyramid = _grayScalePyramidFactory(tempDirectoryWhileGenerating, size, _pyramidImageCache);
+
+					var reader = connection.CreateCommand();
+					reader.CommandText = RawSql.FindUnclassifiedPoints;
+
+					var buffer = new UpdateQueue<double>(pyramid);
+
+					HashSet<Point> useDonePoints = new HashSet<Point>();
+					using (var readCommand = reader.ExecuteReader())
+					{
+						while (readCommand.Read())
+						{
+							if (cancel.IsCancellationRequested)
+							{
+								return;
+							}
+
+							var tileX = readCommand.GetInt32(0);
+							var tileY = readCommand.GetInt32(1);
+
+							var x0 = readCommand.GetInt32(2);
+							var x1 = readCommand.GetInt32(3);
+							var y0 = readCommand.GetInt32(4);
+							var y1 = readCommand.GetInt32(5);
+
+							var tilePoint = new Point(tileX, tileY);
+							var bounds = new Rectangle(x0, y0, x1 - x0, y1 - y0);
+							var region = stitchInformation.GetImageRegion(tilePoint, bounds);
+							buffer.Add(region, 1);
+
+							useDonePoints.Add(tilePoint);
+
+							var progres = ((useDonePoints.Count - 1) * 100) / k;
+							messageDisplayer.SetBusyProgress(progres);
+						}
+					}
+
+					buffer.Flush();
+				}
+			}
+			catch
+			{
+				if (Directory.Exists(tempDirectoryWhileGenerating))
+				{
+					Directory.Delete(tempDirectoryWhileGenerating, recursive: true);
+				}
+				throw;
+			}
+			finally
+			{
+				connection?.Dispose();
+				messageDisplayer.CloseBusyMessage();
+			}
+
+			Directory.Move(tempDirectoryWhileGenerating, _pyramidDataPaths.PathToUnclassifiedLayerPyramid());
+		}
+	}
+}
