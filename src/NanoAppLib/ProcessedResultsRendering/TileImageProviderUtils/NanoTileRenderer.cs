@@ -290,7 +290,7 @@ namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils
             var imageRendererStyle = RenderStyleFactory.GetRenderType(compositionPyramidInfo, compositionLayersWithContentOnly, rangeFilterOptions);
             switch (imageRendererStyle)
             {
-                case ImageRendererStyle.AllBlackTextureAndMineralsLayers:
+                case RenderStyleFactory.RenderType.None:
                     return new EmptyTileRenderCallback();
                 default:
                     return new TileRenderCallback(tileSize, _multiChannelCorrelator, _textureLayerRenderer, _rangeFilterShader,

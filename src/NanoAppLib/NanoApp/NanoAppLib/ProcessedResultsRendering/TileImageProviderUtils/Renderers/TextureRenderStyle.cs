@@ -58,8 +58,8 @@ namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils.Renderers
             _textureLayerRenderer.RenderTextureLayer(
                             image,
                             _heatMap,
-                            renderHistogram: false,
-                            output: output);
+                            withMineralLayers: false,
+                            outputImage: output);
         }
 
         public static IEnumerable<Tuple<string, ImageRenderType>> GetRequiredFiles(

@@ -1,0 +1,31 @@
+using RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults;
+
+namespace Rendario.Applications.NanoMineral.BasicTypes.ProcessedResultsRendering
+{
+    /// <summary>What to render: the layers (in the subclasses) and the texture under them.</summary>
+    public abstract class DisplayOptions
+    {
+        protected DisplayOptions(TextureDisplayOptions textureDisplayOptions)
+        {
+            TextureDisplayOptions = textureDisplayOptions;
+        }
+
+        public TextureDisplayOptions TextureDisplayOptions { get; }
+    }
+
+    public class TextureDisplayOptions
+    {
+        public TextureDisplayOptions(TextureLayer textureLayer, IHeatMap textureLayerHeatMap, ImageStretching textureLayerStretching, ThresholdedHistogram textureLayerHistogram)
+        {
+            TextureLayer = textureLayer;
+            TextureLayerHeatMap = textureLayerHeatMap;
+            TextureLayerStretching = textureLayerStretching;
+            TextureLayerHistogram = textureLayerHistogram;
+        }
+
+        public TextureLayer TextureLayer { get; }
+        public IHeatMap TextureLayerHeatMap { get; set; }
+        public ImageStretching TextureLayerStretching { get; }
+        public ThresholdedHistogram TextureLayerHistogram { get; }
+    }
+}

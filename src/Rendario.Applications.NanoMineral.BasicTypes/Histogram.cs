@@ -1,0 +1,50 @@
+using System;
+
+namespace Rendario.Applications.NanoMineral.BasicTypes
+{
+    /// <summary>Counts of values 0..255 (BSE grey values, count rates scaled to 255).</summary>
+    public class Histogram
+    {
+        public Histogram()
+        {
+        }
+
+        public Histogram(IntegralHistogram8Bit histogram)
+        {
+            Array.Copy(histogram.Counts, Counts, Counts.Length);
+        }
+
+        public long[] Counts { get; } = new long[256];
+
+        public void AddOne(float value)
+        {
+            Counts[(int)Math.Round(Math.Min(255f, Math.Max(0f, value)))]++;
+        }
+    }
+
+    /// <summary>A 256-bin counter filled byte by byte while scanning a pyramid.</summary>
+    public class IntegralHistogram8Bit
+    {
+        public long[] Counts { get; } = new long[256];
+
+        public void Increment(byte value)
+        {
+            Counts[value]++;
+        }
+    }
+
+    /// <summary>A texture layer's histogram with the thresholds between which its values are stretched.</summary>
+    public class ThresholdedHistogram
+    {
+        public ThresholdedHistogram(Histogram histogram, byte lowerThreshold, byte upperThreshold)
+        {
+            Histogram = histogram;
+            LowerThreshold = lowerThreshold;
+            UpperThreshold = upperThreshold;
+        }
+
+        public Histogram Histogram { get; }
+        public byte LowerThreshold { get; }
+        public byte UpperThreshold { get; }
+    }
+}

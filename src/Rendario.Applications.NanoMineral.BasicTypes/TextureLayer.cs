@@ -1,0 +1,30 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+
+namespace Rendario.Applications.NanoMineral.BasicTypes
+{
+    /// <summary>A texture (grey) layer such as BSE; one instance per name.</summary>
+    public class TextureLayer
+    {
+        private static readonly ConcurrentDictionary<string, TextureLayer> Layers = new ConcurrentDictionary<string, TextureLayer>();
+
+        private TextureLayer(string name)
+        {
+            Name = name;
+        }
+
+        public static TextureLayer Bse { get; } = GetOrCreate("BSE");
+
+        /// <summary>The texture layers that are not custom mineral properties.</summary>
+        public static IReadOnlyCollection<TextureLayer> NonMineralLayers { get; } = new[] { Bse };
+
+        public static TextureLayer GetOrCreate(string name)
+        {
+            return Layers.GetOrAdd(name, n => new TextureLayer(n));
+        }
+
+        public string Name { get; }
+
+        public override string ToString() => Name;
+    }
+}
