@@ -1,4 +1,5 @@
 using System;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.Models
@@ -6,8 +7,27 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.Models
     /// <summary>A compositional range of a solid solution.</summary>
     public class CompositionalRange
     {
+        private readonly ILazyLoader _lazyLoader;
+        private SolidSolution _encompassingSolidSolution;
+
+        public CompositionalRange()
+        {
+        }
+
+        private CompositionalRange(ILazyLoader lazyLoader)
+        {
+            _lazyLoader = lazyLoader;
+        }
+
         public Guid Id { get; set; }
-        public SolidSolution EncompassingSolidSolution { get; set; }
+        public Guid EncompassingSolidSolutionId { get; set; }
+
+        public SolidSolution EncompassingSolidSolution
+        {
+            get => _lazyLoader.Load(this, ref _encompassingSolidSolution);
+            set => _encompassingSolidSolution = value;
+        }
+
         public Guid GetTypeSafeId => Id;
     }
 }

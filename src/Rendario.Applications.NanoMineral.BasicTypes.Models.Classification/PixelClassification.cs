@@ -1,0 +1,14 @@
+using System;
+
+namespace Rendario.Applications.NanoMineral.BasicTypes.Models.Classification
+{
+    /// <summary>The classification of a measured point: its compositional range (none when unclassified) and confidence.</summary>
+    public class PixelClassification
+    {
+        public Guid Id { get; set; }
+        public Guid MeasuredPointId { get; set; }
+        public Guid? SolidSolutionId { get; set; }
+        public Guid? CompositionalRangeId { get; set; }
+        public double? AnalysisConfidence { get; set; }
+    }
+}
