@@ -20,3 +20,11 @@ namespace RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurem
             Path.Combine(measurementDataSource.DataFolder.Replace('\\', Path.DirectorySeparatorChar), "data-results");
     }
 }
+
+namespace RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements
+{
+    /// <summary>The measurement data that classification works on.</summary>
+    public interface IMeasurementData
+    {
+    }
+}

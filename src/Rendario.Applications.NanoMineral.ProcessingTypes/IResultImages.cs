@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Drawing;
+using System.Threading;
+using System.Threading.Tasks;
+using Rendario.Applications.NanoMineral.BasicTypes;
+using Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase;
+using RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.NanoMineral.Database;
+
+namespace Rendario.Applications.NanoMineral.ProcessingTypes
+{
+    /// <summary>Receives what classification finds, to update the result images.</summary>
+    public interface IResultImagesUpdater
+    {
+        void UpdateSpatialData(IClassifiedPoint classification);
+        void UpdateElementData(IImageRegion imageRegion, IEnumerable<ElementConcentration> elementValues);
+        void UpdateUnclassifiedPyramid(IImageRegion region, double value);
+        void UnlockElementImagesAfterUpdatesComplete();
+        void ClassificationFinished();
+        void BlankImages();
+        void LockImagesToPrepareForUpdates();
+        void UnlockImagesAfterUpdatesComplete();
+        void SaveAndClose(ManualResetEvent cancel);
+    }
+
+    public interface IResultImagesBuilder : IResultImagesUpdater
+    {
+        void CopyExistingFiles(string dataDirectory, string measurementId, Action<double> progressUpdate);
+        bool NeedToGeneratePreProcessedFiles { get; }
+        Task<Histogram> StartGeneratingBseHistogram();
+        bool TryGetBseHistogram(out Histogram bseHistogram);
+    }
+
+    public interface IResultImagesBuilderFactory
+    {
+        IResultImagesBuilder Create(IMeasurementData measurementData, IMineralDatabase mineralDatabase, IMeasurementDataSource measurementDataSource,
+            IXRayDbContext destinationContext, IDbTransaction externalTransaction, Size imageSize, string imagesFolder, IProgressDisplay progressDisplay);
+    }
+
+    /// <summary>Draws porosity into the porosity pyramid.</summary>
+    public interface IPorosityImageGenerator
+    {
+    }
+}
