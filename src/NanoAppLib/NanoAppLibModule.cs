@@ -1,14 +1,25 @@
+using System.Drawing;
 using Autofac;
+using ImageProcessing.ParticleProcessing;
 using NanoAppLib.Classification;
 using NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils;
 using NanoMineralModel;
+using NanoMineralModel.Classification.Pyramids;
+using NanoMineralModel.Classification.Pyramids.RawAccess;
+using RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.NanoMineral.BasicTypes;
 using Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase;
+using Rendario.Applications.NanoMineral.BasicTypes.Report;
 using Rendario.Applications.NanoMineral.Database;
+using Rendario.Applications.NanoMineral.Database.MineralReferenceData;
+using Rendario.Applications.NanoMineral.ProcessingTypes;
 
 namespace NanoAppLib
 {
-    /// <summary>Registers the library's implementations. The host adds what it supplies (message displayer, progress display, theme).</summary>
+    /// <summary>
+    /// Registers the library's implementations. The host adds what it supplies: message displayer, progress display,
+    /// theme, and the mineral reference database (a MineralReferenceDbContextFactory over its file).
+    /// </summary>
     public class NanoAppLibModule : Module
     {
         protected override void Load(ContainerBuilder builder)
@@ -18,6 +29,32 @@ namespace NanoAppLib
             builder.RegisterType<ElementDatabase>().As<IElementDatabase>().SingleInstance();
             builder.RegisterType<XRayDbContextFactoryFactory>().As<IXRayDbContextFactoryFactory>().SingleInstance();
             builder.RegisterType<ModalMineralogyCalculator>();
+
+            builder.RegisterType<PyramidImageCache>().SingleInstance();
+            builder.RegisterType<GrayScalePyramid>().As<IGrayScalePyramid>();
+            builder.RegisterType<ColourPyramid>().As<IColourPyramid>();
+            builder.Register<Rendario.Applications.NanoMineral.ProcessingTypes.GrayScalePyramid.Factory>(c =>
+            {
+                var factory = c.Resolve<GrayScalePyramid.Factory>();
+                return (path, size, cache) => factory(path, size, cache);
+            });
+            builder.RegisterType<RawPyramidAccessFactory>().As<IRawPyramidAccessFactory>().SingleInstance();
+            builder.RegisterType<PorosityImageGenerator>().As<IPorosityImageGenerator>();
+            builder.Register((c, p) => new NanoMineralImagePyramidUpdater(
+                p.Named<IMineralDatabase>("mineralDatabase"),
+                new NormalisedImageGenerator(p.Named<IMeasurementDataSource>("measurementDataSource")),
+                p.Named<Size>("imageSize"),
+                p.Named<string>("imagesFolder"),
+                c.Resolve<PyramidImageCache>(),
+                c.Resolve<ColourPyramid.Factory>(),
+                c.Resolve<GrayScalePyramid.Factory>(),
+                c.Resolve<IRawPyramidAccessFactory>(),
+                c.Resolve<IPorosityImageGenerator>()));
+            builder.RegisterType<ResultImagesBuilderFactory>().As<IResultImagesBuilderFactory>();
+            builder.RegisterType<MineralReferenceDataLoaderFactory>().As<IMineralReferenceDataLoaderFactory>().SingleInstance();
+            builder.RegisterType<ElementalDeportmentFactory>().As<IElementalDeportmentFactory>().SingleInstance();
+            builder.RegisterType<SampleDeportmentCalculator>();
+            builder.RegisterType<PreAnalysisChecker>().As<IPreAnalysisChecker>();
         }
     }
 }

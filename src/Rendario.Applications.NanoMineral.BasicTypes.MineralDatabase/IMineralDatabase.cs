@@ -8,5 +8,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase
     {
         IReadOnlyDictionary<SolidSolution, IReadOnlyList<SolidSolutionCompositionalRangeId>> SolidSolutionCompositionalRangeIds { get; }
         IReadOnlyDictionary<string, double> MaxCustomPropertyValues { get; }
+        IReadOnlyList<CompositionalRangeEntry> Entries { get; }
     }
 }

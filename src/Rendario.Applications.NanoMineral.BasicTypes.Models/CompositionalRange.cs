@@ -20,6 +20,8 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.Models
         }
 
         public Guid Id { get; set; }
+        public Guid? RecipeId { get; set; }
+        public double Density { get; set; }
         public Guid EncompassingSolidSolutionId { get; set; }
 
         public SolidSolution EncompassingSolidSolution

@@ -70,6 +70,7 @@ namespace Rendario.Applications.NanoMineral.Database
             });
             modelBuilder.Entity<TileSetIdLookup>().HasKey(l => l.ExternalId);
             modelBuilder.Entity<RegionOfInterest>().HasMany(r => r.ModalMinRecords).WithOne().HasForeignKey(r => r.RegionOfInterestId);
+            MreDbContext.ConfigureRecipeTables(modelBuilder);
         }
 
         public override void Dispose()

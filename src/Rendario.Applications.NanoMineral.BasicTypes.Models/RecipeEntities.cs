@@ -1,0 +1,49 @@
+using System;
+
+namespace Rendario.Applications.NanoMineral.BasicTypes.Models
+{
+    // The recipe tables, the same in the mineral reference database and in a measurement database: a recipe lists its
+    // compositional ranges (CompositionalRange.RecipeId), each with these rows.
+
+    /// <summary>The name and colour (ARGB) of a compositional range at one reporting level.</summary>
+    public class CompositionalRangeReportingName
+    {
+        public Guid Id { get; set; }
+        public Guid CompositionalRangeId { get; set; }
+        public int Level { get; set; }
+        public string Name { get; set; }
+        public int Colour { get; set; }
+    }
+
+    /// <summary>The weight fraction of an element in a compositional range.</summary>
+    public class CompositionalRangeElement
+    {
+        public Guid Id { get; set; }
+        public Guid CompositionalRangeId { get; set; }
+        public int AtomicNumber { get; set; }
+        public double WeightFraction { get; set; }
+    }
+
+    /// <summary>A SEM configuration that a compositional range is valid for.</summary>
+    public class CompositionalRangeSemConfiguration
+    {
+        public Guid Id { get; set; }
+        public Guid CompositionalRangeId { get; set; }
+        public string SemType { get; set; }
+        public string XrayDetector { get; set; }
+        public double BeamVoltageKV { get; set; }
+    }
+
+    /// <summary>The reference spectrum of an element for a SEM configuration, one channel count a line.</summary>
+    public class ElementReferenceSpectrum
+    {
+        public Guid Id { get; set; }
+        public int AtomicNumber { get; set; }
+        public string SemType { get; set; }
+        public string XrayDetector { get; set; }
+        public double BeamVoltageKV { get; set; }
+        public string Channels { get; set; }
+
+        public ISemConfiguration SystemConfig => new SystemConfiguration(SemType, XrayDetector, BeamVoltageKV);
+    }
+}

@@ -1,0 +1,67 @@
+using System;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Rendario.Applications.NanoMineral.BasicTypes.Models;
+using Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions;
+
+namespace Rendario.Applications.NanoMineral.Database
+{
+    /// <summary>The mineral reference database: element reference spectra and recipes.</summary>
+    public interface IMreDbContext : IDisposable
+    {
+        DbSet<ElementReferenceSpectrum> ElementReferenceSpectra { get; }
+    }
+
+    public interface IMineralReferenceDbContextFactory
+    {
+        IMreDbContext Connect();
+    }
+
+    public class MreDbContext : DbContext, IMreDbContext
+    {
+        public MreDbContext(DbContextOptions options)
+            : base(options)
+        {
+        }
+
+        public DbSet<ElementReferenceSpectrum> ElementReferenceSpectra { get; set; }
+        public DbSet<Recipe> Recipes { get; set; }
+        public DbSet<SolidSolution> SolidSolutions { get; set; }
+        public DbSet<CompositionalRange> CompositionalRanges { get; set; }
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            ConfigureRecipeTables(modelBuilder);
+        }
+
+        /// <summary>The recipe tables, which the measurement database has too.</summary>
+        public static void ConfigureRecipeTables(ModelBuilder modelBuilder)
+        {
+            modelBuilder.Entity<Recipe>();
+            modelBuilder.Entity<CompositionalRange>();
+            modelBuilder.Entity<CompositionalRangeReportingName>();
+            modelBuilder.Entity<CompositionalRangeElement>();
+            modelBuilder.Entity<CompositionalRangeSemConfiguration>();
+        }
+    }
+
+    /// <summary>Opens the mineral reference database at the path it is given, creating its tables when they are missing.</summary>
+    public class MineralReferenceDbContextFactory : IMineralReferenceDbContextFactory
+    {
+        private readonly string _databaseFilePath;
+
+        public MineralReferenceDbContextFactory(string databaseFilePath)
+        {
+            _databaseFilePath = databaseFilePath;
+        }
+
+        public IMreDbContext Connect()
+        {
+            SQLitePCL.Batteries_V2.Init();
+            var connectionString = new SqliteConnectionStringBuilder { DataSource = _databaseFilePath }.ToString();
+            var context = new MreDbContext(new DbContextOptionsBuilder<MreDbContext>().UseSqlite(connectionString).Options);
+            context.Database.EnsureCreated();
+            return context;
+        }
+    }
+}

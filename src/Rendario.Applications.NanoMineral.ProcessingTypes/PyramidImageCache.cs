@@ -1,0 +1,19 @@
+using PyramidRenderer;
+
+namespace Rendario.Applications.NanoMineral.ProcessingTypes
+{
+    /// <summary>The tile caches shared by the pyramids shown: grey tiles, colour tiles and rendered tiles.</summary>
+    public class PyramidImageCache
+    {
+        public PerseusBitmapCache SharedTileImageCache8B { get; } = new PerseusBitmapCache();
+        public PerseusBitmapCache SharedTileImageCache32B { get; } = new PerseusBitmapCache();
+        public PerseusBitmapCache SharedCompoundTileImageCache { get; } = new PerseusBitmapCache();
+
+        public void Clear()
+        {
+            SharedTileImageCache8B.Clear();
+            SharedTileImageCache32B.Clear();
+            SharedCompoundTileImageCache.Clear();
+        }
+    }
+}
