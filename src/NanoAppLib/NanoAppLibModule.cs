@@ -2,6 +2,7 @@ using System.Drawing;
 using Autofac;
 using ImageProcessing.ParticleProcessing;
 using NanoAppLib.Classification;
+using NanoAppLib.Classification.Maps;
 using NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils;
 using NanoMineralModel;
 using NanoMineralModel.Classification.Pyramids;
@@ -51,6 +52,7 @@ namespace NanoAppLib
                 c.Resolve<IRawPyramidAccessFactory>(),
                 c.Resolve<IPorosityImageGenerator>()));
             builder.RegisterType<ResultImagesBuilderFactory>().As<IResultImagesBuilderFactory>();
+            builder.RegisterType<MapsProcessedResultsFactory>();
             builder.RegisterType<MineralReferenceDataLoaderFactory>().As<IMineralReferenceDataLoaderFactory>().SingleInstance();
             builder.RegisterType<ElementalDeportmentFactory>().As<IElementalDeportmentFactory>().SingleInstance();
             builder.RegisterType<SampleDeportmentCalculator>();

@@ -1,0 +1,66 @@
+using System.Collections.Generic;
+using System.IO;
+using NanoMineralModel.Classification.Pyramids;
+using RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.NanoMineral.BasicTypes;
+
+namespace RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults
+{
+    /// <summary>Which processed-results files must exist, and which folders never change.</summary>
+    public interface IProcessedResultsFileUtils
+    {
+        ProcessedResultsCreation RequiredFilesExist();
+        IEnumerable<string> UnchangingFolders();
+    }
+
+    /// <summary>Older versions kept the processed results in `&lt;data folder&gt;/ProcessedResults`; this moves them to the current folder.</summary>
+    public static class LegacyProcessedResults
+    {
+        public const string LegacyFolderName = "ProcessedResults";
+
+        public static void Migrate(IMeasurementDataSource measurementDataSource, string dataFolder, IFileSystem fileSystem)
+        {
+            var legacyFolder = Path.Combine(measurementDataSource.DataFolder, LegacyFolderName);
+            if (!fileSystem.DirectoryExists(legacyFolder))
+            {
+                return;
+            }
+            fileSystem.CreateDirectory(dataFolder);
+            foreach (var folder in fileSystem.EnumerateDirectories(legacyFolder))
+            {
+                var target = Path.Combine(dataFolder, Path.GetFileName(folder));
+                if (!fileSystem.DirectoryExists(target))
+                {
+                    fileSystem.RenameDirectory(folder, target);
+                }
+            }
+            fileSystem.DeleteDirectory(legacyFolder, true);
+        }
+    }
+}
+
+namespace NanoMineralModel.Classification.Pyramids
+{
+    /// <summary>Processed results can be created once the BSE pyramid is there; it never changes.</summary>
+    public class ProcessedResultsPyramidFileUtils : RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.IProcessedResultsFileUtils
+    {
+        private readonly PyramidDataPaths _pyramidDataPaths;
+
+        public ProcessedResultsPyramidFileUtils(string dataFolder, PyramidDataPaths pyramidDataPaths)
+        {
+            _pyramidDataPaths = pyramidDataPaths;
+        }
+
+        public ProcessedResultsCreation RequiredFilesExist()
+        {
+            return Directory.Exists(_pyramidDataPaths.PathToTextureLayerPyramid(TextureLayer.Bse))
+                ? ProcessedResultsCreation.Enabled
+                : ProcessedResultsCreation.Disabled;
+        }
+
+        public IEnumerable<string> UnchangingFolders()
+        {
+            return new[] { _pyramidDataPaths.PathToTextureLayerPyramid(TextureLayer.Bse) };
+        }
+    }
+}
