@@ -1,5 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using Nano.Utils.Common.QSUtils;
+using NanoMineralModel.Reporting;
+using Rendario.Applications.NanoMineral.BasicTypes;
+using Rendario.Applications.NanoMineral.BasicTypes.Models;
+using Rendario.Applications.NanoMineral.BasicTypes.QemScan;
+using Rendario.Applications.NanoMineral.BasicTypes.Report;
 using NanoMineralModel.SampleProperties;
 using Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.NanoMineral.BasicTypes.Models.Reports;
@@ -20,6 +28,42 @@ namespace NanoMineralModel.MineralDatabase
             _mineralDatabase = mineralDatabase;
             _tileSetId = tileSetId;
         }
+
+        /// <summary>The x-ray reader, file system and sum-spectrum file extension are those of the measurement's spectra.</summary>
+        public BulkMIneralogyFactory(IXRayDbContextFactory dbContextFactory, IMineralDatabase mineralDatabase, Guid tileSetId, Func<IXrayIO> xrayIoFactory, IFileSystem fileSystem, string sumSpectrumFileExtension)
+            : this(dbContextFactory, mineralDatabase, tileSetId)
+        {
+            XrayIoFactory = xrayIoFactory;
+            FileSystem = fileSystem;
+            SumSpectrumFileExtension = sumSpectrumFileExtension;
+        }
+
+        public Func<IXrayIO> XrayIoFactory { get; }
+        public IFileSystem FileSystem { get; }
+        public string SumSpectrumFileExtension { get; }
+
+        /// <summary>The whole-sample deportment saved in the database, or, when none is saved, calculated from the modal mineralogy.</summary>
+        public Dictionary<QSElement, ElementalDeportment> LoadBulkDeportmentFromDatabase(IElementalDeportmentFactory elementalDeportmentFactory, CancellationTokenSource cancellationTokenSource)
+        {
+            List<CompositionalRangeDeportment> rows;
+            using (var db = _dbContextFactory.Connect(DbConnectMode.NoSchemaPatch))
+            {
+                rows = db.CompositionalRangeDeportment.Where(d => d.TileSetId == _tileSetId).ToList();
+            }
+            if (!rows.Any())
+            {
+                return elementalDeportmentFactory.CalculateFullDeportment(new BulkMineralWeight(LoadBulkModalMineralogyFromDatabase(), _mineralDatabase)).ToDictionary(d => d.Element);
+            }
+            return rows.GroupBy(d => d.AtomicNumber).ToDictionary(g => QSPeriodicTable.Elements[g.Key - 1], g => new ElementalDeportment(QSPeriodicTable.Elements[g.Key - 1],
+                _mineralDatabase.Entries.Where(e => g.Any(d => d.CompositionalRangeId == e.Id.CompositionalRange?.Id))
+                    .ToDictionary(e => e, e => g.First(d => d.CompositionalRangeId == e.Id.CompositionalRange.Id).Value)));
+        }
+
+        public IDeferredDatabaseParticleLoader LoadParticles(CancellationTokenSource cancellationTokenSource) =>
+            new DeferredDatabaseParticleLoader(_dbContextFactory, _tileSetId, cancellationTokenSource.Token);
+
+        public IDeferredDatabaseGrainLoader LoadGrains(CancellationTokenSource cancellationTokenSource) =>
+            new DeferredDatabaseGrainLoader(_dbContextFactory, _tileSetId, cancellationTokenSource.Token);
 
         /// <summary>The entire-measurement ROI's area of each compositional range of the mineral database.</summary>
         public BulkMineralArea LoadBulkModalMineralogyFromDatabase()

@@ -97,4 +97,29 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.Models.Reports
         public Guid RegionOfInterestId { get; private set; }
         public double PixelArea { get; private set; }
     }
+
+    /// <summary>A region of interest that the user selected.</summary>
+    public interface IRegionOfInterestArea
+    {
+        int Id { get; }
+        ISelectedArea SelectedArea { get; }
+    }
+
+    public interface ISelectedArea
+    {
+        Rectangle ImageArea { get; }
+    }
+
+    public class RegionOfInterestArea : IRegionOfInterestArea, ISelectedArea
+    {
+        public RegionOfInterestArea(int id, Rectangle imageArea)
+        {
+            Id = id;
+            ImageArea = imageArea;
+        }
+
+        public int Id { get; }
+        public ISelectedArea SelectedArea => this;
+        public Rectangle ImageArea { get; }
+    }
 }

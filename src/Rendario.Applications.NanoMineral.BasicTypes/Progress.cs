@@ -17,4 +17,39 @@ namespace Rendario.Applications.NanoMineral.BasicTypes
     {
         public string Description => "Generating the count-rate image";
     }
+
+    public static class ProgressStates
+    {
+        public static IProgressState CalculateModalMineralogyProgressState { get; } = new ProgressState("Calculating modal mineralogy");
+        public static IProgressState ReadyProgressState { get; } = new ProgressState("Ready");
+
+        private class ProgressState : IProgressState
+        {
+            public ProgressState(string description)
+            {
+                Description = description;
+            }
+
+            public string Description { get; }
+        }
+    }
+
+    /// <summary>Shows a job's 0-100 % as the part from start to end of the parent's range.</summary>
+    public class ProgressSubset : IProgressDisplay
+    {
+        private readonly IProgressDisplay _progressDisplay;
+        private readonly int _start;
+        private readonly int _end;
+
+        public ProgressSubset(IProgressDisplay progressDisplay, int start, int end)
+        {
+            _progressDisplay = progressDisplay;
+            _start = start;
+            _end = end;
+        }
+
+        public void SetProgressState(IProgressState progressState) => _progressDisplay?.SetProgressState(progressState);
+
+        public void UpdateProgress(double percentComplete) => _progressDisplay?.UpdateProgress(_start + (_end - _start) * percentComplete / 100);
+    }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
 using Rendario.Applications.NanoMineral.BasicTypes.Models;
 using Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions;
 
@@ -32,6 +34,7 @@ namespace Rendario.Applications.NanoMineral.Database
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             ConfigureRecipeTables(modelBuilder);
+            KeysAreNotGenerated(modelBuilder);
         }
 
         /// <summary>The recipe tables, which the measurement database has too.</summary>
@@ -42,6 +45,15 @@ namespace Rendario.Applications.NanoMineral.Database
             modelBuilder.Entity<CompositionalRangeReportingName>();
             modelBuilder.Entity<CompositionalRangeElement>();
             modelBuilder.Entity<CompositionalRangeSemConfiguration>();
+        }
+
+        /// <summary>Ids are given by the code that creates the rows, so a new row found through a navigation is inserted.</summary>
+        public static void KeysAreNotGenerated(ModelBuilder modelBuilder)
+        {
+            foreach (var key in modelBuilder.Model.GetEntityTypes().Select(e => e.FindPrimaryKey()).Where(k => k != null))
+            {
+                key.Properties.Single().ValueGenerated = ValueGenerated.Never;
+            }
         }
     }
 

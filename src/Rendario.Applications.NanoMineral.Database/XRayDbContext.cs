@@ -71,6 +71,7 @@ namespace Rendario.Applications.NanoMineral.Database
             modelBuilder.Entity<TileSetIdLookup>().HasKey(l => l.ExternalId);
             modelBuilder.Entity<RegionOfInterest>().HasMany(r => r.ModalMinRecords).WithOne().HasForeignKey(r => r.RegionOfInterestId);
             MreDbContext.ConfigureRecipeTables(modelBuilder);
+            MreDbContext.KeysAreNotGenerated(modelBuilder);
         }
 
         public override void Dispose()

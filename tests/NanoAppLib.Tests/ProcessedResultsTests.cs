@@ -25,6 +25,7 @@ using Level = Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase.Miner
 
 namespace NanoAppLib.Tests
 {
+    [Collection("ServiceLocator")]
     public class ProcessedResultsTests : IDisposable
     {
         private static readonly Size ImageSize = new Size(40, 30);

@@ -1,0 +1,126 @@
+using System.Collections.Generic;
+using System.Linq;
+using Nano.Utils.Common.QSUtils;
+using NanoMineralModel.Reporting.ExcelExport;
+using NanoMineralModel.SampleProperties;
+using Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase;
+using Rendario.Applications.NanoMineral.BasicTypes.Report;
+using Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions;
+using RENDARIO.Applications.NanoMineral.BasicTypes.Classification.Pyramids.RawAccess;
+
+namespace NanoMineralModel.Reporting
+{
+    /// <summary>The mineralogy of the whole sample or of one region of interest, for reporting.</summary>
+    public class CalculationSet
+    {
+        /// <summary>The whole sample.</summary>
+        public CalculationSet(IBulkMineralResult bulkMineralArea, IMineralDatabase mineralDatabase, Dictionary<QSElement, ElementalDeportment> elementalDeportment,
+            IDeferredDatabaseParticleLoader particleLoader, IDeferredDatabaseGrainLoader grainLoader, IDeferredDatabaseLockingAndLiberationLoader lockingAndLiberationLoader,
+            List<FiducialData> fiducialData, MeasurementSummary measurementSummary, bool isWholeSample, ExportSizeDistributionMetric sizeDistribution)
+            : this(bulkMineralArea, mineralDatabase, elementalDeportment, null, Rendario.Applications.NanoMineral.BasicTypes.Models.Reports.RegionOfInterest.EntireMeasurementRoiCode, true)
+        {
+            ParticleLoader = particleLoader;
+            GrainLoader = grainLoader;
+            LockingAndLiberationLoader = lockingAndLiberationLoader;
+            FiducialData = fiducialData;
+            MeasurementSummary = measurementSummary;
+            IsWholeSample = isWholeSample;
+            SizeDistribution = sizeDistribution;
+        }
+
+        /// <summary>A region of interest; isComplete is false for a set whose calculation did not finish.</summary>
+        public CalculationSet(IBulkMineralResult modalMineralogy, IMineralDatabase mineralDatabase, Dictionary<QSElement, ElementalDeportment> elementalDeportment,
+            string roiName, int roiNumber, bool isComplete)
+        {
+            ModalArea = modalMineralogy;
+            MineralDatabase = mineralDatabase;
+            ElementalDeportment = elementalDeportment;
+            RoiName = roiName;
+            RoiNumber = roiNumber;
+            IsComplete = isComplete;
+        }
+
+        public IBulkMineralResult ModalArea { get; }
+        public IMineralDatabase MineralDatabase { get; }
+        public Dictionary<QSElement, ElementalDeportment> ElementalDeportment { get; }
+        public string RoiName { get; }
+        public int RoiNumber { get; }
+        public bool IsComplete { get; }
+        public IDeferredDatabaseParticleLoader ParticleLoader { get; }
+        public IDeferredDatabaseGrainLoader GrainLoader { get; }
+        public IDeferredDatabaseLockingAndLiberationLoader LockingAndLiberationLoader { get; }
+        public List<FiducialData> FiducialData { get; }
+        public MeasurementSummary MeasurementSummary { get; }
+        public bool IsWholeSample { get; }
+        public ExportSizeDistributionMetric SizeDistribution { get; }
+    }
+
+    /// <summary>Adds up the pixel areas of the mineral database's ranges from the statistics of regions, from several threads.</summary>
+    public class SynchronisedCalculationSet
+    {
+        private readonly IMineralDatabase _mineralDatabase;
+        private readonly Dictionary<SolidSolutionCompositionalRangeId, double> _areas = new Dictionary<SolidSolutionCompositionalRangeId, double>();
+
+        public SynchronisedCalculationSet(IMineralDatabase mineralDatabase)
+        {
+            _mineralDatabase = mineralDatabase;
+        }
+
+        public IBulkMineralResult BulkMineralArea
+        {
+            get
+            {
+                lock (_areas)
+                {
+                    return new BulkMineralArea(_mineralDatabase.Entries.Where(e => _areas.ContainsKey(e.Id)).ToDictionary(e => e, e => _areas[e.Id]));
+                }
+            }
+        }
+
+        public void AddFromRegion(IReadOnlyDictionary<SolidSolutionCompositionalRangeId, ImageRegionStatistics> compositionalRangeStatistics)
+        {
+            lock (_areas)
+            {
+                foreach (var statistics in compositionalRangeStatistics)
+                {
+                    _areas[statistics.Key] = (_areas.TryGetValue(statistics.Key, out var area) ? area : 0) + statistics.Value.PixelArea;
+                }
+            }
+        }
+    }
+
+    /// <summary>A project's calculation sets, reported at one level of the mineral hierarchy.</summary>
+    public class CalculationSetCollection
+    {
+        private readonly List<CalculationSet> _calculationSets = new List<CalculationSet>();
+
+        public CalculationSetCollection(MineralDatabaseHierarchy.ReportingLevel hierarchyLevel)
+        {
+            HierarchyLevel = hierarchyLevel;
+        }
+
+        public MineralDatabaseHierarchy.ReportingLevel HierarchyLevel { get; }
+        public IReadOnlyList<CalculationSet> CalculationSets => _calculationSets;
+
+        public void AddCalculationSet(CalculationSet calculationSet)
+        {
+            _calculationSets.Add(calculationSet);
+        }
+    }
+
+    public class FiducialData
+    {
+        public FiducialData(string tileSetName, string name, double x, double y)
+        {
+            TileSetName = tileSetName;
+            Name = name;
+            X = x;
+            Y = y;
+        }
+
+        public string TileSetName { get; }
+        public string Name { get; }
+        public double X { get; }
+        public double Y { get; }
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Linq;
+using Rendario.Applications.NanoMineral.Database;
+
+namespace NanoMineralModel.Reporting
+{
+    /// <summary>The figures of a measurement's tileset, read from its database.</summary>
+    public class MeasurementSummary
+    {
+        public MeasurementSummary(IXRayDbContext context)
+        {
+            var tileSet = context.TileSets.First();
+            Description = tileSet.Description;
+            MeasurementStartTime = tileSet.MeasurementStartTime;
+            PixelSpacingMicrons = tileSet.BsePixelSpacingMicrons;
+            WidthMicrons = tileSet.TotalHorizontalMicrons;
+            HeightMicrons = tileSet.TotalVerticalMicrons;
+            MeasuredPoints = context.MeasuredPoints.LongCount();
+        }
+
+        public string Description { get; }
+        public DateTime? MeasurementStartTime { get; }
+        public double PixelSpacingMicrons { get; }
+        public double? WidthMicrons { get; }
+        public double? HeightMicrons { get; }
+        public long MeasuredPoints { get; }
+    }
+}

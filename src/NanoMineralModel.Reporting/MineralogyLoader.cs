@@ -1,0 +1,50 @@
+using System.Drawing;
+using System.Linq;
+using NanoMineralModel.SampleProperties;
+using RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements;
+using Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase;
+using Rendario.Applications.NanoMineral.BasicTypes.Models.Reports;
+using Rendario.Applications.NanoMineral.BasicTypes.Report;
+using Rendario.Applications.NanoMineral.Database;
+
+namespace NanoMineralModel.Reporting
+{
+    public interface IMineralogyLoader
+    {
+        CalculationSet LoadIndividualMineralogyResults(IMeasurementDataSource measurementDataSource, int roiNumber, Rectangle? region, IMineralDatabase mineralDatabase, bool includeDeportment);
+    }
+
+    /// <summary>Reads a region of interest's saved modal mineralogy.</summary>
+    public class MineralogyLoader : IMineralogyLoader
+    {
+        private readonly IXRayDbContextFactoryFactory _dbContextFactoryFactory;
+        private readonly IElementalDeportmentFactory _elementalDeportmentFactory;
+
+        public MineralogyLoader(IXRayDbContextFactoryFactory dbContextFactoryFactory, IElementalDeportmentFactory elementalDeportmentFactory)
+        {
+            _dbContextFactoryFactory = dbContextFactoryFactory;
+            _elementalDeportmentFactory = elementalDeportmentFactory;
+        }
+
+        /// <returns>the ROI's saved areas (when region is given, only if the ROI is stored at that region), or null when there are none</returns>
+        public CalculationSet LoadIndividualMineralogyResults(IMeasurementDataSource measurementDataSource, int roiNumber, Rectangle? region, IMineralDatabase mineralDatabase, bool includeDeportment)
+        {
+            using (var db = _dbContextFactoryFactory.CreateFactoryForMeasurementDb(measurementDataSource.DataFolder).Connect(DbConnectMode.ReadOnLyNoMigration))
+            {
+                var tileSetId = measurementDataSource.TileSetId;
+                var roi = db.RegionsOfInterest.FirstOrDefault(r => r.TileSetId == tileSetId && r.RoiNumber == roiNumber);
+                if (roi == null || region.HasValue && roi.Rectangle != region.Value || !roi.ModalMinRecords.Any())
+                {
+                    return null;
+                }
+                var area = new BulkMineralArea(mineralDatabase.Entries
+                    .Where(e => roi.ModalMinRecords.Any(r => r.CompositionalRangeId == e.Id.CompositionalRange?.Id))
+                    .ToDictionary(e => e, e => roi.ModalMinRecords.Where(r => r.CompositionalRangeId == e.Id.CompositionalRange.Id).Sum(r => r.PixelArea)));
+                var deportment = includeDeportment
+                    ? _elementalDeportmentFactory.CalculateFullDeportment(new BulkMineralWeight(area, mineralDatabase)).ToDictionary(d => d.Element)
+                    : null;
+                return new CalculationSet(area, mineralDatabase, deportment, RegionOfInterest.BuildRoiName(roiNumber), roiNumber, true);
+            }
+        }
+    }
+}
