@@ -1,7 +1,6 @@
 using System;
 using Rendario.Applications.NanoMineral.BasicTypes;
 using Rendario.Applications.NanoMineral.ProcessingTypes;
-using Nano.Utils.Common.Projects;
 
 namespace NanoAppLib
 {
