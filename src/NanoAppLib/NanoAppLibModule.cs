@@ -3,6 +3,7 @@ using Autofac;
 using ImageProcessing.ParticleProcessing;
 using NanoAppLib.Classification;
 using NanoAppLib.Classification.Maps;
+using NanoAppLib.Classification.QemScan;
 using NanoAppLib.Reporting;
 using NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils;
 using NanoMineralModel;
@@ -45,6 +46,10 @@ namespace NanoAppLib
             });
             builder.RegisterType<RawPyramidAccessFactory>().As<IRawPyramidAccessFactory>().SingleInstance();
             builder.RegisterType<PorosityImageGenerator>().As<IPorosityImageGenerator>();
+            builder.RegisterType<ParticulationRunner>().As<IParticulationRunner>();
+            builder.RegisterType<GrainBuilderFactory>().As<IGrainBuilderFactory>();
+            builder.RegisterType<GrainSegmentationRunner>().As<IGrainSegmentationRunner>();
+            builder.RegisterType<LegacyQemscanCalibrationConverter>().As<ISystemLegacyConfigurationConverter>();
             builder.Register((c, p) => new NanoMineralImagePyramidUpdater(
                 p.Named<IMineralDatabase>("mineralDatabase"),
                 new NormalisedImageGenerator(p.Named<IMeasurementDataSource>("measurementDataSource")),

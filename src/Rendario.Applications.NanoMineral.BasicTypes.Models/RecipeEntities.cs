@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using Nano.Data.Import.Qemscan;
+using QemScan.Measurement.XraySpectrumAnalysis;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.Models
 {
@@ -45,5 +48,8 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.Models
         public string Channels { get; set; }
 
         public ISemConfiguration SystemConfig => new SystemConfiguration(SemType, XrayDetector, BeamVoltageKV);
+
+        public ISpectrumForClassification<long> SpectrumForClassification =>
+            new EmsSpectrum(Channels.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(long.Parse).ToList());
     }
 }

@@ -27,6 +27,7 @@ namespace Rendario.Applications.NanoMineral.Database
         public DbSet<TileSetIdLookup> TileSetIdLookup { get; set; }
         public DbSet<Recipe> RecipesList { get; set; }
         public DbSet<Particle> Particles { get; set; }
+        public DbSet<ParticleFragmentPorosity> ParticleFragmentPorosity { get; set; }
         public DbSet<Grain> Grains { get; set; }
         public DbSet<ModalMinRecord> ModalMinRecords { get; set; }
         public DbSet<SolidSolution> SolidSolutions { get; set; }

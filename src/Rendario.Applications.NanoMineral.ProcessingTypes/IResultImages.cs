@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Rendario.Applications.NanoMineral.BasicTypes;
 using Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase;
+using Rendario.Applications.NanoMineral.BasicTypes.Models;
 using RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.NanoMineral.Database;
 
@@ -42,5 +43,6 @@ namespace Rendario.Applications.NanoMineral.ProcessingTypes
     /// <summary>Draws porosity into the porosity pyramid.</summary>
     public interface IPorosityImageGenerator
     {
+        void GeneratePorosityImage(IEnumerable<ParticleFragmentPorosity> porosity, IProgressDisplay progressDisplay, IGrayScalePyramid pyramid, ICollection<Rectangle> roiRegions);
     }
 }

@@ -19,7 +19,7 @@ namespace NanoAppLib
 
         public bool DirectoryExists(string directory)
         {
-            return Directory.Exists(directory);
+            return Directory.Exists(directory.Replace('\\', Path.DirectorySeparatorChar));
         }
 
         public bool FileExists(string filename)
@@ -80,7 +80,7 @@ namespace NanoAppLib
 
         public IEnumerable<string> EnumerateFiles(string folder, string searchPattern, SearchOption searchOption)
         {
-            return Directory.EnumerateFiles(folder, searchPattern, searchOption);
+            return Directory.EnumerateFiles(folder.Replace('\\', Path.DirectorySeparatorChar), searchPattern, searchOption);
         }
 
         public IEnumerable<string> EnumerateFiles(string folder)

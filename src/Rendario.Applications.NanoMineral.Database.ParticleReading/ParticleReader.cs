@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.EntityFrameworkCore;
+using Rendario.Applications.NanoMineral.BasicTypes.Models;
+
+namespace Rendario.Applications.NanoMineral.Database.ParticleReading
+{
+    /// <summary>Reads every particle of a measurement database, with its porosity, untracked.</summary>
+    public class ParticleReader
+    {
+        private readonly IXRayDbContextFactoryFactory _xrayDbContextFactoryFactory;
+        private readonly string _databasePath;
+
+        public ParticleReader(IXRayDbContextFactoryFactory xrayDbContextFactoryFactory, string databasePath)
+        {
+            _xrayDbContextFactoryFactory = xrayDbContextFactoryFactory;
+            _databasePath = databasePath.Replace('\\', Path.DirectorySeparatorChar);
+        }
+
+        public IList<Particle> ReadAllParticlesAndDetachFromContext()
+        {
+            using (var db = (XRayDbContext)_xrayDbContextFactoryFactory.CreateFactoryForMeasurementDb(Path.GetDirectoryName(_databasePath)).Connect(DbConnectMode.ReadOnLyNoMigration))
+            {
+                return db.Particles.Include(p => p.Porosity).AsNoTracking().ToList();
+            }
+        }
+    }
+}
