@@ -1,18 +1,23 @@
 using System.Drawing;
-using System.Drawing.Drawing2D;
 
 namespace Rendario.Applications.NanoMineral.Utils
 {
     public static class BitmapExtensions
     {
-        /// <summary>Copies the source's pixels, alpha included, into the destination.</summary>
+        /// <summary>Copies the source's pixels, alpha included, into the destination (pixel by pixel: GDI+ drawing is not safe on Mono while other threads draw).</summary>
         public static void DrawInto(this Bitmap source, Bitmap destination)
         {
-            using (var graphics = Graphics.FromImage(destination))
+            using (var read = LockedBitmap.CreateReadonly(source))
+            using (var write = LockedBitmap.CreateWriteOnly(destination))
             {
-                graphics.CompositingMode = CompositingMode.SourceCopy;
-                graphics.InterpolationMode = InterpolationMode.NearestNeighbor;
-                graphics.DrawImage(source, new Rectangle(0, 0, destination.Width, destination.Height));
+                for (var y = 0; y < System.Math.Min(read.Height, write.Height); y++)
+                {
+                    for (var x = 0; x < System.Math.Min(read.Width, write.Width); x++)
+                    {
+                        read.GetPixel(x, y, out var r, out var g, out var b, out var a);
+                        write[x, y] = Color.FromArgb(a, r, g, b);
+                    }
+                }
             }
         }
 

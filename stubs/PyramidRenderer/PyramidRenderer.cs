@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using Rendario.Applications.NanoMineral.Utils;
 
 namespace PyramidRenderer
 {
@@ -25,7 +26,9 @@ namespace PyramidRenderer
                 using (var stream = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.Read))
                 using (var fromFile = new Bitmap(stream))
                 {
-                    return new Bitmap(fromFile);
+                    var copy = new Bitmap(fromFile.Width, fromFile.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    fromFile.DrawInto(copy);
+                    return copy;
                 }
             });
         }
