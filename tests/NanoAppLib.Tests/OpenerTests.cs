@@ -42,7 +42,7 @@ namespace NanoAppLib.Tests
             _temp.Dispose();
         }
 
-        /// <summary>A tileset of the project; an older one has the schema version of a database made before versions were kept.</summary>
+        /// <summary>A tileset of the project; an older one has the schema version of a database made before versions were kept, and no thumbnail.</summary>
         private TileLayer TileSet(string name, bool older = false, bool classified = true)
         {
             var layer = new TileLayer(Guid.NewGuid(), name);
@@ -59,7 +59,7 @@ namespace NanoAppLib.Tests
                 var recipe = new Recipe { Id = Guid.NewGuid(), Name = "Sulphides" };
                 db.RecipesList.Add(recipe);
                 db.TileSets.Add(new TileSet { Id = layer.Guid, LastModified = classified ? new DateTime(2026, 1, 2) : (DateTime?)null, ClassifiedRecipeId = classified ? new RecipeId(recipe.Id) : null, IsUnStitched = !classified,
-                    TotalHorizontalMicrons = 300, TotalVerticalMicrons = 200, Metadata = new TileSetMetadata { Thumbnail = thumbnail.ToArray() } });
+                    TotalHorizontalMicrons = 300, TotalVerticalMicrons = 200, Metadata = older ? null : new TileSetMetadata { Thumbnail = thumbnail.ToArray() } });
                 db.TileSetIdLookup.Add(new TileSetIdLookup { ExternalId = layer.Guid, TileSet_Id = layer.Guid });
                 db.SaveChanges();
                 if (older)
@@ -68,6 +68,7 @@ namespace NanoAppLib.Tests
                 }
             }
             File.WriteAllLines(Path.Combine(folder, DbConnectionExtensions.XrayFileName), new[] { "1 2 3" });
+            TempFolder.WritePyramid(NanoMineralModel.Classification.Pyramids.BsePyramid.PyramidDirectory(folder, "m1"), new Size(4, 4), 1, new Rectangle(0, 0, 4, 4));
             return layer;
         }
 
@@ -104,7 +105,8 @@ namespace NanoAppLib.Tests
             Assert.Equal(new[] { current, older }, infos.Select(i => i.MapsTileLayer));
             Assert.Equal("Current\nClassified: " + new DateTime(2026, 1, 2) + "\nRecipe:Sulphides\nStitched", infos[0].FriendlyDisplayName);
             Assert.Equal("Older\nUnclassified\nRecipe:Unclassified\nNot Stitched", infos[1].FriendlyDisplayName);
-            Assert.True(infos.All(i => i.XraysAvailable && i.Width == 300 && i.ThumbnailImage.Width == 100 && i.ThumbnailImageLarge.Width == 4));
+            Assert.True(infos.All(i => i.XraysAvailable && i.Width == 300 && i.ThumbnailImage.Width == 100));
+            Assert.Equal((4, 1024), (infos[0].ThumbnailImageLarge.Width, infos[1].ThumbnailImageLarge.Width)); // metadata, else the BSE overview tile
         }
 
         [Fact]

@@ -86,12 +86,7 @@ namespace NanoAppLib.Tests
             }
         }
 
-        private static void Pyramid(string folder, double value, params Rectangle[] areas)
-        {
-            var queue = new UpdateQueue<double>(new GrayScalePyramid(folder, new Size(40, 30), new PyramidImageCache()));
-            areas.ToList().ForEach(area => queue.Add(new ImageRegion(area, new[] { new RegionSegment(area, null) }), value));
-            queue.Flush();
-        }
+        private static void Pyramid(string folder, double value, params Rectangle[] areas) => TempFolder.WritePyramid(folder, new Size(40, 30), value, areas);
 
         [Fact]
         public void ParticlesPorosityAndGrains_AreFoundSavedAndRebuilt()

@@ -47,16 +47,7 @@ namespace NanoAppLib.Tests
             _temp.Dispose();
         }
 
-        private static CompositionalRangeEntry Mineral(string name, Color colour) =>
-            new CompositionalRangeEntry(new SolidSolutionCompositionalRangeId(new SolidSolution { Id = Guid.NewGuid() }, new CompositionalRange { Id = Guid.NewGuid() }),
-                new Dictionary<Level, string> { { Level.CompositionalRange, name } }, new Dictionary<Level, Color> { { Level.CompositionalRange, colour } });
-
-        private static void Pyramid(string folder, double value, Rectangle area)
-        {
-            var queue = new UpdateQueue<double>(new GrayScalePyramid(folder, ImageSize, new PyramidImageCache()));
-            queue.Add(new ImageRegion(area, new[] { new RegionSegment(area, null) }), value);
-            queue.Flush();
-        }
+        private static void Pyramid(string folder, double value, Rectangle area) => TempFolder.WritePyramid(folder, ImageSize, value, area);
 
         private MapsProcessedResultsFactory Factory() =>
             _container.Resolve<MapsProcessedResultsFactory>(new TypedParameter(typeof(IMeasurementDataSource), new TestDataSource(_temp.Path, _tileSetId)));
@@ -74,8 +65,8 @@ namespace NanoAppLib.Tests
             }
             Assert.Equal(ProcessedResultsCreation.Disabled, Factory().CanCreate);
 
-            var quartz = Mineral("Quartz", Color.Red);
-            var pyrite = Mineral("Pyrite", Color.Yellow);
+            var quartz = TempFolder.Mineral("Quartz", Color.Red);
+            var pyrite = TempFolder.Mineral("Pyrite", Color.Yellow);
             var mineralDatabase = new MineralDatabase();
             mineralDatabase.Add(quartz);
             mineralDatabase.Add(pyrite);

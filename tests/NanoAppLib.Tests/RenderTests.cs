@@ -42,9 +42,7 @@ namespace NanoAppLib.Tests
             return info;
         }
 
-        private static CompositionalRangeEntry Mineral(string name, Color colour) =>
-            new CompositionalRangeEntry(new SolidSolutionCompositionalRangeId(new SolidSolution { Id = Guid.NewGuid() }, new CompositionalRange { Id = Guid.NewGuid() }),
-                new Dictionary<Level, string> { { Level.CompositionalRange, name } }, new Dictionary<Level, Color> { { Level.CompositionalRange, colour } });
+        private static CompositionalRangeEntry Mineral(string name, Color colour) => TempFolder.Mineral(name, colour);
 
         private static NanoTileRenderer Renderer(IReadOnlyDictionary<SolidSolutionCompositionalRangeId, IPyramidInfo> minerals,
             IReadOnlyDictionary<TextureLayer, IPyramidInfo> textures = null, IReadOnlyDictionary<int, IPyramidInfo> elements = null, IBseReporting reporting = null) =>

@@ -74,12 +74,7 @@ namespace NanoAppLib.Tests
             _temp.Dispose();
         }
 
-        private static void Pyramid(string folder, Rectangle area)
-        {
-            var queue = new UpdateQueue<double>(new GrayScalePyramid(folder, ImageSize, new PyramidImageCache()));
-            queue.Add(new ImageRegion(area, new[] { new RegionSegment(area, null) }), 1);
-            queue.Flush();
-        }
+        private static void Pyramid(string folder, Rectangle area) => TempFolder.WritePyramid(folder, ImageSize, 1, area);
 
         /// <summary>A measurement of 2x1 tiles of 20x30 pixels: quartz on the left, pyrite on the right, one unclassified point.</summary>
         private IXRayDbContextFactory Measurement(bool withPyramids = true)

@@ -122,10 +122,7 @@ namespace NanoAppLib.Tests
         [Fact]
         public void CopiedBsePyramid_GivesTheBseHistogram()
         {
-            var source = new GrayScalePyramid(BsePyramid.PyramidDirectory(_temp.Path, "m1"), ImageSize, new PyramidImageCache());
-            var queue = new UpdateQueue<double>(source);
-            queue.Add(new ImageRegion(new Rectangle(0, 0, 4, 1), new[] { new RegionSegment(new Rectangle(0, 0, 4, 1), null) }), 0.5);
-            queue.Flush();
+            TempFolder.WritePyramid(BsePyramid.PyramidDirectory(_temp.Path, "m1"), ImageSize, 0.5, new Rectangle(0, 0, 4, 1));
 
             using (var db = NewDatabase().Connect())
             {

@@ -229,7 +229,7 @@ namespace NanoAppLib
             var bseBigImagePath = FindBseTileImage(datapath);
             if (bseBigImagePath == null) return null;
             
-            try { return Image.FromFile(bseBigImagePath); } catch (IOException) { } catch (ArgumentException) { }
+            try { return Image.FromFile(bseBigImagePath.Replace('\\', Path.DirectorySeparatorChar)); } catch (IOException) { } catch (ArgumentException) { }
             return null;
         }
 
