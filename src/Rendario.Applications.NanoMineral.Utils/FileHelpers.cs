@@ -20,17 +20,19 @@ namespace Rendario.Applications.NanoMineral.Utils
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 if (files[i].EndsWith(".tif", StringComparison.OrdinalIgnoreCase))
                 {
-                    using (var bitmap = TileFile.Load(files[i]))
+                    using (var source = TileFile.Load(files[i]))
+                    using (var bitmap = new Bitmap(source.Width, source.Height, PixelFormat.Format32bppArgb))
                     {
-                        using (var locked = LockedBitmap.CreateWriteOnly(bitmap))
+                        using (var from = LockedBitmap.CreateReadonly(source))
+                        using (var to = LockedBitmap.CreateWriteOnly(bitmap))
                         {
-                            for (var y = 0; y < locked.Height; y++)
+                            for (var y = 0; y < to.Height; y++)
                             {
-                                for (var x = 0; x < locked.Width; x++)
+                                for (var x = 0; x < to.Width; x++)
                                 {
-                                    locked.GetPixel(x, y, out var r, out var g, out var b, out _);
+                                    from.GetPixel(x, y, out var r, out var g, out var b, out _);
                                     var grey = (r + g + b + 1) / 3;
-                                    locked[x, y] = Color.FromArgb(255, grey, grey, grey);
+                                    to[x, y] = Color.FromArgb(255, grey, grey, grey);
                                 }
                             }
                         }

@@ -9,18 +9,10 @@ namespace Rendario.Applications.NanoMineral.Utils
     {
         public static readonly int Black = Color.Black.ToArgb();
 
-        /// <summary>A 32bpp ARGB copy of the tile, or null when there is no such file.</summary>
+        /// <summary>The tile as decoded (32bpp ARGB, or 8bpp indexed grey), or null when there is no such file.</summary>
         public static Bitmap Load(string path)
         {
-            if (!File.Exists(path))
-            {
-                return null;
-            }
-            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
-            using (var fromFile = Image.FromStream(stream))
-            {
-                return new Bitmap(fromFile);
-            }
+            return File.Exists(path) ? new Bitmap(new MemoryStream(File.ReadAllBytes(path))) : null;
         }
 
         /// <summary>The tile's pixels, or null when there is no such file.</summary>
