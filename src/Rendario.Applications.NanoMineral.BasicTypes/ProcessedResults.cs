@@ -99,37 +99,3 @@ namespace Rendario.Applications.NanoMineral.BasicTypes
         }
     }
 }
-
-namespace RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults
-{
-    /// <summary>Processed results as reporting sees them.</summary>
-    public interface IProcessedResults
-    {
-        Task LoadData();
-        Size MineralogySize { get; }
-        float GetAnalysisConfidence(Point coordinate);
-        string FolderName { get; }
-        bool TryGetBseReporting(out IBseReporting bseReporting);
-        IReadOnlyDictionary<SolidSolutionCompositionalRangeId, ImageRegionStatistics> GetMineralConcentrations(Rectangle region, int pyramidDetailLevelReduction,
-            IProgressDisplay progressDisplay, CancellationToken cancellationToken);
-    }
-}
-
-namespace RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements
-{
-    /// <summary>The results of a measurement.</summary>
-    public interface IMeasurementResults
-    {
-        global::RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.IProcessedResults ProcessedImages { get; }
-    }
-
-    public class MeasurementResults : IMeasurementResults
-    {
-        public MeasurementResults(global::RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.IProcessedResults processedImages)
-        {
-            ProcessedImages = processedImages;
-        }
-
-        public global::RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.IProcessedResults ProcessedImages { get; }
-    }
-}

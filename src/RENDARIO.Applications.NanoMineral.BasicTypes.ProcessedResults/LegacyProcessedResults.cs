@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using NanoMineralModel.Classification.Pyramids;
 using RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.NanoMineral.BasicTypes;
 
@@ -35,32 +34,6 @@ namespace RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults
                 }
             }
             fileSystem.DeleteDirectory(legacyFolder, true);
-        }
-    }
-}
-
-namespace NanoMineralModel.Classification.Pyramids
-{
-    /// <summary>Processed results can be created once the BSE pyramid is there; it never changes.</summary>
-    public class ProcessedResultsPyramidFileUtils : RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.IProcessedResultsFileUtils
-    {
-        private readonly PyramidDataPaths _pyramidDataPaths;
-
-        public ProcessedResultsPyramidFileUtils(string dataFolder, PyramidDataPaths pyramidDataPaths)
-        {
-            _pyramidDataPaths = pyramidDataPaths;
-        }
-
-        public ProcessedResultsCreation RequiredFilesExist()
-        {
-            return Directory.Exists(_pyramidDataPaths.PathToTextureLayerPyramid(TextureLayer.Bse))
-                ? ProcessedResultsCreation.Enabled
-                : ProcessedResultsCreation.Disabled;
-        }
-
-        public IEnumerable<string> UnchangingFolders()
-        {
-            return new[] { _pyramidDataPaths.PathToTextureLayerPyramid(TextureLayer.Bse) };
         }
     }
 }
