@@ -72,9 +72,7 @@ namespace NanoMineralModel.MineralDatabase
             {
                 var roi = db.RegionsOfInterest.FirstOrDefault(r => r.TileSetId == _tileSetId && r.RoiNumber == RegionOfInterest.EntireMeasurementRoiCode);
                 var records = roi?.ModalMinRecords ?? new System.Collections.Generic.List<ModalMinRoiRecord>();
-                return new BulkMineralArea(_mineralDatabase.Entries
-                    .Where(e => records.Any(r => r.CompositionalRangeId == e.Id.CompositionalRange?.Id))
-                    .ToDictionary(e => e, e => records.Where(r => r.CompositionalRangeId == e.Id.CompositionalRange.Id).Sum(r => r.PixelArea)));
+                return BulkMineralArea.FromRoiRecords(records, _mineralDatabase);
             }
         }
     }

@@ -37,9 +37,7 @@ namespace NanoMineralModel.Reporting
                 {
                     return null;
                 }
-                var area = new BulkMineralArea(mineralDatabase.Entries
-                    .Where(e => roi.ModalMinRecords.Any(r => r.CompositionalRangeId == e.Id.CompositionalRange?.Id))
-                    .ToDictionary(e => e, e => roi.ModalMinRecords.Where(r => r.CompositionalRangeId == e.Id.CompositionalRange.Id).Sum(r => r.PixelArea)));
+                var area = BulkMineralArea.FromRoiRecords(roi.ModalMinRecords, mineralDatabase);
                 var deportment = includeDeportment
                     ? _elementalDeportmentFactory.CalculateFullDeportment(new BulkMineralWeight(area, mineralDatabase)).ToDictionary(d => d.Element)
                     : null;

@@ -37,9 +37,13 @@ namespace ImageProcessing.ParticleProcessing
             return _rawPyramidAccessFactory.Create(info);
         }
 
-        private static List<ParticleFragmentPorosity> Pores(IRawPyramidAccess bse, Particle particle, double background, PorositySettings porosity) =>
+        /// <summary>The pixels of the particle's bounds.</summary>
+        internal static List<Point> Pixels(Particle particle) =>
             Enumerable.Range(particle.Top, particle.Bottom - particle.Top)
-                .SelectMany(y => Enumerable.Range(particle.Left, particle.Right - particle.Left).Select(x => new Point(x, y)))
+                .SelectMany(y => Enumerable.Range(particle.Left, particle.Right - particle.Left).Select(x => new Point(x, y))).ToList();
+
+        private static List<ParticleFragmentPorosity> Pores(IRawPyramidAccess bse, Particle particle, double background, PorositySettings porosity) =>
+            Pixels(particle)
                 .Where(p => porosity != null && bse.GetValueAtPoint(p) > background && bse.GetValueAtPoint(p) < porosity.Threshold)
                 .Select(p => new ParticleFragmentPorosity { Id = Guid.NewGuid(), ParticleId = particle.Id, X = p.X, Y = p.Y })
                 .ToList();
@@ -183,8 +187,7 @@ namespace ImageProcessing.ParticleProcessing
                     RemoveGrains(db, particles.Select(p => p.Id).ToList());
                     foreach (var particle in particles)
                     {
-                        var pixels = Enumerable.Range(particle.Top, particle.Bottom - particle.Top)
-                            .SelectMany(y => Enumerable.Range(particle.Left, particle.Right - particle.Left).Select(x => new Point(x, y))).ToList();
+                        var pixels = ParticulationRunner.Pixels(particle);
                         foreach (var mineral in minerals)
                         {
                             var area = pixels.Count(p => mineral.Value.GetValueAtPoint(p) > 0);
