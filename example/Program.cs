@@ -118,17 +118,19 @@ namespace NanoAppLib.Example
                     images.CopyExistingFiles(source.DataFolder, "m1", progress => { });
                     images.UpdateElementData(Region(right), new[] { new ElementConcentration(26, 0.47) });
                     images.UpdateUnclassifiedPyramid(Region(new Rectangle(60, 20, 8, 8)), 1);
-                    images.UpdateSpatialData(new ClassifiedPoint(new Rectangle(80, 20, 4, 4)));
+
+                    // classified points of 16 x 16 pixels: quartz on the left, pyrite on the right
+                    for (var x = 0; x < ImageSize.Width; x += 16)
+                    {
+                        for (var y = 0; y < ImageSize.Height; y += 16)
+                        {
+                            var mineral = mineralDatabase.Entries.Single(e => e.Name[Level.CompositionalRange] == (x < left.Right ? "Quartz" : "Pyrite"));
+                            images.UpdateSpatialData(new ClassifiedPoint(new Rectangle(x, y, 16, 16), mineral));
+                        }
+                    }
                     images.SaveAndClose(null);
                     transaction.Commit();
                 }
-            }
-
-            // the pyramid of each mineral, where classification found it
-            var paths = new PyramidDataPaths(source.PyramidFolder());
-            foreach (var entry in mineralDatabase.Entries)
-            {
-                Fill(grey(paths.PathToMineralPyramid(entry.Id.AsUniqueString()), ImageSize, cache), 1, entry.Name[Level.CompositionalRange] == "Quartz" ? left : right);
             }
             return mineralDatabase;
         }
@@ -144,10 +146,10 @@ namespace NanoAppLib.Example
 
         private class ClassifiedPoint : IClassifiedPoint
         {
-            public ClassifiedPoint(Rectangle region)
+            public ClassifiedPoint(Rectangle region, CompositionalRangeEntry mineral)
             {
                 MeasuredPoint = new MeasuredPoint { Id = Guid.NewGuid(), Left = region.Left, Top = region.Top, Right = region.Right, Bottom = region.Bottom, CountRate = 1000 };
-                Classification = new PixelClassification { Id = Guid.NewGuid(), AnalysisConfidence = 1 };
+                Classification = new PixelClassification { Id = Guid.NewGuid(), AnalysisConfidence = 1, SolidSolutionId = mineral.Id.SolidSolution.Id, CompositionalRangeId = mineral.Id.CompositionalRange.Id };
             }
 
             public MeasuredPoint MeasuredPoint { get; }

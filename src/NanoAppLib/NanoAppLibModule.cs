@@ -49,10 +49,11 @@ namespace NanoAppLib
             builder.RegisterType<ParticulationRunner>().As<IParticulationRunner>();
             builder.RegisterType<GrainBuilderFactory>().As<IGrainBuilderFactory>();
             builder.RegisterType<GrainSegmentationRunner>().As<IGrainSegmentationRunner>();
+            builder.RegisterType<NormalisedImageGenerator>().As<INormalisedImageGenerator>();
             builder.RegisterType<LegacyQemscanCalibrationConverter>().As<ISystemLegacyConfigurationConverter>();
             builder.Register((c, p) => new NanoMineralImagePyramidUpdater(
                 p.Named<IMineralDatabase>("mineralDatabase"),
-                new NormalisedImageGenerator(p.Named<IMeasurementDataSource>("measurementDataSource")),
+                c.Resolve<INormalisedImageGenerator>(p),
                 p.Named<Size>("imageSize"),
                 p.Named<string>("imagesFolder"),
                 c.Resolve<PyramidImageCache>(),

@@ -80,27 +80,40 @@ namespace NanoAppLib.Tests
             return factory;
         }
 
-        private IResultImagesBuilder Builder(IXRayDbContext db, System.Data.IDbTransaction transaction) =>
-            _container.Resolve<IResultImagesBuilderFactory>().Create(null, new MineralDatabase(), new TestDataSource(_temp.Path, _tileSetId), db, transaction, ImageSize, ImagesFolder, null);
+        private IResultImagesBuilder Builder(IXRayDbContext db, System.Data.IDbTransaction transaction, MineralDatabase mineralDatabase = null) =>
+            _container.Resolve<IResultImagesBuilderFactory>().Create(null, mineralDatabase ?? new MineralDatabase(), new TestDataSource(_temp.Path, _tileSetId), db, transaction, ImageSize, ImagesFolder, null);
 
-        private class Point3 : IClassifiedPoint
+        private class Point2x2 : IClassifiedPoint
         {
-            public MeasuredPoint MeasuredPoint { get; } = new MeasuredPoint { Id = Guid.NewGuid(), Left = 3, Top = 3, Right = 4, Bottom = 4, CountRate = 7 };
-            public PixelClassification Classification { get; } = new PixelClassification { Id = Guid.NewGuid(), AnalysisConfidence = 0.9 };
+            public Point2x2(int x, int y, CompositionalRangeEntry mineral)
+            {
+                MeasuredPoint = new MeasuredPoint { Id = Guid.NewGuid(), Left = x, Top = y, Right = x + 2, Bottom = y + 2, CountRate = 7 };
+                Classification = new PixelClassification { Id = Guid.NewGuid(), AnalysisConfidence = 0.9, SolidSolutionId = mineral?.Id.SolidSolution.Id, CompositionalRangeId = mineral?.Id.CompositionalRange.Id };
+            }
+
+            public MeasuredPoint MeasuredPoint { get; }
+            public PixelClassification Classification { get; }
         }
 
         [Fact]
-        public void ResultImages_HoldElementAndUnclassifiedValues_WithMeansAtCoarserLevels_AndStoreThePoints()
+        public void ResultImages_HoldMineralElementAndUnclassifiedValues_WithMeansAtCoarserLevels_AndStoreThePoints()
         {
+            var quartz = TempFolder.Mineral("Quartz", Color.Gold);
+            var pyrite = TempFolder.Mineral("Pyrite", Color.RoyalBlue);
+            var mineralDatabase = new MineralDatabase();
+            mineralDatabase.Add(quartz);
+            mineralDatabase.Add(pyrite);
             var factory = NewDatabase();
             using (var db = factory.Connect())
             using (var transaction = db.OpenConnectionAndBeginTransaction())
             {
-                var builder = Builder(db, transaction);
+                var builder = Builder(db, transaction, mineralDatabase);
                 builder.UpdateElementData(new ImageRegion(new Rectangle(0, 0, 2, 2), new[] { new RegionSegment(new Rectangle(0, 0, 2, 2), null) }), new[] { new ElementConcentration(26, 1.0) });
                 builder.UpdateElementData(new ImageRegion(new Point(3, 3)), new[] { new ElementConcentration(26, 0.5), new ElementConcentration(29, 0.2) });
                 builder.UpdateUnclassifiedPyramid(new ImageRegion(new Point(5, 5)), 1);
-                builder.UpdateSpatialData(new Point3());
+                builder.UpdateSpatialData(new Point2x2(10, 10, quartz));
+                builder.UpdateSpatialData(new Point2x2(20, 10, pyrite));
+                builder.UpdateSpatialData(new Point2x2(30, 10, null));
                 builder.SaveAndClose(null);
                 transaction.Commit();
             }
@@ -112,10 +125,18 @@ namespace NanoAppLib.Tests
             Assert.Equal(new[] { 255, 32 }, new[] { Grey(iron, 5, 0, 0), Grey(iron, 5, 1, 1) });
             Assert.Equal(51, Grey(new PyramidInfoLoader().LoadFromPath(paths.PathToElementPyramid(29)), 6, 3, 3));
             Assert.Equal(255, Grey(new PyramidInfoLoader().LoadFromPath(paths.PathToUnclassifiedLayerPyramid()), 6, 5, 5));
+            var quartzPyramid = new PyramidInfoLoader().LoadFromPath(paths.PathToMineralPyramid(quartz.Id.AsUniqueString()));
+            var pyritePyramid = new PyramidInfoLoader().LoadFromPath(paths.PathToMineralPyramid(pyrite.Id.AsUniqueString()));
+            Assert.Equal(new[] { 255, 0, 0, 255, 0, 0 }, new[] { Grey(quartzPyramid, 6, 11, 11), Grey(quartzPyramid, 6, 21, 11), Grey(quartzPyramid, 6, 31, 11), Grey(pyritePyramid, 6, 21, 11), Grey(pyritePyramid, 6, 11, 11), Grey(pyritePyramid, 6, 31, 11) });
+            Assert.Equal(new[] { 255, 64 }, new[] { Grey(quartzPyramid, 5, 5, 5), Grey(quartzPyramid, 4, 2, 2) });
+            using (var merged = new Bitmap(new PyramidInfoLoader().LoadFromPath(paths.PathToMergedCompositionalRangePyramid).PathToTile(6, 0, 0)))
+            {
+                Assert.Equal(new[] { Color.Gold.ToArgb(), Color.RoyalBlue.ToArgb(), Color.Black.ToArgb() }, new[] { merged.GetPixel(10, 10).ToArgb(), merged.GetPixel(21, 11).ToArgb(), merged.GetPixel(30, 10).ToArgb() });
+            }
             using (var db = factory.Connect())
             {
-                Assert.Equal(_tileSetId, db.MeasuredPoints.Single().TileSetId);
-                Assert.Equal(1, db.GetRowCount<PixelClassification>(c => c.AnalysisConfidence == 0.9));
+                Assert.Equal(new[] { _tileSetId }, db.MeasuredPoints.Select(p => p.TileSetId).Distinct().ToArray());
+                Assert.Equal(3, db.GetRowCount<PixelClassification>(c => c.AnalysisConfidence == 0.9));
             }
         }
 
@@ -161,7 +182,7 @@ namespace NanoAppLib.Tests
                 var pyramid = new GrayScalePyramid(Path.Combine(_temp.Path, "CountRate"), ImageSize, new PyramidImageCache());
                 var histogram = new Histogram();
                 var progress = new TestProgress();
-                new NormalisedImageGenerator(new TestDataSource(_temp.Path, _tileSetId)).GenerateNormalisedImages(db, progress, histogram, 10, 20, ImageSize, pyramid);
+                _container.Resolve<INormalisedImageGenerator>(new TypedParameter(typeof(IMeasurementDataSource), new TestDataSource(_temp.Path, _tileSetId))).GenerateNormalisedImages(db, progress, histogram, 10, 20, ImageSize, pyramid);
 
                 Assert.Equal(new[] { 255, 0, 0, 255, 128 }, new[] { Grey(pyramid, 6, 0, 0), Grey(pyramid, 6, 1, 0), Grey(pyramid, 6, 0, 1), Grey(pyramid, 6, 1, 1), Grey(pyramid, 6, 4, 0) });
                 Assert.Equal(new long[] { 1, 1 }, new[] { histogram.Counts[255], histogram.Counts[128] });

@@ -101,6 +101,17 @@ namespace NanoAppLib.Classification
 
         public void UpdateSpatialData(IClassifiedPoint classification)
         {
+            CompositionalRangeEntry entry = _mineralDatabase.Entries.FirstOrDefault(e => e.Id.SolidSolution?.Id == classification.Classification.SolidSolutionId && e.Id.CompositionalRange?.Id == classification.Classification.CompositionalRangeId);
+            if (entry == null)
+            {
+                return;
+            }
+
+            MeasuredPoint point = classification.MeasuredPoint;
+            Byte[,,] regionMask = point.RepresentedRegionMask == null ? null : XrayMaskFactory.DecompressRepresentedRegionMask(point.RepresentedRegionMask, point.RepresentedRegion);
+            IImageRegion region = new ImageRegion(point.RepresentedRegion, new[] { new RegionSegment(point.RepresentedRegion, regionMask) });
+            ScheduleUpdate(_mineralPyramids.GetOrAdd(entry.Id, CreateLazyMineralPyramid).Value, region, 1);
+            ScheduleUpdate(_mergedMineralPyramid, region, entry.Colour[MineralDatabaseHierarchy.ReportingLevel.CompositionalRange]);
         }
 
         public void CopyExistingFiles(String dataDirectory, String measurementId, Action<Double> progressUpdate)
