@@ -31,7 +31,7 @@ namespace NanoAppLib
         protected override void Load(ContainerBuilder builder)
         {
             builder.RegisterType<FileSystem>().As<IFileSystem>().SingleInstance();
-            builder.RegisterType<EmptyTileManager>().As<IEmptyTileManager>().SingleInstance();
+            builder.RegisterType<EmptyTileManager>().As<IEmptyTileManager>();
             builder.RegisterType<ElementDatabase>().As<IElementDatabase>().SingleInstance();
             builder.RegisterType<XRayDbContextFactoryFactory>().As<IXRayDbContextFactoryFactory>().SingleInstance();
             builder.RegisterType<ModalMineralogyCalculator>();

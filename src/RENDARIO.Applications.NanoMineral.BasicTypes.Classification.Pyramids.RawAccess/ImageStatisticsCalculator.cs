@@ -44,27 +44,30 @@ namespace RENDARIO.Applications.NanoMineral.BasicTypes.Classification.Pyramids.R
         {
             var step = 1 << Math.Max(0, pyramidDetailLevelReduction);
             var histograms = _compositionPyramids.Keys.ToDictionary(k => k, k => new Histogram8Bit());
-            long samples = 0;
+            // each sample stands for the part of its step x step block inside the region
+            long area = 0;
             for (var y = region.Top; y < region.Bottom; y += step)
             {
                 if (cancellationToken.IsCancellationRequested)
                 {
                     return null;
                 }
+                var height = Math.Min(step, region.Bottom - y);
                 for (var x = region.Left; x < region.Right; x += step)
                 {
-                    samples++;
+                    var weight = Math.Min(step, region.Right - x) * height;
+                    area += weight;
                     var point = new Point(x, y);
                     var bse = _bsePyramid.GetValueAtPoint(point);
                     foreach (var pyramid in _compositionPyramids.Where(p => p.Value.GetValueAtPoint(point) > 0))
                     {
-                        histograms[pyramid.Key].Counts[bse] += step * step;
+                        histograms[pyramid.Key].Counts[bse] += weight;
                     }
                 }
-                progressDisplay?.UpdateProgress(100.0 * (y - region.Top + 1) / region.Height);
+                progressDisplay?.UpdateProgress(100.0 * (y - region.Top + height) / region.Height);
             }
             return histograms.Where(h => h.Value.Counts.Any(c => c > 0)).ToDictionary(h => h.Key,
-                h => new ImageRegionStatistics((int)Math.Round(255.0 * h.Value.Counts.Sum() / (samples * step * step)), h.Value));
+                h => new ImageRegionStatistics((int)Math.Round(255.0 * h.Value.Counts.Sum() / area), h.Value));
         }
     }
 }

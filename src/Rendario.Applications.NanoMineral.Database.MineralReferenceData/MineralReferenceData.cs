@@ -37,7 +37,7 @@ namespace Rendario.Applications.NanoMineral.Database.MineralReferenceData
         }
 
         public CompositionalRangeEntry Entry { get; }
-        public string Description => Entry.Name[Level.CompositionalRange];
+        public string Description => Entry.Id.AsUniqueString();
     }
 
     public class MineralReferenceDataLoaderFactory : IMineralReferenceDataLoaderFactory

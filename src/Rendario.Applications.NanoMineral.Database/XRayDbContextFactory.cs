@@ -84,7 +84,7 @@ namespace Rendario.Applications.NanoMineral.Database
                 }
             }
             var mode = readOnly ? SqliteOpenMode.ReadOnly : _createIfMissing ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite;
-            var connectionString = new SqliteConnectionStringBuilder { DataSource = DatabaseFilePath, Mode = mode }.ToString();
+            var connectionString = new SqliteConnectionStringBuilder { DataSource = DatabaseFilePath, Mode = mode, ForeignKeys = true }.ToString();
             return new DbContextOptionsBuilder<XRayDbContext>().UseSqlite(connectionString).Options;
         }
 

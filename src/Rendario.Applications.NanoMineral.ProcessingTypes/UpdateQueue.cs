@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using NanoAppLib.ProcessedResultsRendering;
 using Rendario.Applications.NanoMineral.Utils;
 
 namespace Rendario.Applications.NanoMineral.ProcessingTypes
@@ -107,7 +109,7 @@ namespace Rendario.Applications.NanoMineral.ProcessingTypes
                             }
                         }
                     }
-                    TileFile.Write(path, pixels, tileSize);
+                    WriteTile(path, pixels, tileSize);
                 }
 
                 var touched = tiles.Keys.ToList();
@@ -162,7 +164,14 @@ namespace Rendario.Applications.NanoMineral.ProcessingTypes
                     pixels[y * tileSize.Width + x] = Color.FromArgb((a + count / 2) / count, (r + count / 2) / count, (g + count / 2) / count, (b + count / 2) / count).ToArgb();
                 }
             }
-            TileFile.Write(_pyramid.PathToTile(level, tile.X, tile.Y), pixels, tileSize);
+            WriteTile(_pyramid.PathToTile(level, tile.X, tile.Y), pixels, tileSize);
+        }
+
+        // a rewritten tile's all-black analysis no longer holds
+        private static void WriteTile(string path, int[] pixels, Size tileSize)
+        {
+            TileFile.Write(path, pixels, tileSize);
+            File.Delete(new TileContent(path).AnalysedFileName);
         }
     }
 }

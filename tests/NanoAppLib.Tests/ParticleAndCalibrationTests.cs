@@ -57,6 +57,11 @@ namespace NanoAppLib.Tests
             Assert.Null(converter.ConvertLegacyQemscanXrayCalibration(new Legacy(), sem));
 
             var standards = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "QEMSCAN", "standards", "20kV", "default", sem.XrayDetector);
+            var created = standards;
+            while (!Directory.Exists(Path.GetDirectoryName(created)))
+            {
+                created = Path.GetDirectoryName(created);
+            }
             Directory.CreateDirectory(standards);
             try
             {
@@ -82,7 +87,7 @@ namespace NanoAppLib.Tests
             }
             finally
             {
-                Directory.Delete(standards, true);
+                Directory.Delete(created, true);
             }
         }
 

@@ -47,7 +47,13 @@ namespace NanoAppLib.Tests
             _temp.Dispose();
         }
 
-        private static void Pyramid(string folder, double value, Rectangle area) => TempFolder.WritePyramid(folder, ImageSize, value, area);
+        // written through the shared tile cache, as the result-image builder writes
+        private void Pyramid(string folder, double value, Rectangle area)
+        {
+            var queue = UpdateQueue<double>.Create(new GrayScalePyramid(folder, ImageSize, _container.Resolve<PyramidImageCache>()));
+            queue.Add(new ImageRegion(area, new[] { new RegionSegment(area, null) }), value);
+            queue.Flush();
+        }
 
         private MapsProcessedResultsFactory Factory() =>
             _container.Resolve<MapsProcessedResultsFactory>(new TypedParameter(typeof(IMeasurementDataSource), new TestDataSource(_temp.Path, _tileSetId)));
@@ -95,6 +101,9 @@ namespace NanoAppLib.Tests
             Assert.Equal(new long[] { 50, 50, 100 }, new[] { quartz.Id, pyrite.Id, SolidSolutionCompositionalRangeId.Unclassified }.Select(id => areas[id].PixelArea));
             Assert.Equal(64, areas[quartz.Id].Value);
             Assert.Equal(50, areas[quartz.Id].BseHistogram.Counts[128]);
+            var progress = new TestProgress();
+            Assert.Equal(36, results.GetMineralConcentrations(new Rectangle(0, 0, 6, 6), 2, progress, CancellationToken.None)[quartz.Id].PixelArea);
+            Assert.Equal(100, progress.Progress.Last());
 
             var options = new MineralDisplayOptions(new[] { quartz, pyrite }, Level.CompositionalRange, true,
                 new TextureDisplayOptions(null, HeatMapFactory.GrayscaleHeatMap, ImageStretching.None, null), new UnclassifiedDisplayOptions(false, Color.Gray));
@@ -118,6 +127,28 @@ namespace NanoAppLib.Tests
             var unclassifiedOnly = (ProcessedResults)factory.Create(mineralDatabase, new ElementDatabase(), null, null);
             unclassifiedOnly.LoadData().Wait();
             Assert.Equal(255, unclassifiedOnly.GetMineralConcentrations(new Rectangle(0, 0, 5, 5), 0, null, CancellationToken.None)[SolidSolutionCompositionalRangeId.Unclassified].Value);
+
+            // a tile seen all black and rewritten since is drawn anew by the results created again
+            Pyramid(paths.PathToMineralPyramid(quartz.Id.AsUniqueString()), 0, new Rectangle(0, 0, 10, 10));
+            Pyramid(paths.PathToMineralPyramid(pyrite.Id.AsUniqueString()), 1, new Rectangle(10, 0, 5, 10));
+            var allBlack = (ProcessedResults)factory.Create(mineralDatabase, new ElementDatabase(), null, null);
+            allBlack.LoadData().Wait();
+            Assert.Equal(Color.Empty.ToArgb(), QuarterSizePixel(allBlack));
+            Pyramid(paths.PathToMineralPyramid(quartz.Id.AsUniqueString()), 1, new Rectangle(0, 0, 10, 10));
+            var recreated = (ProcessedResults)factory.Create(mineralDatabase, new ElementDatabase(), null, null);
+            recreated.LoadData().Wait();
+            Assert.Equal(Color.Red.ToArgb(), QuarterSizePixel(recreated));
+
+            // a level whose tiles no results have seen before
+            int QuarterSizePixel(ProcessedResults processedResults)
+            {
+                using (var image = new Bitmap(10, 8))
+                using (var graphics = Graphics.FromImage(image))
+                {
+                    processedResults.RenderImage(new RenderParams(new Rectangle(Point.Empty, ImageSize), new Rectangle(0, 0, 10, 8), graphics), options);
+                    return image.GetPixel(1, 1).ToArgb();
+                }
+            }
         }
     }
 }

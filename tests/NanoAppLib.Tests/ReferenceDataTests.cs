@@ -70,6 +70,7 @@ namespace NanoAppLib.Tests
             using (var db = factory.Connect())
             {
                 ranges = SeedRecipe((DbContext)db, _recipeId, ("Chalcopyrite", 4, new[] { (29, 0.35), (26, 0.3), (16, 0.35) }), ("Pyrite", 5, new[] { (26, 0.5), (16, 0.5) }));
+                db.TileSets.Add(new TileSet { Id = tileSetId });
                 var roi = new RegionOfInterest(tileSetId, Rectangle.Empty);
                 db.RegionsOfInterest.Add(roi);
                 db.RoiModalMinRecords.Add(new ModalMinRoiRecord(tileSetId, new SolidSolutionCompositionalRangeId(ranges["Chalcopyrite"].EncompassingSolidSolution, ranges["Chalcopyrite"]), roi, 10));
@@ -99,13 +100,13 @@ namespace NanoAppLib.Tests
         {
             using (var mre = (DbContext)_container.Resolve<IMineralReferenceDbContextFactory>().Connect())
             {
-                SeedRecipe(mre, _recipeId, ("Chalcopyrite", 4, new (int, double)[0]), ("A much longer mineral name", 5, new (int, double)[0]));
+                SeedRecipe(mre, _recipeId, ("Chalcopyrite", 4, new (int, double)[0]), ("Pyrite", 5, new (int, double)[0]));
             }
             var checker = _container.Resolve<IPreAnalysisChecker>();
             checker.Check(_temp.Path, new RecipeId(_recipeId), Sem);
 
-            // <folder>/Mineral A much longer mineral name/l_99/c_999/tile_999.tif reaches 260 characters
-            var deepest = 1 + "Mineral A much longer mineral name".Length + "/l_99/c_999/tile_999.tif".Length;
+            // <folder>/Mineral <solid solution id>_<compositional range id>/l_99/c_999/tile_999.tif reaches 260 characters
+            var deepest = 1 + "Mineral ".Length + 32 + 1 + 32 + "/l_99/c_999/tile_999.tif".Length;
             Assert.Throws<PathTooLongException>(() => checker.Check(new string('x', 260 - deepest), new RecipeId(_recipeId), Sem));
             checker.Check(new string('x', 259 - deepest), new RecipeId(_recipeId), Sem);
 

@@ -154,6 +154,7 @@ namespace NanoAppLib.Tests
             using (var db = factory.Connect())
             {
                 Assert.Equal(new[] { RegionOfInterest.EntireMeasurementRoiCode }, db.RegionsOfInterest.Select(r => r.RoiNumber).ToList());
+                Assert.Equal(new[] { db.RegionsOfInterest.Single().Id }, db.RoiModalMinRecords.Select(r => r.RegionOfInterestId).Distinct().ToList());
             }
         }
 
