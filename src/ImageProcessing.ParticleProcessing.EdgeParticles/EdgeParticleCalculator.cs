@@ -4,7 +4,6 @@ using Rendario.Applications.NanoMineral.BasicTypes.Models;
 
 namespace ImageProcessing.ParticleProcessing.EdgeParticles
 {
-    /// <summary>A particle touching the edge of a stitched tile may be cut off, so it is an edge particle.</summary>
     public class EdgeParticleCalculator
     {
         private readonly IStitchInformation _stitchInformation;

@@ -1,6 +1,5 @@
 namespace Nano.Report.Types
 {
-    /// <summary>A double that carries its meaning in its type T.</summary>
     public abstract class StronglyTypedDouble<T> where T : StronglyTypedDouble<T>, new()
     {
         public double Value { get; private set; }

@@ -5,7 +5,6 @@ namespace Nano.Utils.Common.Collections
 {
     public static class EnumerableExtensions
     {
-        /// <summary>Zip of two sequences that must have the same length.</summary>
         public static IEnumerable<TResult> EquiZip<TFirst, TSecond, TResult>(this IEnumerable<TFirst> first, IEnumerable<TSecond> second, Func<TFirst, TSecond, TResult> resultSelector)
         {
             using (var e1 = first.GetEnumerator())

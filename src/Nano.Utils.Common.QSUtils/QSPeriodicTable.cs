@@ -18,7 +18,6 @@ namespace Nano.Utils.Common.QSUtils
         public override string ToString() => Symbol;
     }
 
-    /// <summary>The periodic table, looked up by element symbol.</summary>
     public static class QSPeriodicTable
     {
         private const string Symbols =
@@ -29,7 +28,6 @@ namespace Nano.Utils.Common.QSUtils
         public static IReadOnlyList<QSElement> Elements { get; } =
             Symbols.Split(' ').Select((symbol, index) => new QSElement(index + 1, symbol)).ToList();
 
-        /// <returns>the element, or null for an unknown symbol</returns>
         public static QSElement GetElement(string symbol)
         {
             return Elements.FirstOrDefault(e => string.Equals(e.Symbol, symbol?.Trim(), StringComparison.OrdinalIgnoreCase));

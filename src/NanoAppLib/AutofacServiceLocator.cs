@@ -6,7 +6,6 @@ using CommonServiceLocator;
 
 namespace NanoAppLib
 {
-    /// <summary>The CommonServiceLocator over an Autofac container.</summary>
     public class AutofacServiceLocator : ServiceLocatorImplBase
     {
         private readonly IComponentContext _container;

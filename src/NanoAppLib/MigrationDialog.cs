@@ -6,17 +6,12 @@ using Rendario.Applications.NanoMineral.ProcessingTypes;
 
 namespace NanoAppLib
 {
-    /// <summary>The colours of the host's dialogs.</summary>
     public interface IWinFormColourTheme
     {
         Color BackColor { get; }
         Color ForeColor { get; }
     }
 
-    /// <summary>
-    /// Asks the user, once per run, to confirm that their data may be upgraded, and shows that the upgrade is in
-    /// progress until it is hidden.
-    /// </summary>
     public sealed class MigrationDialog : IDisposable
     {
         private readonly object _lock = new object();

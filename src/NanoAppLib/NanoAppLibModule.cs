@@ -22,10 +22,6 @@ using Rendario.Applications.NanoMineral.ProcessingTypes;
 
 namespace NanoAppLib
 {
-    /// <summary>
-    /// Registers the library's implementations. The host adds what it supplies: message displayer, progress display,
-    /// theme, and the mineral reference database (a MineralReferenceDbContextFactory over its file).
-    /// </summary>
     public class NanoAppLibModule : Module
     {
         protected override void Load(ContainerBuilder builder)
@@ -39,11 +35,6 @@ namespace NanoAppLib
             builder.RegisterType<PyramidImageCache>().SingleInstance();
             builder.RegisterType<GrayScalePyramid>().As<IGrayScalePyramid>();
             builder.RegisterType<ColourPyramid>().As<IColourPyramid>();
-            builder.Register<Rendario.Applications.NanoMineral.ProcessingTypes.GrayScalePyramid.Factory>(c =>
-            {
-                var factory = c.Resolve<GrayScalePyramid.Factory>();
-                return (path, size, cache) => factory(path, size, cache);
-            });
             builder.RegisterType<RawPyramidAccessFactory>().As<IRawPyramidAccessFactory>().SingleInstance();
             builder.RegisterType<PorosityImageGenerator>().As<IPorosityImageGenerator>();
             builder.RegisterType<ParticulationRunner>().As<IParticulationRunner>();

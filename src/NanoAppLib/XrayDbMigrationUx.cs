@@ -5,7 +5,6 @@ using Rendario.Applications.NanoMineral.Database;
 
 namespace NanoAppLib
 {
-    /// <summary>Migrates a measurement database on a thread of its own; the task is cancelled when the user declines.</summary>
     public class XrayDbMigrationUx
     {
         private readonly IXRayDbContextFactory _dbContextFactory;

@@ -9,7 +9,6 @@ using Rendario.Applications.NanoMineral.ProcessingTypes;
 
 namespace NanoMineralModel.Classification.Maps
 {
-    /// <summary>The classification results of a Maps tileset: its database and its x-ray file.</summary>
     public class SpatialXRayData : ISpatialXRayData, IDisposable
     {
         private readonly IXRayDbContextFactory _dbContextFactory;
@@ -23,7 +22,6 @@ namespace NanoMineralModel.Classification.Maps
             _tileSetId = tileSetId;
         }
 
-        /// <returns>the classification of the measured point whose represented region holds the coordinate, or null</returns>
         public PixelClassification GetClassificationResultAtPoint(Point coordinate)
         {
             using (var db = (XRayDbContext)_dbContextFactory.Connect(DbConnectMode.ReadOnLyNoMigration))

@@ -11,7 +11,6 @@ namespace NanoMineralModel.Classification.Pyramids.RawAccess
         IRawPyramidAccess Create(IPyramidInfo pyramidInfo);
     }
 
-    /// <summary>The grey values (0..255) of a pyramid at full resolution.</summary>
     public interface IRawPyramidAccess : IDisposable
     {
         IEnumerable<float> GetDataByTiles();

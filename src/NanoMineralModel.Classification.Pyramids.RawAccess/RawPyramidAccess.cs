@@ -7,7 +7,6 @@ using Rendario.Applications.NanoMineral.Utils;
 
 namespace NanoMineralModel.Classification.Pyramids.RawAccess
 {
-    /// <summary>Reads the grey values (the R byte) of a pyramid's full-resolution tiles; a missing tile reads as 0.</summary>
     public class RawPyramidAccess : IRawPyramidAccess
     {
         private readonly IPyramidInfo _pyramid;
@@ -20,7 +19,6 @@ namespace NanoMineralModel.Classification.Pyramids.RawAccess
             _pyramid = pyramid;
         }
 
-        /// <summary>The values of the image's pixels, tile by tile (columns, then rows), each tile row by row.</summary>
         public IEnumerable<float> GetDataByTiles()
         {
             var size = _pyramid.OverallSize;
@@ -71,7 +69,6 @@ namespace NanoMineralModel.Classification.Pyramids.RawAccess
 
         private static byte Value(int[] pixels, int index) => pixels == null ? (byte)0 : (byte)(pixels[index] >> 16);
 
-        /// <summary>The full-resolution tile's pixels, keeping the last one read.</summary>
         private int[] Tile(Point tile)
         {
             lock (_lock)

@@ -2,7 +2,7 @@ using System.IO;
 
 namespace NanoMineralModel.Classification.Pyramids
 {
-    /// <summary>The measured BSE pyramid of a measurement: "BseImage-&lt;measurement id&gt;/0/data" in its data folder (as TileSetOpenerFactory looks for it).</summary>
+    // The measured BSE pyramid of a measurement: "BseImage-<measurement id>/0/data" in its data folder (as TileSetOpenerFactory looks for it).
     public static class BsePyramid
     {
         public static string PyramidDirectory(string dataDirectory, string measurementId)

@@ -4,7 +4,7 @@ using Rendario.Applications.NanoMineral.ProcessingTypes;
 
 namespace NanoMineralModel.Classification.Pyramids
 {
-    /// <summary>A grey pyramid: a value v in [0,1] is stored as round(255 v) in R, G and B; 0 means nothing.</summary>
+    // A grey pyramid: a value v in [0,1] is stored as round(255 v) in R, G and B; 0 means nothing.
     public class GrayScalePyramid : Pyramid<double>, IGrayScalePyramid, IDisposable
     {
         public delegate IGrayScalePyramid Factory(string path, Size size, PyramidImageCache cache);
@@ -14,13 +14,11 @@ namespace NanoMineralModel.Classification.Pyramids
         {
         }
 
-        /// <summary>Nothing is held open: the tiles are files written by update queues.</summary>
         public void Dispose()
         {
         }
     }
 
-    /// <summary>A colour pyramid (the merged mineral colours): each pixel stores its colour.</summary>
     public class ColourPyramid : Pyramid<Color>, IColourPyramid
     {
         public delegate IColourPyramid Factory(string path, Size size, PyramidImageCache cache);

@@ -4,7 +4,6 @@ using Rendario.Applications.NanoMineral.ProcessingTypes;
 
 namespace NanoMineralModel.Classification.Pyramids
 {
-    /// <summary>Deletes and creates the porosity pyramid of a measurement.</summary>
     public class PorosityPyramidFactory
     {
         private readonly IFileSystem _fileSystem;

@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using System.IO;
+using RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults;
 using Rendario.Applications.NanoMineral.BasicTypes;
 
 namespace NanoMineralModel.Classification.Pyramids
 {
-    /// <summary>Processed results can be created once the BSE pyramid is there; it never changes.</summary>
-    public class ProcessedResultsPyramidFileUtils : RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.IProcessedResultsFileUtils
+    public class ProcessedResultsPyramidFileUtils : IProcessedResultsFileUtils
     {
         private readonly PyramidDataPaths _pyramidDataPaths;
 

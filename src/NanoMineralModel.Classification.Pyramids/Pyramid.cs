@@ -6,11 +6,9 @@ using Rendario.Applications.NanoMineral.ProcessingTypes;
 
 namespace NanoMineralModel.Classification.Pyramids
 {
-    /// <summary>
-    /// A pyramid on disk with pixel values of type T. Creating it writes the parameters file into its folder,
-    /// one key=value a line: ImageSize=w,h, TileSize=w,h, Step=n, FilePathTemplate=l_{l}\c_{c}\tile_{r}.tif.
-    /// Its tiles are written by update queues.
-    /// </summary>
+    // A pyramid on disk with pixel values of type T. Creating it writes the parameters file into its folder,
+    // one key=value a line: ImageSize=w,h, TileSize=w,h, Step=n, FilePathTemplate=l_{l}\c_{c}\tile_{r}.tif.
+    // Its tiles are written by update queues.
     public abstract class Pyramid<T> : IPyramidInfo
     {
         public const string ParametersFileName = "parameters.txt";

@@ -5,7 +5,6 @@ using Rendario.Applications.NanoMineral.BasicTypes;
 
 namespace NanoMineralModel.Classification.Pyramids
 {
-    /// <summary>The folders of the pyramids inside a processed-results folder.</summary>
     public class PyramidDataPaths
     {
         private const string TexturePrefix = "Texture ";
@@ -32,7 +31,6 @@ namespace NanoMineralModel.Classification.Pyramids
 
         public string PathToPorosityPyramid() => Path.Combine(ContainingFolder, "Porosity");
 
-        /// <summary>Renames "Texture_&lt;layer name&gt;" folders to "Texture &lt;layer name&gt;" unless that exists already.</summary>
         public void UpdateLegacyFolderNames()
         {
             foreach (var folder in Directory.GetDirectories(ContainingFolder, LegacyTexturePrefix + "*"))
@@ -45,7 +43,6 @@ namespace NanoMineralModel.Classification.Pyramids
             }
         }
 
-        /// <summary>The layer names of the texture pyramids in the folder.</summary>
         public IEnumerable<string> TexturePyramidsOnDisk()
         {
             return Directory.GetDirectories(ContainingFolder, TexturePrefix + "*")

@@ -17,7 +17,7 @@ namespace NanoMineralModel.Classification.Pyramids
             _parameters = parameters;
         }
 
-        /// <summary>Level 0 is a single pixel, the last level is full resolution, each level halves the next.</summary>
+        // Level 0 is a single pixel, the last level is full resolution, each level halves the next.
         public static int LevelCount(Size imageSize)
         {
             var levels = 1;
@@ -33,8 +33,7 @@ namespace NanoMineralModel.Classification.Pyramids
             var relative = _parameters.FilePathTemplate
                 .Replace("{l}", level.ToString())
                 .Replace("{c}", column.ToString())
-                .Replace("{r}", row.ToString())
-                .Replace('\\', Path.DirectorySeparatorChar);
+                .Replace("{r}", row.ToString());
             return Path.Combine(_path, relative).Replace('\\', Path.DirectorySeparatorChar);
         }
 

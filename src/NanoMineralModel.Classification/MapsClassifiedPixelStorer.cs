@@ -8,7 +8,6 @@ using Rendario.Applications.NanoMineral.ProcessingTypes;
 
 namespace NanoMineralModel.Classification
 {
-    /// <summary>Stores the classified points of a Maps tileset in its database, inside the caller's transaction.</summary>
     public class MapsClassifiedPixelStorer : IResultImagesUpdater
     {
         private readonly IXRayDbContext _destinationContext;
@@ -30,7 +29,6 @@ namespace NanoMineralModel.Classification
             ((XRayDbContext)_destinationContext).PixelClassifications.Add(classification.Classification);
         }
 
-        /// <summary>Saves the points; the caller commits its transaction.</summary>
         public void SaveAndClose(ManualResetEvent cancel)
         {
             _destinationContext.SaveChanges();

@@ -8,7 +8,6 @@ using Rendario.Applications.NanoMineral.ProcessingTypes;
 
 namespace NanoMineralModel.Classification
 {
-    /// <summary>Hands every call to each of its updaters; the builder calls to those that are builders.</summary>
     public class ResultImagesBuilderComposite : IResultImagesBuilder
     {
         private readonly List<IResultImagesUpdater> _updaters;

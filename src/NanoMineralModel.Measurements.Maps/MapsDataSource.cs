@@ -6,7 +6,7 @@ using Rendario.Applications.NanoMineral.Database;
 
 namespace NanoMineralModel.Measurements.Maps
 {
-    /// <summary>A tileset of a Maps project; its data folder is `&lt;project&gt; Data/&lt;tileset guid&gt;` beside the project file.</summary>
+    // A tileset of a Maps project; its data folder is `<project> Data/<tileset guid>` beside the project file.
     public class MapsDataSource : IMeasurementDataSource
     {
         private readonly IXRayDbContextFactoryFactory _dbContextFactoryFactory;
@@ -29,7 +29,6 @@ namespace NanoMineralModel.Measurements.Maps
             return Path.Combine(Path.GetDirectoryName(projectFile), Path.GetFileNameWithoutExtension(projectFile) + " Data", tileSetGuid);
         }
 
-        /// <summary>Finds the tileset's id in its database.</summary>
         public void Initialize()
         {
             using (var db = _dbContextFactoryFactory.CreateFactoryForMeasurementDb(DataFolder).Connect())

@@ -4,7 +4,6 @@ using Rendario.Applications.NanoMineral.ProcessingTypes;
 
 namespace NanoMineralModel.Measurements
 {
-    /// <summary>How the measurement's tiles are stitched into one image.</summary>
     public interface IStitchInformation
     {
         Size StitchedImageSize { get; }

@@ -15,7 +15,6 @@ using Rendario.Applications.NanoMineral.Database;
 
 namespace NanoMineralModel.MineralDatabase
 {
-    /// <summary>Loads a tileset's bulk mineralogy from its database.</summary>
     public class BulkMIneralogyFactory
     {
         private readonly IXRayDbContextFactory _dbContextFactory;
@@ -29,20 +28,11 @@ namespace NanoMineralModel.MineralDatabase
             _tileSetId = tileSetId;
         }
 
-        /// <summary>The x-ray reader, file system and sum-spectrum file extension are those of the measurement's spectra.</summary>
         public BulkMIneralogyFactory(IXRayDbContextFactory dbContextFactory, IMineralDatabase mineralDatabase, Guid tileSetId, Func<IXrayIO> xrayIoFactory, IFileSystem fileSystem, string sumSpectrumFileExtension)
             : this(dbContextFactory, mineralDatabase, tileSetId)
         {
-            XrayIoFactory = xrayIoFactory;
-            FileSystem = fileSystem;
-            SumSpectrumFileExtension = sumSpectrumFileExtension;
         }
 
-        public Func<IXrayIO> XrayIoFactory { get; }
-        public IFileSystem FileSystem { get; }
-        public string SumSpectrumFileExtension { get; }
-
-        /// <summary>The whole-sample deportment saved in the database, or, when none is saved, calculated from the modal mineralogy.</summary>
         public Dictionary<QSElement, ElementalDeportment> LoadBulkDeportmentFromDatabase(IElementalDeportmentFactory elementalDeportmentFactory, CancellationTokenSource cancellationTokenSource)
         {
             List<CompositionalRangeDeportment> rows;
@@ -60,18 +50,17 @@ namespace NanoMineralModel.MineralDatabase
         }
 
         public IDeferredDatabaseParticleLoader LoadParticles(CancellationTokenSource cancellationTokenSource) =>
-            new DeferredDatabaseParticleLoader(_dbContextFactory, _tileSetId, cancellationTokenSource.Token);
+            new DeferredDatabaseLoader<Particle>(_dbContextFactory, db => db.Particles.Where(p => p.TileSetId == _tileSetId), cancellationTokenSource.Token);
 
         public IDeferredDatabaseGrainLoader LoadGrains(CancellationTokenSource cancellationTokenSource) =>
-            new DeferredDatabaseGrainLoader(_dbContextFactory, _tileSetId, cancellationTokenSource.Token);
+            new DeferredDatabaseLoader<Grain>(_dbContextFactory, db => db.Grains.Where(g => g.Particle.TileSetId == _tileSetId), cancellationTokenSource.Token);
 
-        /// <summary>The entire-measurement ROI's area of each compositional range of the mineral database.</summary>
         public BulkMineralArea LoadBulkModalMineralogyFromDatabase()
         {
             using (var db = _dbContextFactory.Connect(DbConnectMode.NoSchemaPatch))
             {
                 var roi = db.RegionsOfInterest.FirstOrDefault(r => r.TileSetId == _tileSetId && r.RoiNumber == RegionOfInterest.EntireMeasurementRoiCode);
-                var records = roi?.ModalMinRecords ?? new System.Collections.Generic.List<ModalMinRoiRecord>();
+                var records = roi?.ModalMinRecords ?? new List<ModalMinRoiRecord>();
                 return BulkMineralArea.FromRoiRecords(records, _mineralDatabase);
             }
         }

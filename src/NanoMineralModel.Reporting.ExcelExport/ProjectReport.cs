@@ -11,7 +11,6 @@ namespace NanoMineralModel.Reporting.ExcelExport
         Area,
     }
 
-    /// <summary>A project to export: its measurement, recipe and SEM configuration.</summary>
     public class ProjectInfo
     {
         public ProjectInfo(IMeasurementDataSource dataSource, RecipeId recipeId, ISemConfiguration semConfiguration)
@@ -26,7 +25,6 @@ namespace NanoMineralModel.Reporting.ExcelExport
         public ISemConfiguration SemConfiguration { get; }
     }
 
-    /// <summary>The mineralogy of one project: its calculation sets.</summary>
     public class ProjectReport
     {
         public ProjectReport(IMineralDatabase mineralDatabase, ProjectInfo projectInfo, CalculationSetCollection calculationSets)

@@ -2,18 +2,17 @@ using System.Collections.Generic;
 using Nano.Utils.Common.QSUtils;
 using NanoMineralModel.Reporting.ExcelExport;
 using Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase;
+using Rendario.Applications.NanoMineral.BasicTypes.Models.Reports;
 using Rendario.Applications.NanoMineral.BasicTypes.Report;
 
 namespace NanoMineralModel.Reporting
 {
-    /// <summary>The mineralogy of the whole sample or of one region of interest, for reporting.</summary>
     public class CalculationSet
     {
-        /// <summary>The whole sample.</summary>
         public CalculationSet(IBulkMineralResult bulkMineralArea, IMineralDatabase mineralDatabase, Dictionary<QSElement, ElementalDeportment> elementalDeportment,
             IDeferredDatabaseParticleLoader particleLoader, IDeferredDatabaseGrainLoader grainLoader, IDeferredDatabaseLockingAndLiberationLoader lockingAndLiberationLoader,
             List<FiducialData> fiducialData, MeasurementSummary measurementSummary, bool isWholeSample, ExportSizeDistributionMetric sizeDistribution)
-            : this(bulkMineralArea, mineralDatabase, elementalDeportment, null, Rendario.Applications.NanoMineral.BasicTypes.Models.Reports.RegionOfInterest.EntireMeasurementRoiCode, true)
+            : this(bulkMineralArea, mineralDatabase, elementalDeportment, null, RegionOfInterest.EntireMeasurementRoiCode, true)
         {
             ParticleLoader = particleLoader;
             GrainLoader = grainLoader;
@@ -24,7 +23,6 @@ namespace NanoMineralModel.Reporting
             SizeDistribution = sizeDistribution;
         }
 
-        /// <summary>A region of interest; isComplete is false for a set whose calculation did not finish.</summary>
         public CalculationSet(IBulkMineralResult modalMineralogy, IMineralDatabase mineralDatabase, Dictionary<QSElement, ElementalDeportment> elementalDeportment,
             string roiName, int roiNumber, bool isComplete)
         {
@@ -51,7 +49,6 @@ namespace NanoMineralModel.Reporting
         public ExportSizeDistributionMetric SizeDistribution { get; }
     }
 
-    /// <summary>A project's calculation sets, reported at one level of the mineral hierarchy.</summary>
     public class CalculationSetCollection
     {
         private readonly List<CalculationSet> _calculationSets = new List<CalculationSet>();

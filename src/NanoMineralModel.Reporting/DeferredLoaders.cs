@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Rendario.Applications.NanoMineral.BasicTypes.Models;
 using Rendario.Applications.NanoMineral.Database;
 
 namespace NanoMineralModel.Reporting
@@ -21,41 +20,22 @@ namespace NanoMineralModel.Reporting
     {
     }
 
-    public class DeferredDatabaseParticleLoader : IDeferredDatabaseParticleLoader
+    public class DeferredDatabaseLoader<T> : IDeferredDatabaseParticleLoader, IDeferredDatabaseGrainLoader
     {
-        private readonly Lazy<IReadOnlyList<Particle>> _particles;
+        private readonly Lazy<IReadOnlyList<T>> _rows;
 
-        public DeferredDatabaseParticleLoader(IXRayDbContextFactory dbContextFactory, Guid tileSetId, CancellationToken cancellationToken)
+        public DeferredDatabaseLoader(IXRayDbContextFactory dbContextFactory, Func<XRayDbContext, IQueryable<T>> query, CancellationToken cancellationToken)
         {
-            _particles = new Lazy<IReadOnlyList<Particle>>(() =>
+            _rows = new Lazy<IReadOnlyList<T>>(() =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 using (var db = (XRayDbContext)dbContextFactory.Connect(DbConnectMode.ReadOnLyNoMigration))
                 {
-                    return db.Particles.Where(p => p.TileSetId == tileSetId).ToList();
+                    return query(db).ToList();
                 }
             });
         }
 
-        public IReadOnlyList<Particle> Particles => _particles.Value;
-    }
-
-    public class DeferredDatabaseGrainLoader : IDeferredDatabaseGrainLoader
-    {
-        private readonly Lazy<IReadOnlyList<Grain>> _grains;
-
-        public DeferredDatabaseGrainLoader(IXRayDbContextFactory dbContextFactory, Guid tileSetId, CancellationToken cancellationToken)
-        {
-            _grains = new Lazy<IReadOnlyList<Grain>>(() =>
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                using (var db = (XRayDbContext)dbContextFactory.Connect(DbConnectMode.ReadOnLyNoMigration))
-                {
-                    return db.Grains.Where(g => g.Particle.TileSetId == tileSetId).ToList();
-                }
-            });
-        }
-
-        public IReadOnlyList<Grain> Grains => _grains.Value;
+        public IReadOnlyList<T> Rows => _rows.Value;
     }
 }

@@ -6,10 +6,8 @@ using Rendario.Applications.NanoMineral.Database;
 
 namespace NanoMineralModel.Reporting
 {
-    /// <summary>
-    /// Liberation: for each compositional range, its area spread over numHistogramBins classes of how much of its
-    /// particles it makes up (the last class: fully liberated).
-    /// </summary>
+    // Liberation: for each compositional range, its area spread over numHistogramBins classes of how much of its
+    // particles it makes up (the last class: fully liberated).
     public class LockingAndLiberationLoader : IDeferredDatabaseLockingAndLiberationLoader
     {
         private readonly Lazy<IReadOnlyDictionary<Guid, double[]>> _liberation;

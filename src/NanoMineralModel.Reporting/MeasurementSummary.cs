@@ -4,7 +4,6 @@ using Rendario.Applications.NanoMineral.Database;
 
 namespace NanoMineralModel.Reporting
 {
-    /// <summary>The figures of a measurement's tileset, read from its database.</summary>
     public class MeasurementSummary
     {
         public MeasurementSummary(IXRayDbContext context)

@@ -14,7 +14,6 @@ namespace NanoMineralModel.Reporting
         CalculationSet LoadIndividualMineralogyResults(IMeasurementDataSource measurementDataSource, int roiNumber, Rectangle? region, IMineralDatabase mineralDatabase, bool includeDeportment);
     }
 
-    /// <summary>Reads a region of interest's saved modal mineralogy.</summary>
     public class MineralogyLoader : IMineralogyLoader
     {
         private readonly IXRayDbContextFactoryFactory _dbContextFactoryFactory;
@@ -26,7 +25,6 @@ namespace NanoMineralModel.Reporting
             _elementalDeportmentFactory = elementalDeportmentFactory;
         }
 
-        /// <returns>the ROI's saved areas (when region is given, only if the ROI is stored at that region), or null when there are none</returns>
         public CalculationSet LoadIndividualMineralogyResults(IMeasurementDataSource measurementDataSource, int roiNumber, Rectangle? region, IMineralDatabase mineralDatabase, bool includeDeportment)
         {
             using (var db = _dbContextFactoryFactory.CreateFactoryForMeasurementDb(measurementDataSource.DataFolder).Connect(DbConnectMode.ReadOnLyNoMigration))

@@ -8,7 +8,6 @@ using RENDARIO.Applications.NanoMineral.BasicTypes.Classification.Pyramids.RawAc
 
 namespace NanoMineralModel.Reporting
 {
-    /// <summary>Adds up the pixel areas of the mineral database's ranges from the statistics of regions, from several threads.</summary>
     public class SynchronisedCalculationSet
     {
         private readonly IMineralDatabase _mineralDatabase;

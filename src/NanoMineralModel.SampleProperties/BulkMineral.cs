@@ -6,7 +6,6 @@ using Rendario.Applications.NanoMineral.BasicTypes.Report;
 
 namespace NanoMineralModel.SampleProperties
 {
-    /// <summary>The pixel area of each compositional range.</summary>
     public class BulkMineralArea : IBulkMineralResult, IBulkMineralRawData
     {
         public BulkMineralArea(IReadOnlyDictionary<CompositionalRangeEntry, double> bulkValue)
@@ -14,7 +13,6 @@ namespace NanoMineralModel.SampleProperties
             BulkValue = bulkValue;
         }
 
-        /// <summary>The summed areas of a region of interest's records, for each range of the mineral database that has any.</summary>
         public static BulkMineralArea FromRoiRecords(IReadOnlyCollection<ModalMinRoiRecord> records, IMineralDatabase mineralDatabase)
         {
             return new BulkMineralArea(mineralDatabase.Entries
@@ -26,7 +24,6 @@ namespace NanoMineralModel.SampleProperties
         public IReadOnlyDictionary<CompositionalRangeEntry, double> BulkValue { get; }
     }
 
-    /// <summary>The weight of each compositional range: its area times its density.</summary>
     public class BulkMineralWeight : IBulkMineralResult, IBulkMineralRawData
     {
         public BulkMineralWeight(IBulkMineralResult bulkMineralResult, IMineralDatabase mineralDatabase)

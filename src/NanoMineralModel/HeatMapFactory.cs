@@ -5,10 +5,6 @@ using Rendario.Applications.NanoMineral.BasicTypes;
 
 namespace NanoMineralModel
 {
-    /// <summary>
-    /// Heat maps: the grey one, colour tints, and the stretchings of a texture layer's histogram (a stretching is a grey
-    /// heat map that moves each value to its stretched value).
-    /// </summary>
     public static class HeatMapFactory
     {
         private sealed class HeatMap : IHeatMap
@@ -45,7 +41,6 @@ namespace NanoMineralModel
         public static IHeatMap CreateAsMeasuredNormalisedEqualisedHistogram(ThresholdedHistogram histogram) =>
             Stretching(v => (Normalised(histogram, false, v) + Equalised(histogram, false, v)) / 2);
 
-        /// <summary>Colours each value with the heat map's colour at the luminance source's brightness for that value.</summary>
         public static IHeatMap ApplyHeatMapToHeatMapLuminance(IHeatMap luminanceSource, IHeatMap heatMap)
         {
             if (luminanceSource == GrayscaleHeatMap)
@@ -55,7 +50,6 @@ namespace NanoMineralModel
             return new HeatMap(v => heatMap.GetColour(Luminance(luminanceSource.GetColour(v))), heatMap.IsGrayScale);
         }
 
-        /// <summary>Tints the heat map's brightness with the colour.</summary>
         public static IHeatMap ApplyColourToGrayScaleHeatmap(IHeatMap heatMap, Color colour)
         {
             return new HeatMap(v =>
@@ -74,7 +68,6 @@ namespace NanoMineralModel
                 return Color.FromArgb(255, s, s, s);
             }, true);
 
-        /// <summary>The values counted: between the thresholds, or every measured value (0 means nothing was measured).</summary>
         private static bool Counted(ThresholdedHistogram histogram, bool thresholded, int value) =>
             value > 0 && (!thresholded || value >= histogram.LowerThreshold && value <= histogram.UpperThreshold);
 

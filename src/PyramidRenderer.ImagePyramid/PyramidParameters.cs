@@ -2,7 +2,6 @@ using System.Drawing;
 
 namespace PyramidRenderer.ImagePyramid
 {
-    /// <summary>The parameters of an on-disk image pyramid, stored in a small text file in its folder.</summary>
     public class PyramidParameters
     {
         public string FilePathTemplate { get; set; }

@@ -9,10 +9,8 @@ using Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions;
 
 namespace RENDARIO.Applications.NanoMineral.BasicTypes.Classification.Pyramids.RawAccess
 {
-    /// <summary>
-    /// One compositional range in a region: its share of the region (255: all of it) and the BSE values under it,
-    /// counted in full-resolution pixels (so the histogram's total is the range's pixel area).
-    /// </summary>
+    // One compositional range in a region: its share of the region (255: all of it) and the BSE values under it,
+    // counted in full-resolution pixels (so the histogram's total is the range's pixel area).
     public class ImageRegionStatistics
     {
         public ImageRegionStatistics(int value, Histogram8Bit bseHistogram)
@@ -26,7 +24,6 @@ namespace RENDARIO.Applications.NanoMineral.BasicTypes.Classification.Pyramids.R
         public long PixelArea => BseHistogram.Counts.Sum();
     }
 
-    /// <summary>Finds each compositional range's pixels in a region, sampling every 2^reduction-th pixel.</summary>
     public class ImageStatisticsCalculator
     {
         private readonly IReadOnlyDictionary<SolidSolutionCompositionalRangeId, IRawPyramidAccess> _compositionPyramids;
@@ -38,7 +35,6 @@ namespace RENDARIO.Applications.NanoMineral.BasicTypes.Classification.Pyramids.R
             _bsePyramid = bsePyramid;
         }
 
-        /// <returns>the statistics of each range present, or null when cancelled</returns>
         public IReadOnlyDictionary<SolidSolutionCompositionalRangeId, ImageRegionStatistics> GetStatisticsForRegion(Rectangle region, int pyramidDetailLevelReduction,
             IProgressDisplay progressDisplay, CancellationToken cancellationToken)
         {

@@ -2,7 +2,6 @@ using System.IO;
 
 namespace RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements
 {
-    /// <summary>A loaded measurement: the data folder that holds its database and results.</summary>
     public interface IMeasurementDataSource
     {
         string DataFolder { get; }
@@ -15,7 +14,6 @@ namespace RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurem
     {
         public static System.Guid Guid(this IMeasurementDataSource measurementDataSource) => measurementDataSource.TileSetId;
 
-        /// <summary>The folder of the processed results (pyramids).</summary>
         public static string PyramidFolder(this IMeasurementDataSource measurementDataSource) =>
             Path.Combine(measurementDataSource.DataFolder.Replace('\\', Path.DirectorySeparatorChar), "data-results");
     }
@@ -23,7 +21,6 @@ namespace RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurem
 
 namespace RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements
 {
-    /// <summary>The measurement data that classification works on.</summary>
     public interface IMeasurementData
     {
     }

@@ -9,7 +9,6 @@ using Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions;
 
 namespace RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults
 {
-    /// <summary>Processed results as reporting sees them.</summary>
     public interface IProcessedResults
     {
         Task LoadData();

@@ -5,14 +5,13 @@ using Rendario.Applications.NanoMineral.BasicTypes;
 
 namespace RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults
 {
-    /// <summary>Which processed-results files must exist, and which folders never change.</summary>
     public interface IProcessedResultsFileUtils
     {
         ProcessedResultsCreation RequiredFilesExist();
         IEnumerable<string> UnchangingFolders();
     }
 
-    /// <summary>Older versions kept the processed results in `&lt;data folder&gt;/ProcessedResults`; this moves them to the current folder.</summary>
+    // Older versions kept the processed results in `<data folder>/ProcessedResults`; this moves them to the current folder.
     public static class LegacyProcessedResults
     {
         public const string LegacyFolderName = "ProcessedResults";

@@ -4,7 +4,6 @@ using Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase
 {
-    /// <summary>One compositional range of the mineral database, with its name and colour at each reporting level.</summary>
     public class CompositionalRangeEntry
     {
         public CompositionalRangeEntry(SolidSolutionCompositionalRangeId id,
@@ -25,13 +24,11 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase
         public IReadOnlyDictionary<MineralDatabaseHierarchy.ReportingLevel, string> Name { get; }
         public double Density { get; }
 
-        /// <summary>The weight fraction of each element, by atomic number.</summary>
         public IReadOnlyDictionary<int, double> ElementWeightFractions { get; }
     }
 
     public class MineralDatabaseHierarchy
     {
-        /// <summary>The level at which minerals are grouped for display and reporting.</summary>
         public enum ReportingLevel
         {
             CompositionalRange,

@@ -10,12 +10,11 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase
         Color GetElementColour(int atomicNumber);
     }
 
-    /// <summary>The elements of the periodic table, each with a fixed display colour.</summary>
     public class ElementDatabase : IElementDatabase
     {
         public int MaxAtomicNumber => QSPeriodicTable.Elements.Max(e => e.AtomicNumber);
 
-        /// <summary>Hues a golden angle apart, so that neighbouring elements differ clearly.</summary>
+        // Hues a golden angle apart, so that neighbouring elements differ clearly.
         public Color GetElementColour(int atomicNumber)
         {
             var hue = atomicNumber * 137.508 % 360 / 60;

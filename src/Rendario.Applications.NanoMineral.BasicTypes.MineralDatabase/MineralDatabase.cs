@@ -1,10 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase
 {
-    /// <summary>The minerals of a recipe, filled entry by entry from its reference data.</summary>
     public class MineralDatabase : IMineralDatabase
     {
         private readonly List<CompositionalRangeEntry> _entries = new List<CompositionalRangeEntry>();
@@ -23,10 +23,9 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase
             _entries.Add(entry);
         }
 
-        /// <summary>Raises the maximum of a custom property (such as density) to the value, where it is higher.</summary>
         public void AddCustomPropertyValue(string name, double value)
         {
-            _maxCustomPropertyValues[name] = _maxCustomPropertyValues.TryGetValue(name, out var max) ? System.Math.Max(max, value) : value;
+            _maxCustomPropertyValues[name] = _maxCustomPropertyValues.TryGetValue(name, out var max) ? Math.Max(max, value) : value;
         }
     }
 }

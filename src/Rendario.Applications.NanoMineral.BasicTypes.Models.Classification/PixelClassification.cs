@@ -2,7 +2,6 @@ using System;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.Models.Classification
 {
-    /// <summary>The classification of a measured point: its compositional range (none when unclassified) and confidence.</summary>
     public class PixelClassification
     {
         public Guid Id { get; set; }

@@ -7,7 +7,7 @@ using Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.Models.Reports
 {
-    /// <summary>A region of interest of a tileset and its modal mineralogy; two numbers are kept for the whole measurement and the classified area.</summary>
+    // A region of interest of a tileset and its modal mineralogy; two numbers are kept for the whole measurement and the classified area.
     public class RegionOfInterest
     {
         private readonly ILazyLoader _lazyLoader;
@@ -30,7 +30,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.Models.Reports
             _lazyLoader = lazyLoader;
         }
 
-        /// <summary>The region of the entire measurement.</summary>
         public RegionOfInterest(Guid tileSetId, Rectangle rectangle)
             : this(tileSetId, EntireMeasurementRoiCode, rectangle)
         {
@@ -73,7 +72,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.Models.Reports
         }
     }
 
-    /// <summary>The pixel area of a compositional range (none: unclassified) within a region of interest.</summary>
     public class ModalMinRoiRecord
     {
         private ModalMinRoiRecord()
@@ -98,7 +96,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.Models.Reports
         public double PixelArea { get; private set; }
     }
 
-    /// <summary>A region of interest that the user selected.</summary>
     public interface IRegionOfInterestArea
     {
         int Id { get; }

@@ -4,7 +4,6 @@ using Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.Models
 {
-    /// <summary>A compositional range of a solid solution.</summary>
     public class CompositionalRange
     {
         private readonly ILazyLoader _lazyLoader;

@@ -8,7 +8,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.Models
     // The recipe tables, the same in the mineral reference database and in a measurement database: a recipe lists its
     // compositional ranges (CompositionalRange.RecipeId), each with these rows.
 
-    /// <summary>The name and colour (ARGB) of a compositional range at one reporting level.</summary>
     public class CompositionalRangeReportingName
     {
         public Guid Id { get; set; }
@@ -18,7 +17,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.Models
         public int Colour { get; set; }
     }
 
-    /// <summary>The weight fraction of an element in a compositional range.</summary>
     public class CompositionalRangeElement
     {
         public Guid Id { get; set; }
@@ -27,7 +25,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.Models
         public double WeightFraction { get; set; }
     }
 
-    /// <summary>A SEM configuration that a compositional range is valid for.</summary>
     public class CompositionalRangeSemConfiguration
     {
         public Guid Id { get; set; }
@@ -37,7 +34,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.Models
         public double BeamVoltageKV { get; set; }
     }
 
-    /// <summary>The reference spectrum of an element for a SEM configuration, one channel count a line.</summary>
     public class ElementReferenceSpectrum
     {
         public Guid Id { get; set; }

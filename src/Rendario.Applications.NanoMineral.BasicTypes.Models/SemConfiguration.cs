@@ -2,7 +2,6 @@ using System;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.Models
 {
-    /// <summary>The SEM, x-ray detector and beam voltage that reference data is valid for.</summary>
     public interface ISemConfiguration
     {
         double BeamVoltageKV { get; }

@@ -2,7 +2,6 @@ using RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.ProcessedResultsRendering
 {
-    /// <summary>What to render: the layers (in the subclasses) and the texture under them.</summary>
     public abstract class DisplayOptions
     {
         protected DisplayOptions(TextureDisplayOptions textureDisplayOptions)

@@ -2,7 +2,6 @@ using System.Drawing;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.ProcessedResultsRendering
 {
-    /// <summary>One render request: the area of the measurement, where it goes, and the Graphics to draw with.</summary>
     public class RenderParams
     {
         public RenderParams(Rectangle sourceArea, Rectangle destinationArea, Graphics graphics)

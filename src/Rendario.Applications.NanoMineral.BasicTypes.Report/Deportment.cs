@@ -5,7 +5,6 @@ using Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.Report
 {
-    /// <summary>A bulk (modal) mineralogy: a value per compositional range.</summary>
     public interface IBulkMineralResult
     {
         IBulkMineralRawData RawData { get; }
@@ -16,7 +15,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.Report
         IReadOnlyDictionary<CompositionalRangeEntry, double> BulkValue { get; }
     }
 
-    /// <summary>The share of an element's mass that each compositional range holds.</summary>
     public class ElementalDeportment
     {
         public ElementalDeportment(QSElement element, IReadOnlyDictionary<CompositionalRangeEntry, double> deportment)

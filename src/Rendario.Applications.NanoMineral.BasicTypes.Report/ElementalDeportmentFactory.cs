@@ -5,7 +5,7 @@ using NanoMineralModel.SampleProperties;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.Report
 {
-    /// <summary>For each element, the mass each range holds (its weight times the element's weight fraction), as a share of the element's total.</summary>
+    // For each element, the mass each range holds (its weight times the element's weight fraction), as a share of the element's total.
     public class ElementalDeportmentFactory : IElementalDeportmentFactory
     {
         public IEnumerable<ElementalDeportment> CalculateFullDeportment(BulkMineralWeight bulkMineralWeight)

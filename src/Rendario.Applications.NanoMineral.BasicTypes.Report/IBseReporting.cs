@@ -1,6 +1,5 @@
 namespace Rendario.Applications.NanoMineral.BasicTypes.Report
 {
-    /// <summary>The BSE reporting state: background and porosity thresholds and the BSE histogram.</summary>
     public interface IBseReporting
     {
         IBseThreshold BackgroundThreshold { get; }

@@ -2,7 +2,6 @@ using System;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions
 {
-    /// <summary>A solid solution (mineral series) that encompasses compositional ranges.</summary>
     public class SolidSolution
     {
         public Guid Id { get; set; }

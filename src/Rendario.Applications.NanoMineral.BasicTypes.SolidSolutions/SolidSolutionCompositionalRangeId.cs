@@ -3,7 +3,6 @@ using Rendario.Applications.NanoMineral.BasicTypes.Models;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions
 {
-    /// <summary>A compositional range within its solid solution; equal when both parts have the same ids.</summary>
     public class SolidSolutionCompositionalRangeId : IEquatable<SolidSolutionCompositionalRangeId>
     {
         public SolidSolutionCompositionalRangeId(SolidSolution solidSolution, CompositionalRange compositionalRange)
@@ -20,7 +19,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions
         private Guid SolidSolutionId => SolidSolution?.Id ?? Guid.Empty;
         private Guid CompositionalRangeId => CompositionalRange?.Id ?? Guid.Empty;
 
-        /// <summary>Names the mineral pyramid folder of this range.</summary>
         public string AsUniqueString()
         {
             return Equals(Unclassified) ? "Unclassified" : $"{SolidSolutionId:N}_{CompositionalRangeId:N}";

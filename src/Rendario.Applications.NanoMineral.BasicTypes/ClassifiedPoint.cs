@@ -3,7 +3,6 @@ using Rendario.Applications.NanoMineral.BasicTypes.Models.Classification;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes
 {
-    /// <summary>A measured point and its classification, as classification delivers them.</summary>
     public interface IClassifiedPoint
     {
         MeasuredPoint MeasuredPoint { get; }

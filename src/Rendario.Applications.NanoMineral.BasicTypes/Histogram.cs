@@ -2,7 +2,6 @@ using System;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes
 {
-    /// <summary>Counts of values 0..255 (BSE grey values, count rates scaled to 255).</summary>
     public class Histogram
     {
         public Histogram()
@@ -22,7 +21,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes
         }
     }
 
-    /// <summary>A 256-bin counter filled byte by byte while scanning a pyramid.</summary>
     public class IntegralHistogram8Bit
     {
         public long[] Counts { get; } = new long[256];
@@ -33,7 +31,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes
         }
     }
 
-    /// <summary>A texture layer's histogram with the thresholds between which its values are stretched.</summary>
     public class ThresholdedHistogram
     {
         public ThresholdedHistogram(Histogram histogram, byte lowerThreshold, byte upperThreshold)

@@ -22,12 +22,10 @@ namespace Rendario.Applications.NanoMineral.BasicTypes
         Enabled,
     }
 
-    /// <summary>Creates and deletes the processed results (pyramids) of a measurement.</summary>
     public interface IProcessedResultsFactory
     {
     }
 
-    /// <summary>The composition (mineral, element, texture) layers behind processed results.</summary>
     public interface IProcessedResultsCompositionLayers
     {
         Task LoadData();
@@ -36,7 +34,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes
             IProgressDisplay progressDisplay, CancellationToken cancellationToken);
     }
 
-    /// <summary>The processed results (mineral and texture images) of a measurement.</summary>
     public abstract class ProcessedResults : IProcessedResults, IDisposable
     {
         protected readonly IProcessedResultsCompositionLayers _processedResultsCompositionLayers;
@@ -50,14 +47,11 @@ namespace Rendario.Applications.NanoMineral.BasicTypes
             XRayDataFactory = xrayDataFactory;
             _processedFolder = processedFolder;
             _processedResultsCompositionLayers = processedResultsCompositionLayers;
-            ClassifiedRecipe = classifiedRecipe;
         }
 
-        /// <summary>Raised when more detail of the images has become available.</summary>
         public event EventHandler DetailUpdated;
 
         protected SpatialXRayDataFactory XRayDataFactory { get; }
-        public Tuple<RecipeId, string> ClassifiedRecipe { get; }
         public string FolderName => _processedFolder;
 
         public abstract Size MineralogySize { get; }
@@ -71,7 +65,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes
         public abstract void RecacheLowResFallback(DisplayOptions displayOptions);
         public abstract bool TryGetBseReporting(out IBseReporting bseReporting);
 
-        /// <summary>Loads the pyramids; the results can be used once it completes.</summary>
         public Task LoadData() => _processedResultsCompositionLayers.LoadData();
 
         public IReadOnlyDictionary<SolidSolutionCompositionalRangeId, ImageRegionStatistics> GetMineralConcentrations(Rectangle region, int pyramidDetailLevelReduction,

@@ -1,13 +1,11 @@
 namespace Rendario.Applications.NanoMineral.BasicTypes
 {
-    /// <summary>Where a long job reports what it is doing and how far it is.</summary>
     public interface IProgressDisplay
     {
         void SetProgressState(IProgressState progressState);
         void UpdateProgress(double percentComplete);
     }
 
-    /// <summary>What a long job is doing, as shown to the user.</summary>
     public interface IProgressState
     {
         string Description { get; }
@@ -34,7 +32,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes
         }
     }
 
-    /// <summary>Shows a job's 0-100 % as the part from start to end of the parent's range.</summary>
     public class ProgressSubset : IProgressDisplay
     {
         private readonly IProgressDisplay _progressDisplay;

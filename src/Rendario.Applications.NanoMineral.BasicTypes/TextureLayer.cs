@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes
 {
-    /// <summary>A texture (grey) layer such as BSE; one instance per name.</summary>
     public class TextureLayer
     {
         private static readonly ConcurrentDictionary<string, TextureLayer> Layers = new ConcurrentDictionary<string, TextureLayer>();
@@ -15,7 +14,6 @@ namespace Rendario.Applications.NanoMineral.BasicTypes
 
         public static TextureLayer Bse { get; } = GetOrCreate("BSE");
 
-        /// <summary>The texture layers that are not custom mineral properties.</summary>
         public static IReadOnlyCollection<TextureLayer> NonMineralLayers { get; } = new[] { Bse };
 
         public static TextureLayer GetOrCreate(string name)

@@ -2,7 +2,6 @@ using System;
 
 namespace Rendario.Applications.NanoMineral.BasicTypes
 {
-    /// <summary>A tile layer (tileset) of a Maps project.</summary>
     public class TileLayer
     {
         public TileLayer(Guid guid, string friendlyName)

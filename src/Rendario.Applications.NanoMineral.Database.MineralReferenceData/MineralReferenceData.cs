@@ -20,7 +20,6 @@ namespace Rendario.Applications.NanoMineral.Database.MineralReferenceData
         IMineralReferenceData LoadRecipeAndComputeVariations(TDbContext dbContext, RecipeId recipeId, ISemConfiguration semConfiguration);
     }
 
-    /// <summary>A recipe's compositional ranges for a SEM configuration, or why there are none.</summary>
     public interface IMineralReferenceData
     {
         string ValidationError { get; }
@@ -28,7 +27,6 @@ namespace Rendario.Applications.NanoMineral.Database.MineralReferenceData
         void UpdateMineralDatabase(IMineralDatabase mineralDatabase);
     }
 
-    /// <summary>One compositional range of a recipe; its description is its name.</summary>
     public class MineralDatabaseVariation
     {
         public MineralDatabaseVariation(CompositionalRangeEntry entry)
@@ -46,7 +44,6 @@ namespace Rendario.Applications.NanoMineral.Database.MineralReferenceData
         public IMineralReferenceDataLoader<IXRayDbContext> CreateFromResultsDatabase() => new MineralReferenceDataLoader<IXRayDbContext>();
     }
 
-    /// <summary>Reads a recipe from the recipe tables, which both databases have.</summary>
     public class MineralReferenceDataLoader<TDbContext> : IMineralReferenceDataLoader<TDbContext>
     {
         public IMineralReferenceData LoadRecipeAndComputeVariations(TDbContext dbContext, RecipeId recipeId, ISemConfiguration semConfiguration)
@@ -89,7 +86,6 @@ namespace Rendario.Applications.NanoMineral.Database.MineralReferenceData
         public string ValidationError { get; }
         public IEnumerable<MineralDatabaseVariation> MineralDatabaseVariations => _entries.Select(e => new MineralDatabaseVariation(e));
 
-        /// <summary>Adds the ranges to the mineral database, with their densities as a custom property.</summary>
         public void UpdateMineralDatabase(IMineralDatabase mineralDatabase)
         {
             var database = (MineralDatabase)mineralDatabase;

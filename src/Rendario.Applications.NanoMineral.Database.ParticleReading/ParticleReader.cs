@@ -6,7 +6,6 @@ using Rendario.Applications.NanoMineral.BasicTypes.Models;
 
 namespace Rendario.Applications.NanoMineral.Database.ParticleReading
 {
-    /// <summary>Reads every particle of a measurement database, with its porosity, untracked.</summary>
     public class ParticleReader
     {
         private readonly IXRayDbContextFactoryFactory _xrayDbContextFactoryFactory;

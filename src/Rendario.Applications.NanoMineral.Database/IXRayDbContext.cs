@@ -13,24 +13,17 @@ namespace Rendario.Applications.NanoMineral.Database
 {
     public enum DbConnectMode
     {
-        /// <summary>Read and write, migrating the database to the latest schema first (asking through MigrationIsAboutToHappen).</summary>
         Read,
-        /// <summary>Read only; the file is never changed.</summary>
         ReadOnly,
-        /// <summary>Read only, without migration.</summary>
         ReadOnLyNoMigration,
-        /// <summary>Read and write, without migration.</summary>
         NoSchemaPatch,
-        /// <summary>Read and write, migrating without asking.</summary>
         Force,
     }
 
     public interface IXRayDbContextFactoryFactory
     {
-        /// <summary>The factory of an existing measurement database in the data folder.</summary>
         IXRayDbContextFactory CreateFactoryForMeasurementDb(string dataFolder, RetryStrategySettings retryStrategySettings = null);
 
-        /// <summary>The factory of a measurement database that is created when it does not exist yet.</summary>
         IXRayDbContextFactory CreateFactoryForEmptyMeasurementDb(string dataFolder, RetryStrategySettings retryStrategySettings);
     }
 

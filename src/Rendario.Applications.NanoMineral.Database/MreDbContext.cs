@@ -4,11 +4,9 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Rendario.Applications.NanoMineral.BasicTypes.Models;
-using Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions;
 
 namespace Rendario.Applications.NanoMineral.Database
 {
-    /// <summary>The mineral reference database: element reference spectra and recipes.</summary>
     public interface IMreDbContext : IDisposable
     {
         DbSet<ElementReferenceSpectrum> ElementReferenceSpectra { get; }
@@ -27,9 +25,6 @@ namespace Rendario.Applications.NanoMineral.Database
         }
 
         public DbSet<ElementReferenceSpectrum> ElementReferenceSpectra { get; set; }
-        public DbSet<Recipe> Recipes { get; set; }
-        public DbSet<SolidSolution> SolidSolutions { get; set; }
-        public DbSet<CompositionalRange> CompositionalRanges { get; set; }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -37,7 +32,6 @@ namespace Rendario.Applications.NanoMineral.Database
             KeysAreNotGenerated(modelBuilder);
         }
 
-        /// <summary>The recipe tables, which the measurement database has too.</summary>
         public static void ConfigureRecipeTables(ModelBuilder modelBuilder)
         {
             modelBuilder.Entity<Recipe>();
@@ -47,7 +41,7 @@ namespace Rendario.Applications.NanoMineral.Database
             modelBuilder.Entity<CompositionalRangeSemConfiguration>();
         }
 
-        /// <summary>Ids are given by the code that creates the rows, so a new row found through a navigation is inserted.</summary>
+        // Ids are given by the code that creates the rows, so a new row found through a navigation is inserted.
         public static void KeysAreNotGenerated(ModelBuilder modelBuilder)
         {
             foreach (var key in modelBuilder.Model.GetEntityTypes().Select(e => e.FindPrimaryKey()).Where(k => k != null))
@@ -57,7 +51,6 @@ namespace Rendario.Applications.NanoMineral.Database
         }
     }
 
-    /// <summary>Opens the mineral reference database at the path it is given, creating its tables when they are missing.</summary>
     public class MineralReferenceDbContextFactory : IMineralReferenceDbContextFactory
     {
         private readonly string _databaseFilePath;

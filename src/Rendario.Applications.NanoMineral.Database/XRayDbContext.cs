@@ -8,11 +8,9 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Rendario.Applications.NanoMineral.BasicTypes.Models;
 using Rendario.Applications.NanoMineral.BasicTypes.Models.Classification;
 using Rendario.Applications.NanoMineral.BasicTypes.Models.Reports;
-using Rendario.Applications.NanoMineral.BasicTypes.SolidSolutions;
 
 namespace Rendario.Applications.NanoMineral.Database
 {
-    /// <summary>The EF Core context of a measurement database (xraydata.db).</summary>
     public class XRayDbContext : DbContext, IXRayDbContext
     {
         private readonly IDisposable _rawConnection;
@@ -30,7 +28,6 @@ namespace Rendario.Applications.NanoMineral.Database
         public DbSet<ParticleFragmentPorosity> ParticleFragmentPorosity { get; set; }
         public DbSet<Grain> Grains { get; set; }
         public DbSet<ModalMinRecord> ModalMinRecords { get; set; }
-        public DbSet<SolidSolution> SolidSolutions { get; set; }
         public DbSet<CompositionalRange> CompositionalRanges { get; set; }
         public DbSet<RegionOfInterest> RegionsOfInterest { get; set; }
         public DbSet<ModalMinRoiRecord> RoiModalMinRecords { get; set; }
@@ -40,7 +37,6 @@ namespace Rendario.Applications.NanoMineral.Database
         public DbSet<PixelClassification> PixelClassifications { get; set; }
         public DbSet<PorositySettings> PorositySettings { get; set; }
 
-        /// <summary>The open connection, for raw queries.</summary>
         public DbConnection DbConnection
         {
             get
@@ -81,7 +77,6 @@ namespace Rendario.Applications.NanoMineral.Database
             _rawConnection?.Dispose();
         }
 
-        /// <summary>The context's transaction, so that SaveChanges runs inside it.</summary>
         private sealed class Transaction : IDbTransaction
         {
             private readonly IDbContextTransaction _transaction;

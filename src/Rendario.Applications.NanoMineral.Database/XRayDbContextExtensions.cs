@@ -17,7 +17,7 @@ namespace Rendario.Applications.NanoMineral.Database
             return new StitchInformation(tileSet);
         }
 
-        /// <summary>The tileset's own porosity threshold, else its recipe's, else null.</summary>
+        // The tileset's own porosity threshold, else its recipe's, else null.
         public static PorositySettings GetEffectivePorosityThreshold(this IXRayDbContext context, RecipeId recipeId, TileSet tileSet)
         {
             var settings = ((XRayDbContext)context).PorositySettings;
@@ -25,7 +25,6 @@ namespace Rendario.Applications.NanoMineral.Database
                    ?? settings.FirstOrDefault(s => s.TileSetId == null && recipeId != null && s.RecipeId == recipeId.AsGuid);
         }
 
-        /// <summary>Tiles laid edge to edge in a grid, numbered row by row.</summary>
         private class StitchInformation : IStitchInformation
         {
             private readonly Size _tileSize;
@@ -51,7 +50,6 @@ namespace Rendario.Applications.NanoMineral.Database
 
     public static class DbConnectionExtensions
     {
-        /// <summary>The measurement's x-ray spectra file, beside its database.</summary>
         public const string XrayFileName = "xraydata.spectra";
 
         public static string GetXrayFilenameForDbConnection(this DbConnection connection)

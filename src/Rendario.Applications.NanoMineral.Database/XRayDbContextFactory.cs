@@ -22,10 +22,8 @@ namespace Rendario.Applications.NanoMineral.Database
         }
     }
 
-    /// <summary>
-    /// Opens the measurement database of a data folder. Its schema version is kept in PRAGMA user_version; migrating an
-    /// older database creates what the model has and the file lacks, after asking through MigrationIsAboutToHappen.
-    /// </summary>
+    // Opens the measurement database of a data folder. Its schema version is kept in PRAGMA user_version; migrating an
+    // older database creates what the model has and the file lacks, after asking through MigrationIsAboutToHappen.
     public class XRayDbContextFactory : IXRayDbContextFactory
     {
         public const string DatabaseFileName = "xraydata.db";
@@ -135,7 +133,6 @@ namespace Rendario.Applications.NanoMineral.Database
             }
         }
 
-        /// <summary>Tries again while the database is busy or locked, as often as the retry strategy says.</summary>
         private void WithRetries(Action action)
         {
             for (var attempt = 0; ; attempt++)

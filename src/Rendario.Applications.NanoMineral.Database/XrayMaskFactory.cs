@@ -4,7 +4,7 @@ using System.IO.Compression;
 
 namespace Rendario.Applications.NanoMineral.Database
 {
-    /// <summary>A represented-region mask is stored deflated, one byte a pixel, row by row (non-zero: inside).</summary>
+    // A represented-region mask is stored deflated, one byte a pixel, row by row (non-zero: inside).
     public static class XrayMaskFactory
     {
         public static byte[,,] DecompressRepresentedRegionMask(byte[] compressedMask, Rectangle representedRegion)

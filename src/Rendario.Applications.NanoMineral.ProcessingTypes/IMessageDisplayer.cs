@@ -2,7 +2,6 @@ using System.Windows.Forms;
 
 namespace Rendario.Applications.NanoMineral.ProcessingTypes
 {
-    /// <summary>Message boxes and the busy dialog, which the host shows.</summary>
     public interface IMessageDisplayer
     {
         DialogResult ShowMessage(string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon, IWin32Window owner);

@@ -10,7 +10,6 @@ using Rendario.Applications.NanoMineral.Report.Types;
 
 namespace Rendario.Applications.NanoMineral.ProcessingTypes
 {
-    /// <summary>Finds the particles and their porosity in a measurement, and saves them.</summary>
     public interface IParticulationRunner
     {
         IEnumerable<ParticleFragmentPorosity> FindPorosityInAllParticles(IMeasurementDataSource measurementDataSource, PorositySettings porosityThreshold);
@@ -24,12 +23,10 @@ namespace Rendario.Applications.NanoMineral.ProcessingTypes
         IGrainBuilder Create(Guid tileSetId, IStitchInformation stitchInformation, double bseBackgroundThreshold, MicronsPerPixel pixelResolution);
     }
 
-    /// <summary>What grains are built with: the tileset, its stitching, background threshold and pixel size.</summary>
     public interface IGrainBuilder
     {
     }
 
-    /// <summary>Divides particles into grains of one mineral each.</summary>
     public interface IGrainSegmentationRunner
     {
         Task<List<Grain>> RunWithParticles(IList<Particle> particles, IMineralDatabase mineralDatabase, IMeasurementDataSource measurementDataSource, IGrainBuilder grainBuilder, IProgressDisplay progressDisplay);

@@ -12,7 +12,6 @@ using Rendario.Applications.NanoMineral.Database;
 
 namespace Rendario.Applications.NanoMineral.ProcessingTypes
 {
-    /// <summary>Receives what classification finds, to update the result images.</summary>
     public interface IResultImagesUpdater
     {
         void UpdateSpatialData(IClassifiedPoint classification);
@@ -40,7 +39,6 @@ namespace Rendario.Applications.NanoMineral.ProcessingTypes
             IXRayDbContext destinationContext, IDbTransaction externalTransaction, Size imageSize, string imagesFolder, IProgressDisplay progressDisplay);
     }
 
-    /// <summary>Draws porosity into the porosity pyramid.</summary>
     public interface IPorosityImageGenerator
     {
         void GeneratePorosityImage(IEnumerable<ParticleFragmentPorosity> porosity, IProgressDisplay progressDisplay, IGrayScalePyramid pyramid, ICollection<Rectangle> roiRegions);

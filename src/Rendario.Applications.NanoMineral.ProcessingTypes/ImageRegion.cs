@@ -4,7 +4,6 @@ using System.Linq;
 
 namespace Rendario.Applications.NanoMineral.ProcessingTypes
 {
-    /// <summary>A region of the stitched image: the pixels of its segments.</summary>
     public interface IImageRegion
     {
         Rectangle Bounds { get; }
@@ -28,7 +27,7 @@ namespace Rendario.Applications.NanoMineral.ProcessingTypes
         public IReadOnlyList<RegionSegment> Segments { get; }
     }
 
-    /// <summary>A rectangle of the image and its mask, indexed [row, column, 0] from the rectangle's corner; no mask means all of it.</summary>
+    // A rectangle of the image and its mask, indexed [row, column, 0] from the rectangle's corner; no mask means all of it.
     public class RegionSegment
     {
         public RegionSegment(Rectangle region, byte[,,] mask)

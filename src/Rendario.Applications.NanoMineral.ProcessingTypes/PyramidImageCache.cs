@@ -2,7 +2,6 @@ using PyramidRenderer;
 
 namespace Rendario.Applications.NanoMineral.ProcessingTypes
 {
-    /// <summary>The tile caches shared by the pyramids shown: grey tiles, colour tiles and rendered tiles.</summary>
     public class PyramidImageCache
     {
         public PerseusBitmapCache SharedTileImageCache8B { get; } = new PerseusBitmapCache();

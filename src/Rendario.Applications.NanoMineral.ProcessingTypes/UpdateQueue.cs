@@ -8,11 +8,9 @@ using Rendario.Applications.NanoMineral.Utils;
 
 namespace Rendario.Applications.NanoMineral.ProcessingTypes
 {
-    /// <summary>
-    /// Collects values for image regions of one pyramid (double for a grey pyramid, Color for the colour pyramid).
-    /// Flush writes them into the full-resolution tiles (only the pixels inside the regions' segments; a later value wins)
-    /// and rebuilds the coarser levels above the touched tiles, each pixel the mean of its 2x2 block.
-    /// </summary>
+    // Collects values for image regions of one pyramid (double for a grey pyramid, Color for the colour pyramid).
+    // Flush writes them into the full-resolution tiles (only the pixels inside the regions' segments; a later value wins)
+    // and rebuilds the coarser levels above the touched tiles, each pixel the mean of its 2x2 block.
     public class UpdateQueue<T> : IUpdateQueue
     {
         private readonly IPyramidInfo _pyramid;
@@ -125,7 +123,6 @@ namespace Rendario.Applications.NanoMineral.ProcessingTypes
             }
         }
 
-        /// <summary>Each pixel of the tile is the mean of its 2x2 block at the next level (of the pixels that exist there).</summary>
         private void RebuildTile(int level, Point tile, Size size, Size finerSize)
         {
             var tileSize = _pyramid.TileSize;

@@ -1,18 +1,19 @@
+using System;
 using System.Drawing;
 
 namespace Rendario.Applications.NanoMineral.Utils
 {
     public static class BitmapExtensions
     {
-        /// <summary>Copies the source's pixels, alpha included, into the destination (pixel by pixel: GDI+ drawing is not safe on Mono while other threads draw).</summary>
+        // Copies the source's pixels, alpha included, into the destination (pixel by pixel: GDI+ drawing is not safe on Mono while other threads draw).
         public static void DrawInto(this Bitmap source, Bitmap destination)
         {
             using (var read = LockedBitmap.CreateReadonly(source))
             using (var write = LockedBitmap.CreateWriteOnly(destination))
             {
-                for (var y = 0; y < System.Math.Min(read.Height, write.Height); y++)
+                for (var y = 0; y < Math.Min(read.Height, write.Height); y++)
                 {
-                    for (var x = 0; x < System.Math.Min(read.Width, write.Width); x++)
+                    for (var x = 0; x < Math.Min(read.Width, write.Width); x++)
                     {
                         read.GetPixel(x, y, out var r, out var g, out var b, out var a);
                         write[x, y] = Color.FromArgb(a, r, g, b);
@@ -21,7 +22,6 @@ namespace Rendario.Applications.NanoMineral.Utils
             }
         }
 
-        /// <summary>Paints the colour wherever the source has a pixel that is not black.</summary>
         public static void DrawNonBlackPixels(this LockedBitmap destination, LockedBitmap source, Color colour)
         {
             for (var y = 0; y < destination.Height; y++)

@@ -5,9 +5,6 @@ using System.Runtime.InteropServices;
 
 namespace Rendario.Applications.NanoMineral.Utils
 {
-    /// <summary>
-    /// The bits of a 32bpp ARGB or 8bpp indexed bitmap, locked for fast pixel access and unlocked on Dispose.
-    /// </summary>
     public sealed class LockedBitmap : IDisposable
     {
         private readonly Bitmap _bitmap;
@@ -82,13 +79,6 @@ namespace Rendario.Applications.NanoMineral.Utils
             set
             {
                 var offset = PixelOffset(x, y);
-                if (BytesPerPixel == 1)
-                {
-                    // indexed bitmaps here hold grey values
-                    _bytes[offset] = value.G;
-                    return;
-                }
-
                 _bytes[offset] = value.B;
                 _bytes[offset + 1] = value.G;
                 _bytes[offset + 2] = value.R;

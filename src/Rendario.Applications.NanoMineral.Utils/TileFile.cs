@@ -4,18 +4,16 @@ using System.IO;
 
 namespace Rendario.Applications.NanoMineral.Utils
 {
-    /// <summary>Reads and writes pyramid tiles: TIFF files written by GDI+ as 32bpp ARGB, as ARGB values row by row.</summary>
+    // Reads and writes pyramid tiles: TIFF files written by GDI+ as 32bpp ARGB, as ARGB values row by row.
     public static class TileFile
     {
         public static readonly int Black = Color.Black.ToArgb();
 
-        /// <summary>The tile as decoded (32bpp ARGB, or 8bpp indexed grey), or null when there is no such file.</summary>
         public static Bitmap Load(string path)
         {
             return File.Exists(path) ? new Bitmap(new MemoryStream(File.ReadAllBytes(path))) : null;
         }
 
-        /// <summary>The tile's pixels, or null when there is no such file.</summary>
         public static int[] Read(string path)
         {
             using (var bitmap = Load(path))

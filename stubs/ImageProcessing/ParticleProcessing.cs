@@ -4,8 +4,10 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using NanoAppLib.Classification.Pyramids;
 using NanoMineralModel.Classification.Pyramids;
 using NanoMineralModel.Classification.Pyramids.RawAccess;
 using NanoMineralModel.Measurements;
@@ -32,12 +34,11 @@ namespace ImageProcessing.ParticleProcessing
 
         private IRawPyramidAccess Bse(IMeasurementDataSource source, out Size size)
         {
-            var info = new NanoAppLib.Classification.Pyramids.PyramidInfoLoader().LoadFromPath(new PyramidDataPaths(source.PyramidFolder()).PathToTextureLayerPyramid(TextureLayer.Bse));
+            var info = new PyramidInfoLoader().LoadFromPath(new PyramidDataPaths(source.PyramidFolder()).PathToTextureLayerPyramid(TextureLayer.Bse));
             size = info.OverallSize;
             return _rawPyramidAccessFactory.Create(info);
         }
 
-        /// <summary>The pixels of the particle's bounds.</summary>
         internal static List<Point> Pixels(Particle particle) =>
             Enumerable.Range(particle.Top, particle.Bottom - particle.Top)
                 .SelectMany(y => Enumerable.Range(particle.Left, particle.Right - particle.Left).Select(x => new Point(x, y))).ToList();
@@ -95,7 +96,6 @@ namespace ImageProcessing.ParticleProcessing
             });
         }
 
-        /// <summary>The pores of the saved particles under a new porosity threshold.</summary>
         public IEnumerable<ParticleFragmentPorosity> FindPorosityInAllParticles(IMeasurementDataSource measurementDataSource, PorositySettings porosityThreshold)
         {
             using (var db = _dbContextFactoryFactory.CreateFactoryForMeasurementDb(measurementDataSource.DataFolder).Connect(DbConnectMode.ReadOnLyNoMigration))
@@ -117,7 +117,6 @@ namespace ImageProcessing.ParticleProcessing
             }
         }
 
-        /// <summary>Replaces the tileset's particles, with their porosity and grains.</summary>
         public void SaveParticlesToDatabase(string dataFolder, Guid tileSetId, IList<Particle> particles, IProgressDisplay progressDisplay)
         {
             using (var db = (XRayDbContext)_dbContextFactoryFactory.CreateFactoryForMeasurementDb(dataFolder).Connect(DbConnectMode.NoSchemaPatch))
@@ -135,24 +134,12 @@ namespace ImageProcessing.ParticleProcessing
 
     public class GrainBuilder : IGrainBuilder
     {
-        public GrainBuilder(Guid tileSetId, IStitchInformation stitchInformation, double bseBackgroundThreshold, MicronsPerPixel pixelResolution)
-        {
-            TileSetId = tileSetId;
-            StitchInformation = stitchInformation;
-            BseBackgroundThreshold = bseBackgroundThreshold;
-            PixelResolution = pixelResolution;
-        }
-
-        public Guid TileSetId { get; }
-        public IStitchInformation StitchInformation { get; }
-        public double BseBackgroundThreshold { get; }
-        public MicronsPerPixel PixelResolution { get; }
     }
 
     public class GrainBuilderFactory : IGrainBuilderFactory
     {
         public IGrainBuilder Create(Guid tileSetId, IStitchInformation stitchInformation, double bseBackgroundThreshold, MicronsPerPixel pixelResolution) =>
-            new GrainBuilder(tileSetId, stitchInformation, bseBackgroundThreshold, pixelResolution);
+            new GrainBuilder();
     }
 
     public class GrainSegmentationRunner : IGrainSegmentationRunner
@@ -172,14 +159,13 @@ namespace ImageProcessing.ParticleProcessing
             db.Grains.RemoveRange(db.Grains.Where(g => particleIds.Contains(g.ParticleId)));
         }
 
-        /// <summary>Replaces the particles' grains: one of each mineral whose pyramid lights pixels of a particle, with their pixel area.</summary>
         public Task<List<Grain>> RunWithParticles(IList<Particle> particles, IMineralDatabase mineralDatabase, IMeasurementDataSource measurementDataSource, IGrainBuilder grainBuilder, IProgressDisplay progressDisplay)
         {
             return Task.Run(() =>
             {
                 var paths = new PyramidDataPaths(measurementDataSource.PyramidFolder());
-                var loader = new NanoAppLib.Classification.Pyramids.PyramidInfoLoader();
-                var minerals = mineralDatabase.Entries.Where(e => System.IO.Directory.Exists(paths.PathToMineralPyramid(e.Id.AsUniqueString())))
+                var loader = new PyramidInfoLoader();
+                var minerals = mineralDatabase.Entries.Where(e => Directory.Exists(paths.PathToMineralPyramid(e.Id.AsUniqueString())))
                     .ToDictionary(e => e, e => _rawPyramidAccessFactory.Create(loader.LoadFromPath(paths.PathToMineralPyramid(e.Id.AsUniqueString()))));
                 var grains = new List<Grain>();
                 using (var db = (XRayDbContext)_dbContextFactoryFactory.CreateFactoryForMeasurementDb(measurementDataSource.DataFolder).Connect(DbConnectMode.NoSchemaPatch))

@@ -11,7 +11,6 @@ namespace ImageProcessing.ParticleProcessing
 {
     public class PorosityImageGenerator : IPorosityImageGenerator
     {
-        /// <summary>Only the pores inside the regions of interest, when there are any.</summary>
         public void GeneratePorosityImage(IEnumerable<ParticleFragmentPorosity> porosity, IProgressDisplay progressDisplay, IGrayScalePyramid pyramid, ICollection<Rectangle> roiRegions)
         {
             var queue = new UpdateQueue<double>(pyramid);

@@ -22,7 +22,6 @@ namespace PyramidRenderer.Various
             _tileProvider = tileProvider;
         }
 
-        /// <summary>Raised when tiles that were loading become available; this stand-in paints what it has at once.</summary>
         public event EventHandler DetailCacheUpdated;
 
         public void Paint(Rectangle sourceArea, Rectangle destinationArea, Graphics graphics, ImageAttributes imageAttributes, bool enableLowResFallback, bool flag)

@@ -4,13 +4,12 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
+using System.Drawing.Imaging;
 using System.Linq;
 using Rendario.Applications.NanoMineral.Utils;
 
 namespace PyramidRenderer
 {
-    /// <summary>Tiles loaded from disk (or rendered), by key; a missing file gives null.</summary>
     public class PerseusBitmapCache
     {
         private readonly ConcurrentDictionary<string, Bitmap> _bitmaps = new ConcurrentDictionary<string, Bitmap>();
@@ -19,14 +18,13 @@ namespace PyramidRenderer
         {
             return _bitmaps.GetOrAdd(path, p =>
             {
-                if (!File.Exists(p))
+                using (var fromFile = TileFile.Load(p))
                 {
-                    return null;
-                }
-                using (var stream = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (var fromFile = new Bitmap(stream))
-                {
-                    var copy = new Bitmap(fromFile.Width, fromFile.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    if (fromFile == null)
+                    {
+                        return null;
+                    }
+                    var copy = new Bitmap(fromFile.Width, fromFile.Height, PixelFormat.Format32bppArgb);
                     fromFile.DrawInto(copy);
                     return copy;
                 }
@@ -59,7 +57,6 @@ namespace PyramidRenderer
 
         protected abstract ImageRenderer CreateImageRenderer(int level, int column, int row);
 
-        /// <summary>Renders the tile from the files its renderer asks for (a missing file reads as a black tile).</summary>
         public Bitmap GetImage(int level, int column, int row, bool flag)
         {
             var renderer = CreateImageRenderer(level, column, row);
@@ -81,7 +78,6 @@ namespace PyramidRenderer
         }
     }
 
-    /// <summary>A request to render one tile.</summary>
     public abstract class ImageRenderer
     {
         protected ImageRenderer(ComputedTileImageProvider owner, int level, int column, int row, string version)
@@ -112,7 +108,6 @@ namespace PyramidRenderer
 
     public static class Utilities
     {
-        /// <summary>The channel colours of this stand-in are GDI+ colours already.</summary>
         public static Color ConvertColor(Color colour) => colour;
     }
 }

@@ -5,7 +5,7 @@ using Rendario.Applications.NanoMineral.Utils;
 
 namespace PyramidRenderer.Shaders
 {
-    /// <summary>The phase colours over the texture, at the texture's brightness; the texture where no phase is.</summary>
+    // The phase colours over the texture, at the texture's brightness; the texture where no phase is.
     public class SmartOverlayShader
     {
         public SmartOverlayShader(Size tileSize)
@@ -34,7 +34,7 @@ namespace PyramidRenderer.Shaders
         }
     }
 
-    /// <summary>Colours the pixels whose reference (BSE) value is in either range; the filter tile elsewhere.</summary>
+    // Colours the pixels whose reference (BSE) value is in either range; the filter tile elsewhere.
     public class RangeFilterShader
     {
         public RangeFilterShader(Size tileSize)

@@ -1,4 +1,5 @@
 // Stand-in for the product's PyramidRenderer multi-channel blender: an additive colour blend of grey layers.
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -19,12 +20,10 @@ namespace PyramidRenderer.Various
         public ImageToBlend(Bitmap image, int pixelDepth, ChannelParameters channelParameters)
         {
             Image = image;
-            PixelDepth = pixelDepth;
             ChannelParameters = channelParameters;
         }
 
         public Bitmap Image { get; }
-        public int PixelDepth { get; }
         public ChannelParameters ChannelParameters { get; }
     }
 
@@ -45,10 +44,8 @@ namespace PyramidRenderer.Various
         public void Run(IEnumerable<ImageToBlend> imagesToBlend, Bitmap output) => _correlator.Run(imagesToBlend, output);
     }
 
-    /// <summary>
-    /// Each visible grey layer adds (or, when not additive, lays) its colour at its grey value; a pixel that no layer
-    /// lights stays transparent.
-    /// </summary>
+    // Each visible grey layer adds (or, when not additive, lays) its colour at its grey value; a pixel that no layer
+    // lights stays transparent.
     public class MultiChannelCorrelator
     {
         public MultiChannelCorrelator(Size tileSize, bool flag1, bool flag2)
@@ -86,7 +83,7 @@ namespace PyramidRenderer.Various
                                 b += channel.Color.B * value / 255;
                                 lit = true;
                             }
-                            outputBits[x, y] = lit ? Color.FromArgb(255, System.Math.Min(255, r), System.Math.Min(255, g), System.Math.Min(255, b)) : Color.Transparent;
+                            outputBits[x, y] = lit ? Color.FromArgb(255, Math.Min(255, r), Math.Min(255, g), Math.Min(255, b)) : Color.Transparent;
                         }
                     }
                 }

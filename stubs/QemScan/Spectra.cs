@@ -11,7 +11,6 @@ using Rendario.Applications.NanoMineral.BasicTypes.Models;
 
 namespace QemScan.Measurement.XraySpectrumAnalysis
 {
-    /// <summary>A spectrum: counts by channel.</summary>
     public interface ISpectrumForClassification<T>
     {
         IReadOnlyList<T> Channels { get; }
@@ -30,7 +29,6 @@ namespace QemScan.Measurement.XraySpectrumAnalysis
             _referenceSpectra = referenceSpectra;
         }
 
-        /// <summary>Takes the legacy system's channel energies and resolution for the reference spectra set before.</summary>
         public void CalibrateEnergyResolutionLegacy(ISystemLegacyConfiguration legacyCalibration)
         {
             EdsXrayDetectorCalibration = new EdsSystemCalibration(_semConfiguration, _referenceSpectra, legacyCalibration.EnergyOffsetEv,
@@ -64,7 +62,6 @@ namespace QemScan.Measurement.XraySpectrumAnalysis
 
 namespace Nano.Data.Import.Qemscan
 {
-    /// <summary>A QEMSCAN standard spectrum (.ems).</summary>
     public class EmsSpectrum : ISpectrumForClassification<long>
     {
         public EmsSpectrum(IReadOnlyList<long> channels)

@@ -10,7 +10,6 @@ namespace QemScan.SampleMeasurement
     {
         public int SpectraCount { get; private set; }
 
-        /// <returns>false when the file does not exist</returns>
         public bool OpenForReading(string filename)
         {
             if (!File.Exists(filename))
