@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Autofac;
-using CommonServiceLocator;
 using Microsoft.EntityFrameworkCore;
 using NanoMineralModel.Measurements.Maps;
 using QemScan.SampleMeasurement;
@@ -19,20 +18,15 @@ using Xunit;
 
 namespace NanoAppLib.Tests
 {
-    [Collection("ServiceLocator")]
     public class OpenerTests : IDisposable
     {
         private readonly TempFolder _temp = new TempFolder();
-        private readonly IContainer _container;
+        private readonly IContainer _container = TestData.Container();
         private readonly TestMessages _messages = new TestMessages();
         private readonly string _project;
 
         public OpenerTests()
         {
-            var builder = new ContainerBuilder();
-            builder.RegisterModule<NanoAppLibModule>();
-            _container = builder.Build();
-            ServiceLocator.SetLocatorProvider(() => new AutofacServiceLocator(_container));
             _project = Path.Combine(_temp.Path, "Project.maps");
         }
 
@@ -42,7 +36,7 @@ namespace NanoAppLib.Tests
             _temp.Dispose();
         }
 
-        /// <summary>A tileset of the project; an older one has the schema version of a database made before versions were kept, and no thumbnail.</summary>
+        /// <summary>A tileset of the project; an older one has the schema version of a database made before versions were kept, lacks a table, and has no thumbnail.</summary>
         private TileLayer TileSet(string name, bool older = false, bool classified = true)
         {
             var layer = new TileLayer(Guid.NewGuid(), name);
@@ -64,7 +58,7 @@ namespace NanoAppLib.Tests
                 db.SaveChanges();
                 if (older)
                 {
-                    ((DbContext)db).Database.ExecuteSqlRaw("PRAGMA user_version = 0");
+                    ((DbContext)db).Database.ExecuteSqlRaw("PRAGMA user_version = 0; DROP TABLE RegionsOfInterest");
                 }
             }
             File.WriteAllLines(Path.Combine(folder, DbConnectionExtensions.XrayFileName), new[] { "1 2 3" });
@@ -119,6 +113,10 @@ namespace NanoAppLib.Tests
             AnswerUpgradeDialog(DialogResult.Yes);
             Assert.False(Opener(false).ReadAndMigrationMapsMineralogyData(source).Result.Cancelled);
             Assert.Equal(new[] { "busy", "close" }, _messages.Calls);
+            using (var db = _container.Resolve<IXRayDbContextFactoryFactory>().CreateFactoryForMeasurementDb(source.DataFolder).Connect(DbConnectMode.ReadOnly))
+            {
+                Assert.Empty(db.RegionsOfInterest);
+            }
         }
 
         [Fact]

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using Autofac;
-using CommonServiceLocator;
 using Microsoft.EntityFrameworkCore;
 using Nano.Data.Import.Qemscan;
 using NanoAppLib.Classification.Pyramids;
@@ -21,7 +20,6 @@ using Xunit;
 
 namespace NanoAppLib.Tests
 {
-    [Collection("ServiceLocator")]
     public class ParticleAndCalibrationTests : IDisposable
     {
         private readonly TempFolder _temp = new TempFolder();
@@ -29,11 +27,7 @@ namespace NanoAppLib.Tests
 
         public ParticleAndCalibrationTests()
         {
-            var builder = new ContainerBuilder();
-            builder.RegisterModule<NanoAppLibModule>();
-            builder.RegisterInstance<IMineralReferenceDbContextFactory>(new MineralReferenceDbContextFactory(Path.Combine(_temp.Path, "mre.db")));
-            _container = builder.Build();
-            ServiceLocator.SetLocatorProvider(() => new AutofacServiceLocator(_container));
+            _container = TestData.Container(builder => builder.RegisterInstance<IMineralReferenceDbContextFactory>(new MineralReferenceDbContextFactory(Path.Combine(_temp.Path, "mre.db"))));
         }
 
         public void Dispose()
@@ -98,7 +92,7 @@ namespace NanoAppLib.Tests
         {
             var tileSetId = Guid.NewGuid();
             var source = new TestDataSource(_temp.Path, tileSetId);
-            var factory = _container.Resolve<IXRayDbContextFactoryFactory>().CreateFactoryForEmptyMeasurementDb(_temp.Path, null);
+            var factory = TestData.NewDatabase(_container, _temp.Path);
             var fuser = new ForcedParticulateAndGrainFuser(null, false);
             using (var db = factory.Connect())
             {
@@ -110,7 +104,7 @@ namespace NanoAppLib.Tests
             var mineralDatabase = new MineralDatabase();
             using (var db = factory.Connect())
             {
-                var quartz = ReferenceDataTests.SeedRecipe((DbContext)db, Guid.NewGuid(), ("Quartz", 2, new (int, double)[0]))["Quartz"];
+                var quartz = TestData.SeedRecipe((DbContext)db, Guid.NewGuid(), ("Quartz", 2, new (int, double)[0]))["Quartz"];
                 mineralDatabase.Add(new CompositionalRangeEntry(new SolidSolutionCompositionalRangeId(quartz.EncompassingSolidSolution, quartz), null, null));
                 db.TileSets.Find(tileSetId).BackgroundBseThreshold = 50;
                 ((XRayDbContext)db).PorositySettings.Add(new PorositySettings { Id = Guid.NewGuid(), TileSetId = tileSetId, Threshold = 150 });

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Autofac;
-using CommonServiceLocator;
 using NanoAppLib.Classification.Maps;
 using NanoAppLib.ProcessedResultsRendering;
 using NanoMineralModel;
@@ -25,21 +24,12 @@ using Level = Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase.Miner
 
 namespace NanoAppLib.Tests
 {
-    [Collection("ServiceLocator")]
     public class ProcessedResultsTests : IDisposable
     {
         private static readonly Size ImageSize = new Size(40, 30);
         private readonly TempFolder _temp = new TempFolder();
-        private readonly IContainer _container;
+        private readonly IContainer _container = TestData.Container();
         private readonly Guid _tileSetId = Guid.NewGuid();
-
-        public ProcessedResultsTests()
-        {
-            var builder = new ContainerBuilder();
-            builder.RegisterModule<NanoAppLibModule>();
-            _container = builder.Build();
-            ServiceLocator.SetLocatorProvider(() => new AutofacServiceLocator(_container));
-        }
 
         public void Dispose()
         {
@@ -62,7 +52,7 @@ namespace NanoAppLib.Tests
         public void ProcessedResults_CreateQueryRenderAndDelete()
         {
             Assert.Equal(ProcessedResultsCreation.Disabled, Factory().CanCreate);
-            using (var db = _container.Resolve<IXRayDbContextFactoryFactory>().CreateFactoryForEmptyMeasurementDb(_temp.Path, null).Connect())
+            using (var db = TestData.NewDatabase(_container, _temp.Path).Connect())
             {
                 var point = new MeasuredPoint { Id = Guid.NewGuid(), TileSetId = _tileSetId, Left = 0, Top = 0, Right = 4, Bottom = 4 };
                 db.MeasuredPoints.Add(point);

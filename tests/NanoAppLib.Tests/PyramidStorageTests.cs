@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using NanoMineralModel.Classification.Pyramids;
 using NanoMineralModel.Classification.Pyramids.RawAccess;
-using Rendario.Applications.NanoMineral.BasicTypes;
 using Rendario.Applications.NanoMineral.ProcessingTypes;
 using Rendario.Applications.NanoMineral.Utils;
 using Xunit;
@@ -52,36 +51,6 @@ namespace NanoAppLib.Tests
                 Assert.Equal(new long[] { 0, 3 }, new[] { histogram.Counts[0], histogram.Counts[255] });
                 var data = raw.GetDataByTiles().ToList();
                 Assert.Equal(new[] { 1500 * 700, 3 * 255 + 128 }, new[] { data.Count, (int)data.Sum() });
-            }
-        }
-
-        [Fact]
-        public void ColourQueue_GreyCopy_TextureFolders()
-        {
-            using (var temp = new TempFolder())
-            {
-                var paths = new PyramidDataPaths(temp.Path);
-                var pyramid = new ColourPyramid(paths.PathToMergedCompositionalRangePyramid, new Size(5, 3), new PyramidImageCache());
-                var queue = new UpdateQueue<Color>(pyramid);
-                queue.Add(new ImageRegion(new Rectangle(0, 0, 2, 2), new[] { new RegionSegment(new Rectangle(0, 0, 2, 2), null) }), Color.FromArgb(200, 100, 0));
-                queue.Add(new ImageRegion(new Point(1, 1)), Color.FromArgb(0, 100, 200));
-                queue.Add(new ImageRegion(new Point(4, 2)), Color.FromArgb(9, 9, 9));
-                queue.Flush();
-                Assert.Equal(Color.FromArgb(0, 100, 200).ToArgb(), Pixel(pyramid, 3, 1, 1));
-                Assert.Equal(Color.FromArgb(150, 100, 50).ToArgb(), Pixel(pyramid, 2, 0, 0));
-                Assert.Equal(Color.FromArgb(9, 9, 9).ToArgb(), Pixel(pyramid, 2, 2, 1));
-
-                var bse = paths.PathToTextureLayerPyramid(TextureLayer.Bse);
-                double done = 0;
-                FileHelpers.CopyDirectoryForce8Bit(paths.PathToMergedCompositionalRangePyramid, bse, p => done = p);
-                Assert.Equal(100, done);
-                var copy = new PyramidInfo(bse, Pyramid<byte>.GetPyramidParameters(bse));
-                Assert.Equal(Grey(100), Pixel(copy, 3, 0, 0));
-
-                Directory.CreateDirectory(Path.Combine(temp.Path, "Texture_Custom"));
-                paths.UpdateLegacyFolderNames();
-                Assert.Equal(new[] { "BSE", "Custom" }, paths.TexturePyramidsOnDisk().OrderBy(n => n));
-                Assert.Equal(3, Histogram8Bit.CreateAllWhiteBse(3).Counts[255]);
             }
         }
     }

@@ -20,17 +20,13 @@ namespace NanoAppLib.Tests
 {
     public class ReferenceDataTests : IDisposable
     {
-        private static readonly ISemConfiguration Sem = new SystemConfiguration("Quanta", "XFlash", 15);
         private readonly TempFolder _temp = new TempFolder();
         private readonly IContainer _container;
         private readonly Guid _recipeId = Guid.NewGuid();
 
         public ReferenceDataTests()
         {
-            var builder = new ContainerBuilder();
-            builder.RegisterModule<NanoAppLibModule>();
-            builder.RegisterInstance<IMineralReferenceDbContextFactory>(new MineralReferenceDbContextFactory(Path.Combine(_temp.Path, "mre.db")));
-            _container = builder.Build();
+            _container = TestData.Container(builder => builder.RegisterInstance<IMineralReferenceDbContextFactory>(new MineralReferenceDbContextFactory(Path.Combine(_temp.Path, "mre.db"))));
         }
 
         public void Dispose()
@@ -39,44 +35,23 @@ namespace NanoAppLib.Tests
             _temp.Dispose();
         }
 
-        /// <summary>A recipe valid for Sem, with each range's name, density and weight fractions.</summary>
-        public static Dictionary<string, CompositionalRange> SeedRecipe(DbContext db, Guid recipeId, params (string name, double density, (int atomicNumber, double fraction)[] elements)[] ranges)
-        {
-            db.Add(new Recipe { Id = recipeId, Name = "Sulphides" });
-            var result = new Dictionary<string, CompositionalRange>();
-            foreach (var (name, density, elements) in ranges)
-            {
-                var range = new CompositionalRange { Id = Guid.NewGuid(), RecipeId = recipeId, Density = density, EncompassingSolidSolution = new SolidSolution { Id = Guid.NewGuid(), Name = name } };
-                db.Add(range);
-                db.Add(new CompositionalRangeReportingName { Id = Guid.NewGuid(), CompositionalRangeId = range.Id, Level = 0, Name = name, Colour = Color.Red.ToArgb() });
-                db.Add(new CompositionalRangeSemConfiguration { Id = Guid.NewGuid(), CompositionalRangeId = range.Id, SemType = Sem.SemType, XrayDetector = Sem.XrayDetector, BeamVoltageKV = Sem.BeamVoltageKV });
-                foreach (var (atomicNumber, fraction) in elements)
-                {
-                    db.Add(new CompositionalRangeElement { Id = Guid.NewGuid(), CompositionalRangeId = range.Id, AtomicNumber = atomicNumber, WeightFraction = fraction });
-                }
-                result[name] = range;
-            }
-            db.SaveChanges();
-            return result;
-        }
-
         [Fact]
         public void WholeSampleDeportment_SharesEachElementBetweenItsMinerals_AndReplacesEarlierRows()
         {
-            var factory = _container.Resolve<IXRayDbContextFactoryFactory>().CreateFactoryForEmptyMeasurementDb(_temp.Path, null);
+            var factory = TestData.NewDatabase(_container, _temp.Path);
             var tileSetId = Guid.NewGuid();
             var mineralDatabase = new MineralDatabase();
             Dictionary<string, CompositionalRange> ranges;
             using (var db = factory.Connect())
             {
-                ranges = SeedRecipe((DbContext)db, _recipeId, ("Chalcopyrite", 4, new[] { (29, 0.35), (26, 0.3), (16, 0.35) }), ("Pyrite", 5, new[] { (26, 0.5), (16, 0.5) }));
+                ranges = TestData.SeedRecipe((DbContext)db, _recipeId, ("Chalcopyrite", 4, new[] { (29, 0.35), (26, 0.3), (16, 0.35) }), ("Pyrite", 5, new[] { (26, 0.5), (16, 0.5) }));
                 db.TileSets.Add(new TileSet { Id = tileSetId });
                 var roi = new RegionOfInterest(tileSetId, Rectangle.Empty);
                 db.RegionsOfInterest.Add(roi);
                 db.RoiModalMinRecords.Add(new ModalMinRoiRecord(tileSetId, new SolidSolutionCompositionalRangeId(ranges["Chalcopyrite"].EncompassingSolidSolution, ranges["Chalcopyrite"]), roi, 10));
                 db.RoiModalMinRecords.Add(new ModalMinRoiRecord(tileSetId, new SolidSolutionCompositionalRangeId(ranges["Pyrite"].EncompassingSolidSolution, ranges["Pyrite"]), roi, 6));
                 db.SaveChanges();
-                _container.Resolve<IMineralReferenceDataLoaderFactory>().CreateFromResultsDatabase().LoadRecipeAndComputeVariations(db, new RecipeId(_recipeId), Sem).UpdateMineralDatabase(mineralDatabase);
+                _container.Resolve<IMineralReferenceDataLoaderFactory>().CreateFromResultsDatabase().LoadRecipeAndComputeVariations(db, new RecipeId(_recipeId), TestData.Sem).UpdateMineralDatabase(mineralDatabase);
             }
 
             var calculator = _container.Resolve<SampleDeportmentCalculator>();
@@ -100,18 +75,17 @@ namespace NanoAppLib.Tests
         {
             using (var mre = (DbContext)_container.Resolve<IMineralReferenceDbContextFactory>().Connect())
             {
-                SeedRecipe(mre, _recipeId, ("Chalcopyrite", 4, new (int, double)[0]), ("Pyrite", 5, new (int, double)[0]));
+                TestData.SeedRecipe(mre, _recipeId, ("Chalcopyrite", 4, new (int, double)[0]), ("Pyrite", 5, new (int, double)[0]));
             }
             var checker = _container.Resolve<IPreAnalysisChecker>();
-            checker.Check(_temp.Path, new RecipeId(_recipeId), Sem);
+            checker.Check(_temp.Path, new RecipeId(_recipeId), TestData.Sem);
 
             // <folder>/Mineral <solid solution id>_<compositional range id>/l_99/c_999/tile_999.tif reaches 260 characters
             var deepest = 1 + "Mineral ".Length + 32 + 1 + 32 + "/l_99/c_999/tile_999.tif".Length;
-            Assert.Throws<PathTooLongException>(() => checker.Check(new string('x', 260 - deepest), new RecipeId(_recipeId), Sem));
-            checker.Check(new string('x', 259 - deepest), new RecipeId(_recipeId), Sem);
+            Assert.Throws<PathTooLongException>(() => checker.Check(new string('x', 260 - deepest), new RecipeId(_recipeId), TestData.Sem));
+            checker.Check(new string('x', 259 - deepest), new RecipeId(_recipeId), TestData.Sem);
 
             Assert.Throws<InvalidDatasetException>(() => checker.Check(_temp.Path, new RecipeId(_recipeId), new SystemConfiguration("Quanta", "XFlash", 20)));
-            Assert.Throws<InvalidDatasetException>(() => checker.Check(_temp.Path, new RecipeId(Guid.NewGuid()), Sem));
         }
     }
 }

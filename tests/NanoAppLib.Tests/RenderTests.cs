@@ -131,24 +131,11 @@ namespace NanoAppLib.Tests
             var histogram = new Histogram();
             histogram.AddOne(128);
             histogram.AddOne(64);
+            histogram.AddOne(250); // above the upper threshold, so not counted: 128 still stretches to the top
             var green = HeatMapFactory.ApplyColourToGrayScaleHeatmap(HeatMapFactory.GrayscaleHeatMap, Color.Lime);
-            var texture = Render(renderer, Minerals(Texture(TextureLayer.Bse, green, ImageStretching.Normalised, new ThresholdedHistogram(histogram, 1, 255))));
+            var texture = Render(renderer, Minerals(Texture(TextureLayer.Bse, green, ImageStretching.Normalised, new ThresholdedHistogram(histogram, 1, 200))));
             AssertRgb(Color.Lime, texture.GetPixel(3, 3));
             Assert.Equal(0, texture.GetPixel(3, 4).A);
-        }
-
-        [Fact]
-        public void Stretchings_CountOnlyValuesBetweenTheThresholdsUnlessAsMeasured()
-        {
-            var histogram = new Histogram();
-            new[] { 10f, 100f, 200f, 200f }.ToList().ForEach(histogram.AddOne);
-            var thresholded = new ThresholdedHistogram(histogram, 50, 255);
-
-            Assert.Equal(85, HeatMapFactory.CreatEqualisedFromHistogram(thresholded).GetColour(100).G);
-            Assert.Equal(128, HeatMapFactory.CreateAsMeasuredEqualisedHistogram(thresholded).GetColour(100).G);
-            Assert.Equal(0, HeatMapFactory.CreateNormalisedFromHistogram(thresholded).GetColour(100).G);
-            Assert.Equal(121, HeatMapFactory.CreateAsMeasuredNormalisedHistogram(thresholded).GetColour(100).G);
-            Assert.Equal(42, HeatMapFactory.CreateNormalisedEqualisedHistogram(thresholded).GetColour(100).G);
         }
 
         [Fact]

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Autofac;
-using CommonServiceLocator;
 using Microsoft.EntityFrameworkCore;
 using Nano.Report.Query.Common.ReportingTypes;
 using NanoAppLib.Classification.Maps;
@@ -42,11 +41,9 @@ namespace NanoAppLib.Tests
         public void CloseBusyMessage() => Calls.Add("close");
     }
 
-    [Collection("ServiceLocator")]
     public class ReportingTests : IDisposable
     {
         private static readonly Size ImageSize = new Size(40, 30);
-        private static readonly ISemConfiguration Sem = new SystemConfiguration("Quanta", "XFlash", 15);
         private readonly TempFolder _temp = new TempFolder();
         private readonly IContainer _container;
         private readonly TestMessages _messages = new TestMessages();
@@ -59,11 +56,7 @@ namespace NanoAppLib.Tests
 
         public ReportingTests()
         {
-            var builder = new ContainerBuilder();
-            builder.RegisterModule<NanoAppLibModule>();
-            builder.RegisterInstance<IMessageDisplayer>(_messages);
-            _container = builder.Build();
-            ServiceLocator.SetLocatorProvider(() => new AutofacServiceLocator(_container));
+            _container = TestData.Container(builder => builder.RegisterInstance<IMessageDisplayer>(_messages));
             _source = new TestDataSource(_temp.Path, _tileSetId);
             _paths = new PyramidDataPaths(Path.Combine(_temp.Path, "data-results"));
         }
@@ -79,10 +72,10 @@ namespace NanoAppLib.Tests
         /// <summary>A measurement of 2x1 tiles of 20x30 pixels: quartz on the left, pyrite on the right, one unclassified point.</summary>
         private IXRayDbContextFactory Measurement(bool withPyramids = true)
         {
-            var factory = _container.Resolve<IXRayDbContextFactoryFactory>().CreateFactoryForEmptyMeasurementDb(_temp.Path, null);
+            var factory = TestData.NewDatabase(_container, _temp.Path);
             using (var db = factory.Connect())
             {
-                _ranges = ReferenceDataTests.SeedRecipe((DbContext)db, _recipeId, ("Quartz", 2, new[] { (14, 0.5), (8, 0.5) }), ("Pyrite", 5, new[] { (26, 0.5), (16, 0.5) }));
+                _ranges = TestData.SeedRecipe((DbContext)db, _recipeId, ("Quartz", 2, new[] { (14, 0.5), (8, 0.5) }), ("Pyrite", 5, new[] { (26, 0.5), (16, 0.5) }));
                 db.TileSets.Add(new TileSet { Id = _tileSetId, Description = "Sample 1", TileColumns = 2, TileRows = 1, TileWidth = 20, TileHeight = 30 });
                 db.Fiducials.Add(new Fiducial { Id = Guid.NewGuid(), TileSetId = _tileSetId, Name = "F1", X = 1, Y = 2 });
                 var point = new MeasuredPoint { Id = Guid.NewGuid(), TileSetId = _tileSetId, TileX = 1, Left = 22, Top = 3, Right = 24, Bottom = 5 };
@@ -93,7 +86,7 @@ namespace NanoAppLib.Tests
                 db.RoiModalMinRecords.Add(new ModalMinRoiRecord(_tileSetId, Id("Quartz"), roi, 600));
                 db.RoiModalMinRecords.Add(new ModalMinRoiRecord(_tileSetId, Id("Pyrite"), roi, 600));
                 db.SaveChanges();
-                _container.Resolve<IMineralReferenceDataLoaderFactory>().CreateFromResultsDatabase().LoadRecipeAndComputeVariations(db, new RecipeId(_recipeId), Sem).UpdateMineralDatabase(_mineralDatabase);
+                _container.Resolve<IMineralReferenceDataLoaderFactory>().CreateFromResultsDatabase().LoadRecipeAndComputeVariations(db, new RecipeId(_recipeId), TestData.Sem).UpdateMineralDatabase(_mineralDatabase);
             }
             if (withPyramids)
             {
@@ -174,7 +167,7 @@ namespace NanoAppLib.Tests
             var progress = new List<int>();
 
             var reports = _container.Resolve<MineralogyAggregator>().RetrieveAllMineralogyResults(
-                new[] { new ProjectInfo(_source, new RecipeId(_recipeId), Sem), new ProjectInfo(new TestDataSource(empty, Guid.NewGuid()), new RecipeId(_recipeId), Sem) },
+                new[] { new ProjectInfo(_source, new RecipeId(_recipeId), TestData.Sem), new ProjectInfo(new TestDataSource(empty, Guid.NewGuid()), new RecipeId(_recipeId), TestData.Sem) },
                 MineralDatabaseHierarchy.ReportingLevel.CompositionalRange, new ElementalDeportmentFactory(), 10, new SecondaryListId(Guid.NewGuid()),
                 out var allLoaded, progress.Add, ".sum", ExportSizeDistributionMetric.Area);
 

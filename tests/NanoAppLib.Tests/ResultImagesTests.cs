@@ -46,15 +46,8 @@ namespace NanoAppLib.Tests
     {
         private static readonly Size ImageSize = new Size(40, 30);
         private readonly TempFolder _temp = new TempFolder();
-        private readonly IContainer _container;
+        private readonly IContainer _container = TestData.Container();
         private readonly Guid _tileSetId = Guid.NewGuid();
-
-        public ResultImagesTests()
-        {
-            var builder = new ContainerBuilder();
-            builder.RegisterModule<NanoAppLibModule>();
-            _container = builder.Build();
-        }
 
         public void Dispose()
         {
@@ -71,13 +64,6 @@ namespace NanoAppLib.Tests
             {
                 return tile.GetPixel(x, y).R;
             }
-        }
-
-        private IXRayDbContextFactory NewDatabase()
-        {
-            var factory = _container.Resolve<IXRayDbContextFactoryFactory>().CreateFactoryForEmptyMeasurementDb(_temp.Path, null);
-            factory.MigrateToLatest();
-            return factory;
         }
 
         private IResultImagesBuilder Builder(IXRayDbContext db, System.Data.IDbTransaction transaction, MineralDatabase mineralDatabase = null) =>
@@ -103,7 +89,7 @@ namespace NanoAppLib.Tests
             var mineralDatabase = new MineralDatabase();
             mineralDatabase.Add(quartz);
             mineralDatabase.Add(pyrite);
-            var factory = NewDatabase();
+            var factory = TestData.NewDatabase(_container, _temp.Path);
             using (var db = factory.Connect())
             using (var transaction = db.OpenConnectionAndBeginTransaction())
             {
@@ -145,7 +131,7 @@ namespace NanoAppLib.Tests
         {
             TempFolder.WritePyramid(BsePyramid.PyramidDirectory(_temp.Path, "m1"), ImageSize, 0.5, new Rectangle(0, 0, 4, 1));
 
-            using (var db = NewDatabase().Connect())
+            using (var db = TestData.NewDatabase(_container, _temp.Path).Connect())
             {
                 var builder = Builder(db, null);
                 double done = 0;
@@ -167,7 +153,7 @@ namespace NanoAppLib.Tests
             {
                 deflate.Write(new byte[] { 1, 0, 0, 1 }, 0, 4);
             }
-            var factory = NewDatabase();
+            var factory = TestData.NewDatabase(_container, _temp.Path);
             using (var db = factory.Connect())
             {
                 var points = new[]
