@@ -38,12 +38,7 @@ namespace NanoAppLib.Tests
         }
 
         // written through the shared tile cache, as the result-image builder writes
-        private void Pyramid(string folder, double value, Rectangle area)
-        {
-            var queue = UpdateQueue<double>.Create(new GrayScalePyramid(folder, ImageSize, _container.Resolve<PyramidImageCache>()));
-            queue.Add(new ImageRegion(area, new[] { new RegionSegment(area, null) }), value);
-            queue.Flush();
-        }
+        private void Pyramid(string folder, double value, Rectangle area) => TempFolder.WritePyramid(_container.Resolve<PyramidImageCache>(), folder, ImageSize, value, area);
 
         private MapsProcessedResultsFactory Factory() =>
             _container.Resolve<MapsProcessedResultsFactory>(new TypedParameter(typeof(IMeasurementDataSource), new TestDataSource(_temp.Path, _tileSetId)));

@@ -87,9 +87,11 @@ namespace NanoAppLib.Tests
         }
 
         /// <summary>A grey pyramid of the given size holding the value in the areas.</summary>
-        public static void WritePyramid(string folder, Size size, double value, params Rectangle[] areas)
+        public static void WritePyramid(string folder, Size size, double value, params Rectangle[] areas) => WritePyramid(new PyramidImageCache(), folder, size, value, areas);
+
+        public static void WritePyramid(PyramidImageCache cache, string folder, Size size, double value, params Rectangle[] areas)
         {
-            var queue = new UpdateQueue<double>(new GrayScalePyramid(folder, size, new PyramidImageCache()));
+            var queue = new UpdateQueue<double>(new GrayScalePyramid(folder, size, cache));
             foreach (var area in areas)
             {
                 queue.Add(new ImageRegion(area, new[] { new RegionSegment(area, null) }), value);
