@@ -9,6 +9,7 @@ using NanoAppLib.Classification.Maps;
 using NanoAppLib.ProcessedResultsRendering;
 using NanoMineralModel;
 using NanoMineralModel.Classification.Pyramids;
+using NanoMineralModel.Classification.Pyramids.RawAccess;
 using Rendario.Applications.NanoMineral.BasicTypes;
 using Rendario.Applications.NanoMineral.BasicTypes.MineralDatabase;
 using Rendario.Applications.NanoMineral.BasicTypes.Models;
@@ -28,8 +29,34 @@ namespace NanoAppLib.Tests
     {
         private static readonly Size ImageSize = new Size(40, 30);
         private readonly TempFolder _temp = new TempFolder();
-        private readonly IContainer _container = TestData.Container();
+        private readonly IContainer _container;
         private readonly Guid _tileSetId = Guid.NewGuid();
+        private readonly List<TrackedAccess> _rawAccesses = new List<TrackedAccess>();
+
+        public ProcessedResultsTests()
+        {
+            _container = TestData.Container(builder => builder.Register<IRawPyramidAccessFactory>(c => new TrackedAccessFactory(_rawAccesses)));
+        }
+
+        // records that the results release each raw pyramid access they open
+        private class TrackedAccess : RawPyramidAccess, IRawPyramidAccess
+        {
+            public bool Disposed { get; private set; }
+            public TrackedAccess(IPyramidInfo pyramid) : base(pyramid) { }
+            public new void Dispose() => Disposed = true;
+        }
+
+        private class TrackedAccessFactory : IRawPyramidAccessFactory
+        {
+            private readonly List<TrackedAccess> _created;
+            public TrackedAccessFactory(List<TrackedAccess> created) => _created = created;
+            public IRawPyramidAccess Create(IPyramidInfo pyramidInfo)
+            {
+                var access = new TrackedAccess(pyramidInfo);
+                lock (_created) _created.Add(access);
+                return access;
+            }
+        }
 
         public void Dispose()
         {
@@ -102,6 +129,7 @@ namespace NanoAppLib.Tests
                 Assert.Equal(new[] { Color.Red, Color.Yellow, Color.Empty }.Select(c => c.ToArgb()), new[] { image.GetPixel(1, 1), image.GetPixel(5, 1), image.GetPixel(7, 7) }.Select(c => c.ToArgb()));
             }
             results.Dispose();
+            Assert.Equal(Enumerable.Repeat(true, 5), _rawAccesses.Select(a => a.Disposed));
 
             factory.DeleteResults();
             Assert.Equal(new[] { paths.PathToTextureLayerPyramid(TextureLayer.Bse) }, Directory.GetDirectories(paths.ContainingFolder));

@@ -164,10 +164,14 @@ namespace NanoAppLib.Tests
             }
             var empty = Path.Combine(_temp.Path, "empty");
             Directory.CreateDirectory(empty);
+            var broken = Path.Combine(_temp.Path, "broken");
+            Directory.CreateDirectory(broken);
+            File.WriteAllText(Path.Combine(broken, "xraydata.db"), "not a database");
             var progress = new List<int>();
 
             var reports = _container.Resolve<MineralogyAggregator>().RetrieveAllMineralogyResults(
-                new[] { new ProjectInfo(_source, new RecipeId(_recipeId), TestData.Sem), new ProjectInfo(new TestDataSource(empty, Guid.NewGuid()), new RecipeId(_recipeId), TestData.Sem) },
+                new[] { new ProjectInfo(_source, new RecipeId(_recipeId), TestData.Sem), new ProjectInfo(new TestDataSource(empty, Guid.NewGuid()), new RecipeId(_recipeId), TestData.Sem),
+                    new ProjectInfo(new TestDataSource(broken, Guid.NewGuid()), new RecipeId(_recipeId), TestData.Sem) },
                 MineralDatabaseHierarchy.ReportingLevel.CompositionalRange, new ElementalDeportmentFactory(), 10, new SecondaryListId(Guid.NewGuid()),
                 out var allLoaded, progress.Add, ".sum", ExportSizeDistributionMetric.Area);
 

@@ -158,8 +158,8 @@ namespace NanoAppLib.Tests
             {
                 var points = new[]
                 {
-                    new MeasuredPoint { Id = Guid.NewGuid(), Left = 0, Top = 0, Right = 2, Bottom = 2, CountRate = 30, RepresentedRegionMask = mask.ToArray() },
-                    new MeasuredPoint { Id = Guid.NewGuid(), Left = 4, Top = 0, Right = 5, Bottom = 1, CountRate = 20 },
+                    new MeasuredPoint { Id = Guid.NewGuid(), Left = 0, Top = 0, Right = 2, Bottom = 2, CountRate = 20, RepresentedRegionMask = mask.ToArray() },
+                    new MeasuredPoint { Id = Guid.NewGuid(), Left = 4, Top = 0, Right = 5, Bottom = 1, CountRate = 15 },
                 };
                 db.MeasuredPoints.AddRange(points);
                 ((XRayDbContext)db).PixelClassifications.AddRange(points.Select(p => new PixelClassification { Id = Guid.NewGuid(), MeasuredPointId = p.Id }));

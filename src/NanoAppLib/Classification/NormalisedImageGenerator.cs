@@ -40,8 +40,8 @@ namespace NanoAppLib.Classification
                         var count = 0;
                         while (results.Read())
                         {
-                            var countRate = (maxCountRate > 0)
-                                ? (results.GetDouble(0) - minCountRate)/maxCountRate
+                            var countRate = (maxCountRate > minCountRate)
+                                ? (results.GetDouble(0) - minCountRate)/(maxCountRate - minCountRate)
                                 : 0;
                             var left = results.GetInt32(1);
                             var top = results.GetInt32(2);

@@ -39,44 +39,52 @@ namespace NanoAppLib.Reporting
             int numHistogramBins, SecondaryListId libeartionSecondaryListId, out bool allProjectsLoadedSuccessfully,
             Action<int> busyProgress, string sumSpectrumFileExtension, ExportSizeDistributionMetric sizeDistribution)
         {
-            allProjectsLoadedSuccessfully = true;
+            var projectLoadFailed = false;
             var pendingProcessingTasks =
                 new ConcurrentDictionary<Tuple<ProjectInfo, int, IMineralDatabase>, Task<CalculationSet>>();
             Parallel.ForEach(projectsToExport, project =>
             {
-                IMineralDatabase mineralDatabase = new MineralDatabase();
-                var dbContextFactory = _dbContextFactoryFactory.CreateFactoryForEmptyMeasurementDb(project.DataSource.DataFolder, null);
-                dbContextFactory.MigrateToLatest();
-
-                project.DataSource.Initialize();
-
-                List<int> regionsOfInterestToDisplay;
-                using (var dbContext =
-                    dbContextFactory.Connect(DbConnectMode.ReadOnly))
+                try
                 {
-                    _mineralReferenceDataLoaderFactory.CreateFromResultsDatabase()
-                        .LoadRecipeAndComputeVariations(dbContext, project.RecipeId, project.SemConfiguration)
-                        .UpdateMineralDatabase(mineralDatabase);
-                    var regionsOfInterest = dbContext.RegionsOfInterest.Select(roi => roi.RoiNumber)
-                        .Where(roi => roi != RegionOfInterest.EntireMeasurementRoiCode &&
-                                      roi != RegionOfInterest.ClassifiedRoiCode);
-                    regionsOfInterestToDisplay = regionsOfInterest.ToList();
+                    IMineralDatabase mineralDatabase = new MineralDatabase();
+                    var dbContextFactory = _dbContextFactoryFactory.CreateFactoryForEmptyMeasurementDb(project.DataSource.DataFolder, null);
+                    dbContextFactory.MigrateToLatest();
+
+                    project.DataSource.Initialize();
+
+                    List<int> regionsOfInterestToDisplay;
+                    using (var dbContext =
+                        dbContextFactory.Connect(DbConnectMode.ReadOnly))
+                    {
+                        _mineralReferenceDataLoaderFactory.CreateFromResultsDatabase()
+                            .LoadRecipeAndComputeVariations(dbContext, project.RecipeId, project.SemConfiguration)
+                            .UpdateMineralDatabase(mineralDatabase);
+                        var regionsOfInterest = dbContext.RegionsOfInterest.Select(roi => roi.RoiNumber)
+                            .Where(roi => roi != RegionOfInterest.EntireMeasurementRoiCode &&
+                                          roi != RegionOfInterest.ClassifiedRoiCode);
+                        regionsOfInterestToDisplay = regionsOfInterest.ToList();
+                    }
+
+                    var processingTask = Task.Run(() =>
+                        _calculationRunner.StartCalculatingTotals(mineralDatabase, project.DataSource, deportmentFactory,
+                            _xrayIoFactory, _fileSystem, sumSpectrumFileExtension, numHistogramBins, libeartionSecondaryListId, sizeDistribution));
+                    pendingProcessingTasks.AddOrUpdate(
+                        Tuple.Create(project, RegionOfInterest.EntireMeasurementRoiCode, mineralDatabase),
+                        processingTask, (a, b) => processingTask);
+                    foreach (var roi in regionsOfInterestToDisplay)
+                    {
+                        var loadRoiTask = Task.Run(() =>
+                            _calculationRunner.LoadRoiFromDatabase(roi, null, mineralDatabase, project.DataSource));
+                        pendingProcessingTasks.AddOrUpdate(Tuple.Create(project, roi, mineralDatabase), loadRoiTask,
+                            (a, b) => loadRoiTask);
+                    }
                 }
-
-                var processingTask = Task.Run(() =>
-                    _calculationRunner.StartCalculatingTotals(mineralDatabase, project.DataSource, deportmentFactory,
-                        _xrayIoFactory, _fileSystem, sumSpectrumFileExtension, numHistogramBins, libeartionSecondaryListId, sizeDistribution));
-                pendingProcessingTasks.AddOrUpdate(
-                    Tuple.Create(project, RegionOfInterest.EntireMeasurementRoiCode, mineralDatabase),
-                    processingTask, (a, b) => processingTask);
-                foreach (var roi in regionsOfInterestToDisplay)
+                catch (Exception)
                 {
-                    var loadRoiTask = Task.Run(() =>
-                        _calculationRunner.LoadRoiFromDatabase(roi, null, mineralDatabase, project.DataSource));
-                    pendingProcessingTasks.AddOrUpdate(Tuple.Create(project, roi, mineralDatabase), loadRoiTask,
-                        (a, b) => loadRoiTask);
+                    projectLoadFailed = true;
                 }
             });
+            allProjectsLoadedSuccessfully = !projectLoadFailed;
             try
             {
                 var runningTasks = pendingProcessingTasks.Values.ToArray();

@@ -246,6 +246,13 @@ namespace NanoAppLib.Classification
                 {
                     value.Dispose();
                 }
+
+                foreach (var value in _mineralPyramidsRawAccess.Values)
+                {
+                    value.Dispose();
+                }
+
+                _unclassifiedPyramidRawAccess?.Dispose();
             }
         }
 
