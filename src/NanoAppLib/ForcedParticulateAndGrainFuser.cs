@@ -67,7 +67,7 @@ namespace NanoAppLib
 
         public bool Run(IXRayDbContextFactory contextFactory, IMeasurementDataSource measurementDataSource, IMineralDatabase mineralDatabase, IProgressDisplay progressDisplay)
         {
-            var measurement = GetBackgroundBseThreshold(contextFactory);
+            var measurement = GetMeasurementMetadata(contextFactory);
             if (double.IsNaN(measurement.BseBackgroundThreshold))
             {
                 return false;
@@ -213,7 +213,7 @@ namespace NanoAppLib
             public IStitchInformation StitchInformation;
         }
 
-        private MeasurementMetadata GetBackgroundBseThreshold(IXRayDbContextFactory contextFactory)
+        private MeasurementMetadata GetMeasurementMetadata(IXRayDbContextFactory contextFactory)
         {
             var ret = new MeasurementMetadata{BseBackgroundThreshold = Double.NaN, BsePixelResolution = Double.NaN};
 

@@ -23,12 +23,12 @@ namespace NanoAppLib
 {
     public class ProcessedResultsFromPyramids : ProcessedResults
     {
-        readonly IBseReporting _porosityReporting;
+        readonly IBseReporting _bseReporting;
 
-        public ProcessedResultsFromPyramids(IMeasurementDataSource dataSource, IMineralDatabase mineralDatabase, IElementDatabase elementDatabase, SpatialXRayDataFactory xrayDataFactory, string processedFolder, ProcessedResultsCompositionPyramids pyramidData, Tuple<RecipeId, string> classifiedRecipe, IBseReporting porosityReporting) :
+        public ProcessedResultsFromPyramids(IMeasurementDataSource dataSource, IMineralDatabase mineralDatabase, IElementDatabase elementDatabase, SpatialXRayDataFactory xrayDataFactory, string processedFolder, ProcessedResultsCompositionPyramids pyramidData, Tuple<RecipeId, string> classifiedRecipe, IBseReporting bseReporting) :
             base (dataSource, mineralDatabase, elementDatabase, xrayDataFactory, processedFolder, pyramidData, classifiedRecipe)
         {
-            _porosityReporting = porosityReporting;
+            _bseReporting = bseReporting;
             PyramidData.DetailUpdated += PyramidDataOnDetailUpdated;
         }
 
@@ -76,9 +76,9 @@ namespace NanoAppLib
 
         public override Histogram GetHistogram(TextureLayer layer)
         {
-            if (layer == TextureLayer.Bse && _porosityReporting != null)
+            if (layer == TextureLayer.Bse && _bseReporting != null)
             {
-                return _porosityReporting.Histogram;
+                return _bseReporting.Histogram;
             }
             return null;
         }
@@ -114,7 +114,7 @@ namespace NanoAppLib
 
         public override bool TryGetBseReporting(out IBseReporting bseReporting)
         {
-            bseReporting = _porosityReporting;
+            bseReporting = _bseReporting;
             return bseReporting != null;
         }
     }

@@ -115,11 +115,11 @@ namespace NanoAppLib
         List<TileLayerInfo> ReadTilesetDetails(List<EdsLayerMigration> backgroundDatabaseMigrations)
         {
             List<TileLayerInfo> edsLayers = new List<TileLayerInfo>();
-            Parallel.ForEach(backgroundDatabaseMigrations, completedMigrationCrap =>
+            Parallel.ForEach(backgroundDatabaseMigrations, migration =>
             {
-                using (var db = completedMigrationCrap.XrayDbContextFactory.Connect(DbConnectMode.ReadOnLyNoMigration))
+                using (var db = migration.XrayDbContextFactory.Connect(DbConnectMode.ReadOnLyNoMigration))
                 {
-                    TileSetIdLookup tileSetLookup = db.TileSetIdLookup.FirstOrDefault(l => l.ExternalId == completedMigrationCrap.MapsTileLayer.Guid);
+                    TileSetIdLookup tileSetLookup = db.TileSetIdLookup.FirstOrDefault(l => l.ExternalId == migration.MapsTileLayer.Guid);
                     if (tileSetLookup == null)
                         return;
                     var ts = db.TileSets.Find(tileSetLookup.TileSet_Id);
@@ -128,12 +128,12 @@ namespace NanoAppLib
                      
                     var xraysAvailable = CheckIfXraysAreAvailableForTileset(db);
                     var lastModified = ts.LastModified;
-                    var tsImage = GetTilesetImage(ts, Path.GetDirectoryName(completedMigrationCrap.XrayDbContextFactory.DatabaseFilePath));
+                    var tsImage = GetTilesetImage(ts, Path.GetDirectoryName(migration.XrayDbContextFactory.DatabaseFilePath));
                     var tsIsUnStitched = ts.IsUnStitched;
                     var recipeName = ReadClassifiedRecipeName(db, ts.ClassifiedRecipeId);
                     TileLayerInfo tileLayer = new TileLayerInfo
                     {
-                        MapsTileLayer = completedMigrationCrap.MapsTileLayer,
+                        MapsTileLayer = migration.MapsTileLayer,
                         ClassificationDate = lastModified,
                         IsStitched = !tsIsUnStitched,
                         XraysAvailable = xraysAvailable,

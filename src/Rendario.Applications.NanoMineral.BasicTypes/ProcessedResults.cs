@@ -30,7 +30,7 @@ namespace Rendario.Applications.NanoMineral.BasicTypes
     {
         Task LoadData();
 
-        IReadOnlyDictionary<SolidSolutionCompositionalRangeId, ImageRegionStatistics> GetMineralConcentrations(Rectangle coordinate, int pyramidDetailLevelReduction,
+        IReadOnlyDictionary<SolidSolutionCompositionalRangeId, ImageRegionStatistics> GetMineralConcentrations(Rectangle region, int pyramidDetailLevelReduction,
             IProgressDisplay progressDisplay, CancellationToken cancellationToken);
     }
 

@@ -43,9 +43,9 @@ namespace ImageProcessing.ParticleProcessing
             Enumerable.Range(particle.Top, particle.Bottom - particle.Top)
                 .SelectMany(y => Enumerable.Range(particle.Left, particle.Right - particle.Left).Select(x => new Point(x, y))).ToList();
 
-        private static List<ParticleFragmentPorosity> Pores(IRawPyramidAccess bse, Particle particle, double background, PorositySettings porosity) =>
+        private static List<ParticleFragmentPorosity> Pores(IRawPyramidAccess bse, Particle particle, double background, PorositySettings porosityThreshold) =>
             Pixels(particle)
-                .Where(p => porosity != null && bse.GetValueAtPoint(p) > background && bse.GetValueAtPoint(p) < porosity.Threshold)
+                .Where(p => porosityThreshold != null && bse.GetValueAtPoint(p) > background && bse.GetValueAtPoint(p) < porosityThreshold.Threshold)
                 .Select(p => new ParticleFragmentPorosity { Id = Guid.NewGuid(), ParticleId = particle.Id, X = p.X, Y = p.Y })
                 .ToList();
 

@@ -48,7 +48,7 @@ namespace NanoAppLib.Classification
             }
         }
 
-        private Dictionary<Guid, double> GetModelMinRecordsForNonRejectedGrains(IXRayDbContext context, Guid tilesetId)
+        private Dictionary<Guid, double> GetModalMinRecordsForNonRejectedGrains(IXRayDbContext context, Guid tilesetId)
         {
             var modalMinRecords = context.ModalMinRecords;
             var notRejectedModalMinRecords = modalMinRecords.Where(mmr => mmr.Grain.Particle.StatusStoredAsString == null);
@@ -59,15 +59,15 @@ namespace NanoAppLib.Classification
 
         private Dictionary<Guid, ModalMineralogyForCompositionalRange> BundleModalMinRecordsByCompositionalRange(IXRayDbContext context, Guid tilesetId)
         {
-            Dictionary<Guid, double> modalMinRecordsByCompositionalRangeId = GetModelMinRecordsForNonRejectedGrains(context, tilesetId);
+            Dictionary<Guid, double> modalMinRecordsByCompositionalRangeId = GetModalMinRecordsForNonRejectedGrains(context, tilesetId);
             var modalMineralogyPerRange = new Dictionary<Guid, ModalMineralogyForCompositionalRange>();
-            foreach (var modelMinCompositionalRangeRecord in modalMinRecordsByCompositionalRangeId)
+            foreach (var modalMinCompositionalRangeRecord in modalMinRecordsByCompositionalRangeId)
             {
-                var rawCompositionalRangeGuid = modelMinCompositionalRangeRecord.Key;
-                double sumVolume = modelMinCompositionalRangeRecord.Value;
+                var rawCompositionalRangeGuid = modalMinCompositionalRangeRecord.Key;
+                double summedPixelArea = modalMinCompositionalRangeRecord.Value;
 
                 var compositionalRange = context.CompositionalRanges.First(c => c.Id == rawCompositionalRangeGuid);
-                modalMineralogyPerRange.Add(rawCompositionalRangeGuid, new ModalMineralogyForCompositionalRange(compositionalRange, sumVolume));
+                modalMineralogyPerRange.Add(rawCompositionalRangeGuid, new ModalMineralogyForCompositionalRange(compositionalRange, summedPixelArea));
             }
             return modalMineralogyPerRange;
         }

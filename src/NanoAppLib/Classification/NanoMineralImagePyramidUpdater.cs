@@ -36,7 +36,7 @@ namespace NanoAppLib.Classification
         private readonly ConcurrentDictionary<IGrayScalePyramid, UpdateQueue<double>> _grayScaleQueuedUpdates;
         private Histogram _bseHistogram;
         private Task _bseHistoLoadTask;
-        private readonly IRawPyramidAccessFactory _rawPyramidAccessfactory;
+        private readonly IRawPyramidAccessFactory _rawPyramidAccessFactory;
         private readonly IPorosityImageGenerator _porosityImageGenerator;
         private readonly ConcurrentDictionary<SolidSolutionCompositionalRangeId, Lazy<IGrayScalePyramid>> _mineralPyramids = new ConcurrentDictionary<SolidSolutionCompositionalRangeId, Lazy<IGrayScalePyramid>>();
         private readonly ConcurrentDictionary<int, Lazy<IGrayScalePyramid>> _elementPyramids = new ConcurrentDictionary<int, Lazy<IGrayScalePyramid>>();
@@ -58,7 +58,7 @@ namespace NanoAppLib.Classification
             PyramidImageCache pyramidImageCache,
             ColourPyramid.Factory colourPyramidFactory,
             GrayScalePyramid.Factory grayScalePyramidFactory,
-            IRawPyramidAccessFactory rawPyramidAccessfactory,
+            IRawPyramidAccessFactory rawPyramidAccessFactory,
             IPorosityImageGenerator porosityImageGenerator)
         {
             _mineralDatabase = mineralDatabase;
@@ -66,7 +66,7 @@ namespace NanoAppLib.Classification
             _imagesFolder = imagesFolder;
             _pyramidImageCache = pyramidImageCache;
             _grayScalePyramidFactory = grayScalePyramidFactory;
-            _rawPyramidAccessfactory = rawPyramidAccessfactory;
+            _rawPyramidAccessFactory = rawPyramidAccessFactory;
             _porosityImageGenerator = porosityImageGenerator;
             _normalisedImageGenerator = normalisedImageGenerator;
             _pyramidDataPaths = new PyramidDataPaths(imagesFolder);
@@ -210,7 +210,7 @@ namespace NanoAppLib.Classification
                 IntegralHistogram8Bit histogram = new IntegralHistogram8Bit();
                 String pyramidPath = _pyramidDataPaths.PathToTextureLayerPyramid(Rendario.Applications.NanoMineral.BasicTypes.TextureLayer.Bse);
                 IPyramidInfo pyramidInfo = new PyramidInfoLoader().LoadFromPath(pyramidPath);
-                using (IRawPyramidAccess rawAccess = _rawPyramidAccessfactory.Create(pyramidInfo))
+                using (IRawPyramidAccess rawAccess = _rawPyramidAccessFactory.Create(pyramidInfo))
                 {
                     foreach (float value in rawAccess.GetDataByTiles())
                     {
@@ -254,7 +254,7 @@ namespace NanoAppLib.Classification
         {
             IEnumerable<IUpdateQueue> queues = new IUpdateQueue[]{_mergedMineralPyramidQueuedUpdates}
                 .Concat(_grayScaleQueuedUpdates
-                    .Select(lazyPyramid => lazyPyramid.Value));
+                    .Select(queuedUpdate => queuedUpdate.Value));
             Parallel.ForEach(queues, pyramidQueue => pyramidQueue.Flush());
         }
     }

@@ -268,7 +268,7 @@ namespace NanoAppLib.Classification
         }
 
         public IReadOnlyDictionary<SolidSolutionCompositionalRangeId, ImageRegionStatistics> GetMineralConcentrations(
-            Rectangle coordinate,
+            Rectangle region,
             int pyramidDetailLevelReduction,
             Rendario.Applications.NanoMineral.BasicTypes.IProgressDisplay progressDisplay,
             CancellationToken cancellationToken)
@@ -292,10 +292,10 @@ namespace NanoAppLib.Classification
                     .ToDictionary(),
                 _texturePyramidsRawAccess[TextureLayer.Bse]);
 
-            var minimumNumberOfLevels = _texturePyramids.First().Value.Levels - 1;
+            var maxPyramidDetailLevelReduction = _texturePyramids.First().Value.Levels - 1;
 
-            var clampedPyramidDetailLevelReduction = Math.Min(minimumNumberOfLevels, pyramidDetailLevelReduction);
-            var results = calculator.GetStatisticsForRegion(coordinate, clampedPyramidDetailLevelReduction, progressDisplay, cancellationToken);
+            var clampedPyramidDetailLevelReduction = Math.Min(maxPyramidDetailLevelReduction, pyramidDetailLevelReduction);
+            var results = calculator.GetStatisticsForRegion(region, clampedPyramidDetailLevelReduction, progressDisplay, cancellationToken);
 
             if (cancellationToken.IsCancellationRequested)
             {

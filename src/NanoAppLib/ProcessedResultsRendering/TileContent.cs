@@ -123,10 +123,10 @@ namespace NanoAppLib.ProcessedResultsRendering
 
 					using(var lockedBitmap = LockedBitmap.CreateReadonly(fileImage))
 					{
-						var w = fileImage.Width * fileImage.Height;
-						var p = Enumerable.Range(0, w).ToList();
+						var pixelCount = fileImage.Width * fileImage.Height;
+						var positions = Enumerable.Range(0, pixelCount).ToList();
 						var width = fileImage.Width;
-						foreach (var position in p)
+						foreach (var position in positions)
 						{
 							var column = position % width;
 							var row = position / width;

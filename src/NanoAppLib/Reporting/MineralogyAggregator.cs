@@ -36,7 +36,7 @@ namespace NanoAppLib.Reporting
 
         public List<ProjectReport> RetrieveAllMineralogyResults(IEnumerable<ProjectInfo> projectsToExport,
             MineralDatabaseHierarchy.ReportingLevel hierarchyLevel, IElementalDeportmentFactory deportmentFactory,
-            int numHistogramBins, SecondaryListId libeartionSecondaryListId, out bool allProjectsLoadedSuccessfully,
+            int numHistogramBins, SecondaryListId liberationSecondaryListId, out bool allProjectsLoadedSuccessfully,
             Action<int> busyProgress, string sumSpectrumFileExtension, ExportSizeDistributionMetric sizeDistribution)
         {
             var projectLoadFailed = false;
@@ -67,7 +67,7 @@ namespace NanoAppLib.Reporting
 
                     var processingTask = Task.Run(() =>
                         _calculationRunner.StartCalculatingTotals(mineralDatabase, project.DataSource, deportmentFactory,
-                            _xrayIoFactory, _fileSystem, sumSpectrumFileExtension, numHistogramBins, libeartionSecondaryListId, sizeDistribution));
+                            _xrayIoFactory, _fileSystem, sumSpectrumFileExtension, numHistogramBins, liberationSecondaryListId, sizeDistribution));
                     pendingProcessingTasks.AddOrUpdate(
                         Tuple.Create(project, RegionOfInterest.EntireMeasurementRoiCode, mineralDatabase),
                         processingTask, (a, b) => processingTask);

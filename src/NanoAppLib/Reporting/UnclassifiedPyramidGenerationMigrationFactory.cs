@@ -25,12 +25,12 @@ namespace NanoAppLib.Reporting
 		private readonly PyramidImageCache _pyramidImageCache;
 		private readonly IDbReadWriteSynchroniser _synchroniser;
 
-		public UnclassifiedPyramidGenerationMigrationFactory(IXRayDbContextFactoryFactory dbContextFactory,
+		public UnclassifiedPyramidGenerationMigrationFactory(IXRayDbContextFactoryFactory dbContextFactoryFactory,
 			Factory grayScalePyramidFactory,
 			PyramidImageCache pyramidImageCache,
 			IDbReadWriteSynchroniser synchroniser)
 		{
-			_dbContextFactoryFactory = dbContextFactory;
+			_dbContextFactoryFactory = dbContextFactoryFactory;
 			_grayScalePyramidFactory = grayScalePyramidFactory;
 			_pyramidImageCache = pyramidImageCache;
 			_synchroniser = synchroniser;
@@ -78,7 +78,7 @@ namespace NanoAppLib.Reporting
 
 			var tempDirectoryWhileGenerating = _pyramidDataPaths.PathToUnclassifiedLayerPyramid() + "_generating";
 			var size = _measurementResults.ProcessedImages.MineralogySize;
-			var k = size.Height * size.Width;
+			var pixelCount = size.Height * size.Width;
 			try
 			{
 
@@ -95,7 +95,7 @@ namespace NanoAppLib.Reporting
 
 							}
 
-							messageDisplayer.SetBusyProgress(((y + (x * size.Height)) * 100) / k);
+							messageDisplayer.SetBusyProgress(((y + (x * size.Height)) * 100) / pixelCount);
 						}
 					}
 
@@ -171,42 +171,42 @@ namespace NanoAppLib.Reporting
 					var tileSet = db.TileSets.Single(t => t.Id == id);
 					var stitchInformation = db.GetStitchInformation(tileSet);
 					var size = stitchInformation.StitchedImageSize;
-					var k = stitchInformation.TilesById.Count;
+					var tileCount = stitchInformation.TilesById.Count;
 
 					var pyramid = _grayScalePyramidFactory(tempDirectoryWhileGenerating, size, _pyramidImageCache);
 
-					var reader = connection.CreateCommand();
-					reader.CommandText = RawSql.FindUnclassifiedPoints;
+					var command = connection.CreateCommand();
+					command.CommandText = RawSql.FindUnclassifiedPoints;
 
 					var buffer = new UpdateQueue<double>(pyramid);
 
-					HashSet<Point> useDonePoints = new HashSet<Point>();
-					using (var readCommand = reader.ExecuteReader())
+					HashSet<Point> doneTiles = new HashSet<Point>();
+					using (var reader = command.ExecuteReader())
 					{
-						while (readCommand.Read())
+						while (reader.Read())
 						{
 							if (cancel.IsCancellationRequested)
 							{
 								return;
 							}
 
-							var tileX = readCommand.GetInt32(0);
-							var tileY = readCommand.GetInt32(1);
+							var tileX = reader.GetInt32(0);
+							var tileY = reader.GetInt32(1);
 
-							var x0 = readCommand.GetInt32(2);
-							var x1 = readCommand.GetInt32(3);
-							var y0 = readCommand.GetInt32(4);
-							var y1 = readCommand.GetInt32(5);
+							var x0 = reader.GetInt32(2);
+							var x1 = reader.GetInt32(3);
+							var y0 = reader.GetInt32(4);
+							var y1 = reader.GetInt32(5);
 
 							var tilePoint = new Point(tileX, tileY);
 							var bounds = new Rectangle(x0, y0, x1 - x0, y1 - y0);
 							var region = stitchInformation.GetImageRegion(tilePoint, bounds);
 							buffer.Add(region, 1);
 
-							useDonePoints.Add(tilePoint);
+							doneTiles.Add(tilePoint);
 
-							var progres = ((useDonePoints.Count - 1) * 100) / k;
-							messageDisplayer.SetBusyProgress(progres);
+							var progress = ((doneTiles.Count - 1) * 100) / tileCount;
+							messageDisplayer.SetBusyProgress(progress);
 						}
 					}
 

@@ -18,9 +18,9 @@ namespace NanoAppLib.Classification.QemScan
         private readonly bool _isRunningOnRendarioSystem = ThermofisherDomain.IsThermofisherDomain;
         private readonly IFileSystem _fileSystem;
 
-        public LegacyQemscanCalibrationConverter(IMineralReferenceDbContextFactory mreDbDontextFactory, IFileSystem fileSystem)
+        public LegacyQemscanCalibrationConverter(IMineralReferenceDbContextFactory mreDbContextFactory, IFileSystem fileSystem)
         {
-            _mreDbContextFactory = mreDbDontextFactory;
+            _mreDbContextFactory = mreDbContextFactory;
             _fileSystem = fileSystem;
         }
 

@@ -60,45 +60,45 @@ namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils
 
 		private bool IsTheTileAllBlack(string tileTiffFileName)
 		{
-			var newGuy = new TileContent(tileTiffFileName);
-			var first = _checkedTiles.TryAdd(tileTiffFileName, newGuy);
+			var tileContent = new TileContent(tileTiffFileName);
+			var first = _checkedTiles.TryAdd(tileTiffFileName, tileContent);
 			if (!first)
 			{
 				// another thread registered this tile first
-				Trace.Assert(_checkedTiles.TryGetValue(tileTiffFileName, out newGuy));
-				if (newGuy.CachedContents != TileContent.TileContents.Unknown)
+				Trace.Assert(_checkedTiles.TryGetValue(tileTiffFileName, out tileContent));
+				if (tileContent.CachedContents != TileContent.TileContents.Unknown)
 				{
-					return newGuy.IsTheTileContentAllBlack;
+					return tileContent.IsTheTileContentAllBlack;
 				}
 			}
 
-			Trace.Assert(newGuy != null);
+			Trace.Assert(tileContent != null);
 
 			// synchronises the workload for this particular file.
-			lock (newGuy)
+			lock (tileContent)
 			{
 				if (!first)
 				{
-					if (newGuy.CachedContents == TileContent.TileContents.Unknown)
+					if (tileContent.CachedContents == TileContent.TileContents.Unknown)
 					{
 						// don't "block the world" if something bad happens
 						return false;
 					}
 					
-					return newGuy.IsTheTileContentAllBlack;
+					return tileContent.IsTheTileContentAllBlack;
 				}
 				
-				if (newGuy.LoadPreviousTileIsBlackFromCacheFile())
+				if (tileContent.LoadPreviousTileIsBlackFromCacheFile())
 				{
-					return newGuy.IsTheTileContentAllBlack;
+					return tileContent.IsTheTileContentAllBlack;
 				}
 				
-				if (newGuy.AnalyseTileContents())
+				if (tileContent.AnalyseTileContents())
 				{
 					// the file exists, so store the result to avoid the same analysis next program execution
-					newGuy.SaveAnalysis(); 
+					tileContent.SaveAnalysis(); 
 				} 
-				return newGuy.IsTheTileContentAllBlack;
+				return tileContent.IsTheTileContentAllBlack;
 			}
 		}
 		

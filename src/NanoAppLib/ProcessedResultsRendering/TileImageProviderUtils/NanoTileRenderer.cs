@@ -106,7 +106,7 @@ namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils
         }
 
         public BseRangeRenderOptions ConfigureRenderFilter(DisplayOptions displayOptions,
-            IReadOnlyList<LayerToShow> layersLayerToShow)
+            IReadOnlyList<LayerToShow> layersToShow)
         {
             //prepare filter colour
             //Set ranges for filtering
@@ -188,8 +188,8 @@ namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils
                 filterColor = _bsePreviewRenderColour;
             }
 
-            int nextThreshold = _bseReporting.BackgroundThreshold.CurrentValue;
-            return (new Tuple<int, int>(0, nextThreshold), filterColor);
+            int threshold = _bseReporting.BackgroundThreshold.CurrentValue;
+            return (new Tuple<int, int>(0, threshold), filterColor);
         }
 
         private (Tuple<int, int>, Color) GetPorosityRangeAndColor()
@@ -207,8 +207,8 @@ namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils
                 filterColor = _porosityPreviewRenderColour;
             }
 
-            int nextThreshold = _bseReporting.PorosityThreshold.CurrentValue;
-            return (new Tuple<int, int>(0, nextThreshold), filterColor);
+            int threshold = _bseReporting.PorosityThreshold.CurrentValue;
+            return (new Tuple<int, int>(0, threshold), filterColor);
         }
 
         private IReadOnlyList<LayerToShow> FilterCompositionLayers(IReadOnlyList<LayerToShow> compositionLayersToShow, int level, int column, int row)

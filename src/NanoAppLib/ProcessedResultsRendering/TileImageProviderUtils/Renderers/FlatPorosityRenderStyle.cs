@@ -29,10 +29,10 @@ namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils.Renderers
             using (var phaseOutAsPorosity = GetPorosityMask())
             {
                 renderInputImage.DrawInto(output);
-                using (var lockedOutput = LockedBitmap.CreateReadonly(phaseOutAsPorosity))
-                using (var lockedShader = LockedBitmap.CreateWriteOnly(output))
+                using (var lockedPorosityMask = LockedBitmap.CreateReadonly(phaseOutAsPorosity))
+                using (var lockedOutput = LockedBitmap.CreateWriteOnly(output))
                 {
-                    lockedShader.DrawNonBlackPixels(lockedOutput, _porosityRenderColour);
+                    lockedOutput.DrawNonBlackPixels(lockedPorosityMask, _porosityRenderColour);
                 }
             }
         }

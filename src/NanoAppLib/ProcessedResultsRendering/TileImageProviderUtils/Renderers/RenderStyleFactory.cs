@@ -24,7 +24,7 @@ namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils.Renderers
         }
 
         public RenderManager BuildRenderQueue(
-            Size pyramidSize,
+            Size tileSize,
             IPyramidInfo texturePyramidInfo,
             IHeatMap heatMap,
             ImageStretching textureLayerStretching,
@@ -40,7 +40,7 @@ namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils.Renderers
             int row,
             out List<Tuple<string, int>> filesRequired)
         {
-            var renderManager = new RenderManager(pyramidSize);
+            var renderManager = new RenderManager(tileSize);
             filesRequired = GetFilesForRendering(
                     texturePyramidInfo,
                     layersToShow,

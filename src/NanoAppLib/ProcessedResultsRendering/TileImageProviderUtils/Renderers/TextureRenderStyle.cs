@@ -22,32 +22,32 @@ namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils.Renderers
             _resultReporting = resultReporting;
             if(textureLayerHistogram != null)
             {
-                IHeatMap heatMapType;
+                IHeatMap stretchingHeatMap;
                 switch(textureLayerStretching)
                 {
                     case RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.ImageStretching.HistogramEqualisation:
-                        heatMapType = HeatMapFactory.CreatEqualisedFromHistogram(textureLayerHistogram);
+                        stretchingHeatMap = HeatMapFactory.CreatEqualisedFromHistogram(textureLayerHistogram);
                         break;
                     case RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.ImageStretching.Normalised:
-                        heatMapType = HeatMapFactory.CreateNormalisedFromHistogram(textureLayerHistogram);
+                        stretchingHeatMap = HeatMapFactory.CreateNormalisedFromHistogram(textureLayerHistogram);
                         break;
                     case RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.ImageStretching.NormalisedEquilised:
-                        heatMapType = HeatMapFactory.CreateNormalisedEqualisedHistogram(textureLayerHistogram);
+                        stretchingHeatMap = HeatMapFactory.CreateNormalisedEqualisedHistogram(textureLayerHistogram);
                         break;
                     case RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.ImageStretching.AbsoluteNormalised:
-                        heatMapType = HeatMapFactory.CreateAsMeasuredNormalisedHistogram(textureLayerHistogram);
+                        stretchingHeatMap = HeatMapFactory.CreateAsMeasuredNormalisedHistogram(textureLayerHistogram);
                         break;
                     case RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.ImageStretching.AbsoluteEqualised:
-                        heatMapType = HeatMapFactory.CreateAsMeasuredEqualisedHistogram(textureLayerHistogram);
+                        stretchingHeatMap = HeatMapFactory.CreateAsMeasuredEqualisedHistogram(textureLayerHistogram);
                         break;
                     case RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.ImageStretching.AbsoluteNormalisedEqualised:
-                        heatMapType = HeatMapFactory.CreateAsMeasuredNormalisedEqualisedHistogram(textureLayerHistogram);
+                        stretchingHeatMap = HeatMapFactory.CreateAsMeasuredNormalisedEqualisedHistogram(textureLayerHistogram);
                         break;
                     default:
-                        heatMapType = HeatMapFactory.GrayscaleHeatMap;
+                        stretchingHeatMap = HeatMapFactory.GrayscaleHeatMap;
                         break;
                 }
-                _heatMap = HeatMapFactory.ApplyHeatMapToHeatMapLuminance(heatMapType, heatMap);
+                _heatMap = HeatMapFactory.ApplyHeatMapToHeatMapLuminance(stretchingHeatMap, heatMap);
             }
         }
 
