@@ -103,7 +103,7 @@ namespace NanoAppLib
             return CreateAndSaveGrains(measurementDataSource, stitchInformation, mineralDatabase, bseBackgroundThreshold, pixelResolution, progressDisplay);
         }
 
-        private void RebuildPorosityPyramid(IMeasurementDataSource measurementDataSource, Size measurementSize, IEnumerable<Rendario.Applications.NanoMineral.BasicTypes.Models.ParticleFragmentPorosity> porosity,
+        private void RebuildPorosityPyramid(IMeasurementDataSource measurementDataSource, Size measurementSize, IEnumerable<ParticleFragmentPorosity> porosity,
             IProgressDisplay progressDisplay, ICollection<Rectangle> roiRegions = null)
         {
             var factory = new PorosityPyramidFactory(_fileSystem,

@@ -13,9 +13,9 @@ namespace NanoAppLib
 
         public bool InvokeRequired => Owner?.InvokeRequired ?? false;
 
-        public object Invoke(Delegate method) => Owner?.Invoke(method) ?? null;
+        public object Invoke(Delegate method) => Owner?.Invoke(method);
 
-        public object Invoke(Delegate method, params object[] args) => Owner?.Invoke(method, args) ?? null;
+        public object Invoke(Delegate method, params object[] args) => Owner?.Invoke(method, args);
 
         public Control Owner { get; }
     }

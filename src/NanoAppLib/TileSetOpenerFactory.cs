@@ -127,15 +127,13 @@ namespace NanoAppLib
                         return;
                      
                     var xraysAvailable = CheckIfXraysAreAvailableForTileset(db);
-                    var lastModified = ts.LastModified;
                     var tsImage = GetTilesetImage(ts, Path.GetDirectoryName(migration.XrayDbContextFactory.DatabaseFilePath));
-                    var tsIsUnStitched = ts.IsUnStitched;
                     var recipeName = ReadClassifiedRecipeName(db, ts.ClassifiedRecipeId);
                     TileLayerInfo tileLayer = new TileLayerInfo
                     {
                         MapsTileLayer = migration.MapsTileLayer,
-                        ClassificationDate = lastModified,
-                        IsStitched = !tsIsUnStitched,
+                        ClassificationDate = ts.LastModified,
+                        IsStitched = !ts.IsUnStitched,
                         XraysAvailable = xraysAvailable,
                         ThumbnailImageLarge = tsImage,
                         ThumbnailImage = tsImage?.GetThumbnailImage(100, 100, null, IntPtr.Zero),

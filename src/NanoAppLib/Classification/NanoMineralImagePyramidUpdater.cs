@@ -208,7 +208,7 @@ namespace NanoAppLib.Classification
             Task<Histogram> loadHistogramTask = Task.Run(() =>
             {
                 IntegralHistogram8Bit histogram = new IntegralHistogram8Bit();
-                String pyramidPath = _pyramidDataPaths.PathToTextureLayerPyramid(Rendario.Applications.NanoMineral.BasicTypes.TextureLayer.Bse);
+                String pyramidPath = _pyramidDataPaths.PathToTextureLayerPyramid(TextureLayer.Bse);
                 IPyramidInfo pyramidInfo = new PyramidInfoLoader().LoadFromPath(pyramidPath);
                 using (IRawPyramidAccess rawAccess = _rawPyramidAccessFactory.Create(pyramidInfo))
                 {

@@ -270,7 +270,7 @@ namespace NanoAppLib.Classification
         public IReadOnlyDictionary<SolidSolutionCompositionalRangeId, ImageRegionStatistics> GetMineralConcentrations(
             Rectangle region,
             int pyramidDetailLevelReduction,
-            Rendario.Applications.NanoMineral.BasicTypes.IProgressDisplay progressDisplay,
+            IProgressDisplay progressDisplay,
             CancellationToken cancellationToken)
         {
 

@@ -162,7 +162,7 @@ namespace NanoAppLib.Classification
             {
                 if (createdResults == null)
                 {
-                    (compositionLayers as IDisposable)?.Dispose();
+                    compositionLayers?.Dispose();
                 }
             }
 

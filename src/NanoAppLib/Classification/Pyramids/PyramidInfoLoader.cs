@@ -8,8 +8,7 @@ namespace NanoAppLib.Classification.Pyramids
     {
         public IPyramidInfo LoadFromPath(string path)
         {
-            var parameter = Pyramid<byte>.GetPyramidParameters(path);
-            return new PyramidInfo(path, parameter);
+            return new PyramidInfo(path, Pyramid<byte>.GetPyramidParameters(path));
         }
     }
 }

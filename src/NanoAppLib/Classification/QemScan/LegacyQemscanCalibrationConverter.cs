@@ -112,11 +112,11 @@ namespace NanoAppLib.Classification.QemScan
             using (var dbContext = _mreDbContextFactory.Connect())
             {
                 //Fetch all required Spectra
-                return ((IMreDbContext)dbContext).ElementReferenceSpectra
+                return dbContext.ElementReferenceSpectra
                                 .Where(el => RequiredAtomicNumbers.Contains(el.AtomicNumber))
                                 .ToList()
                                 .Where(el => el.SystemConfig.IsIdenticalTo(semConfiguration))
-                                .ToDictionary(el => el.AtomicNumber, el => (ISpectrumForClassification<long>)el.SpectrumForClassification);
+                                .ToDictionary(el => el.AtomicNumber, el => el.SpectrumForClassification);
             }
         }
     }

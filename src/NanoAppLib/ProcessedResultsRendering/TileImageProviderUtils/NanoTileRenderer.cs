@@ -222,7 +222,7 @@ namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils
                 .ToList();
 
             // step 2: wait for all tasks to complete
-            Task.WaitAll(tileWorkerTasks.Select(t => t.IsTileBlackTask as Task).ToArray());
+            Task.WaitAll(tileWorkerTasks.Select(t => t.IsTileBlackTask).ToArray());
 
             // step 3: assemble result
             return tileWorkerTasks
