@@ -193,7 +193,7 @@ namespace NanoAppLib
                 pixelResolution);
 
             var particles = new ParticleReader(_xrayDbFactoryFactory,
-                    measurementDataSource.DataFolder + "\\xraydata.db")
+                    measurementDataSource.DataFolder + "\\" + XRayDbContextFactory.DatabaseFileName)
                 .ReadAllParticlesAndDetachFromContext();
 
             var task = _grainSegmentationRunner.RunWithParticles(particles,

@@ -142,7 +142,7 @@ namespace Rendario.Applications.NanoMineral.Database
                     action();
                     return;
                 }
-                catch (SqliteException e) when ((e.SqliteErrorCode == 5 || e.SqliteErrorCode == 6) && attempt < (_retryStrategySettings?.RetryCount ?? 0))
+                catch (SqliteException e) when ((e.SqliteErrorCode == SQLitePCL.raw.SQLITE_BUSY || e.SqliteErrorCode == SQLitePCL.raw.SQLITE_LOCKED) && attempt < (_retryStrategySettings?.RetryCount ?? 0))
                 {
                     Thread.Sleep(_retryStrategySettings.RetryInterval);
                 }

@@ -86,7 +86,7 @@ namespace NanoAppLib.Tests
             var current = TileSet("Current");
             var older = TileSet("Older", older: true, classified: false);
             var loadedSource = new MapsDataSource(_project, loaded.Guid, _container.Resolve<IXRayDbContextFactoryFactory>());
-            var olderFile = Path.Combine(MapsDataSource.GetDataFolder(_project, older.Guid.ToString(), null), "xraydata.db");
+            var olderFile = Path.Combine(MapsDataSource.GetDataFolder(_project, older.Guid.ToString(), null), XRayDbContextFactory.DatabaseFileName);
             var before = File.ReadAllBytes(olderFile);
 
             AnswerUpgradeDialog(DialogResult.No);

@@ -38,7 +38,7 @@ namespace NanoAppLib.Tests
             {
                 FilePathTemplate = "l_{l}\\c_{c}\\tile_{r}.tif", ImageSize = TileSize, TileSize = TileSize, Step = 1,
             });
-            TempFolder.SaveTile(info.PathToTile(10, 0, 0), 1024, b => Array.ForEach(lit, p => b.SetPixel(p.X, p.Y, Color.FromArgb(255, value, value, value))));
+            TempFolder.SaveTile(info.PathToTile(10, 0, 0), TileSize.Width, b => Array.ForEach(lit, p => b.SetPixel(p.X, p.Y, Color.FromArgb(255, value, value, value))));
             return info;
         }
 

@@ -166,7 +166,7 @@ namespace NanoAppLib.Tests
             Directory.CreateDirectory(empty);
             var broken = Path.Combine(_temp.Path, "broken");
             Directory.CreateDirectory(broken);
-            File.WriteAllText(Path.Combine(broken, "xraydata.db"), "not a database");
+            File.WriteAllText(Path.Combine(broken, XRayDbContextFactory.DatabaseFileName), "not a database");
             var progress = new List<int>();
 
             var reports = _container.Resolve<MineralogyAggregator>().RetrieveAllMineralogyResults(
