@@ -1,4 +1,4 @@
-// Stand-ins for the product's particle and grain finding (image-processing algorithms that would outgrow their callers):
+// Stand-ins for the product's particle and grain finding:
 // particles are the connected regions of BSE values above the background threshold, pores their pixels below the
 // porosity threshold, and a particle holds one grain for each mineral found in it.
 using System;

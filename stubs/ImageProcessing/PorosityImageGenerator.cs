@@ -1,4 +1,4 @@
-// Stand-in for the product's porosity image generator (an image-processing algorithm that would outgrow its callers):
+// Stand-in for the product's porosity image generator:
 // draws each pore pixel into the porosity pyramid.
 using System.Collections.Generic;
 using System.Drawing;

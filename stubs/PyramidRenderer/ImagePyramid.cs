@@ -1,4 +1,4 @@
-// Stand-in for the product's PyramidRenderer image pyramid (a renderer): paints the provider's tiles of the level that
+// Stand-in for the product's PyramidRenderer image pyramid: paints the provider's tiles of the level that
 // fits the destination's scale, synchronously. Not the real viewer.
 using System;
 using System.Drawing;

@@ -1,4 +1,4 @@
-// Stand-ins for the instrument's x-ray spectrum files and its EDS calibration engine (a device): spectra are read in
+// Stand-ins for the instrument's x-ray spectrum files and its EDS calibration engine: spectra are read in
 // their plainest text form, one channel count a line, and the engine keeps what it is given as the calibration.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the instrument's x-ray spectra file reader (a device's file format): reads the simplest text form,
+// Stand-in for the instrument's x-ray spectra file reader: reads the simplest text form,
 // one spectrum a line.
 using System.IO;
 using System.Linq;
