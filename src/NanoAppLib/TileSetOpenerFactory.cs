@@ -59,6 +59,7 @@ namespace NanoAppLib
         {
             EdsLayerMigrationResult result = new EdsLayerMigrationResult {ExistingEdsLayers = new List<TileLayerInfo>(), LoadingCurrentProject = false};
             List<EdsLayerMigration> backgroundDatabaseMigrations = new List<EdsLayerMigration>();
+            List<EdsLayerMigration> startedMigrations = backgroundDatabaseMigrations;
             using (_tilesetMigrationPrompt = new MigrationDialog())
             {
                 try
@@ -84,7 +85,7 @@ namespace NanoAppLib
                 }
                 finally
                 {
-                    backgroundDatabaseMigrations.ForEach(b =>
+                    startedMigrations.ForEach(b =>
                     {
                         try { b.Dispose(); } catch (Exception) { }
                     });

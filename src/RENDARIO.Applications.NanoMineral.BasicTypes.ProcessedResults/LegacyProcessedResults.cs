@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults.Measurements;
 using Rendario.Applications.NanoMineral.BasicTypes;
 
@@ -32,7 +33,10 @@ namespace RENDARIO.Applications.NanoMineral.BasicTypes.ProcessedResults
                     fileSystem.RenameDirectory(folder, target);
                 }
             }
-            fileSystem.DeleteDirectory(legacyFolder, true);
+            if (!fileSystem.EnumerateDirectories(legacyFolder).Any() && !fileSystem.EnumerateFiles(legacyFolder).Any())
+            {
+                fileSystem.DeleteDirectory(legacyFolder, false);
+            }
         }
     }
 }

@@ -73,7 +73,11 @@ namespace NanoAppLib.Tests
         [Fact]
         public void ProcessedResults_CreateQueryRenderAndDelete()
         {
+            var legacyFile = Path.Combine(_temp.Path, LegacyProcessedResults.LegacyFolderName, "notes.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(legacyFile));
+            File.WriteAllText(legacyFile, "");
             Assert.Equal(ProcessedResultsCreation.Disabled, Factory().CanCreate);
+            Assert.True(File.Exists(legacyFile));
             using (var db = TestData.NewDatabase(_container, _temp.Path).Connect())
             {
                 var point = new MeasuredPoint { Id = Guid.NewGuid(), TileSetId = _tileSetId, Left = 0, Top = 0, Right = 4, Bottom = 4 };

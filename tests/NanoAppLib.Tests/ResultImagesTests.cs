@@ -134,10 +134,12 @@ namespace NanoAppLib.Tests
             using (var db = TestData.NewDatabase(_container, _temp.Path).Connect())
             {
                 var builder = Builder(db, null);
+                Assert.False(builder.TryGetBseHistogram(out _));
+                builder.StartGeneratingBseHistogram(); // fails: the BSE pyramid is not copied yet
+                Assert.False(builder.TryGetBseHistogram(out _));
                 double done = 0;
                 builder.CopyExistingFiles(_temp.Path, "m1", p => done = p);
                 Assert.Equal(100, done);
-                Assert.False(builder.TryGetBseHistogram(out _));
                 var histogram = builder.StartGeneratingBseHistogram().Result;
                 Assert.True(builder.TryGetBseHistogram(out var again));
                 Assert.Same(histogram, again);

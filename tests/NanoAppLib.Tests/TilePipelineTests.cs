@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using NanoAppLib.ProcessedResultsRendering;
 using NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils;
 using NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils.Renderers;
@@ -57,6 +59,7 @@ namespace NanoAppLib.Tests
             Assert.Equal(Color.FromArgb(77, 10, 20, 30), AppConfigColourParser.GetColour("TestColour", "1,2,3", 77));
             Assert.Equal(Color.White, AppConfigColourParser.GetColour("MalformedColour", "1,2,3"));
             Assert.Equal(Color.White, AppConfigColourParser.GetColour("NoSuchKey", ""));
+            Assert.Equal(Color.White, AppConfigColourParser.GetColour("NoSuchKey", "300,2,3"));
             Assert.Equal(Color.Transparent, AppConfigColourParser.GetColour("ClearColour", "1,2,3"));
         }
 
@@ -100,6 +103,20 @@ namespace NanoAppLib.Tests
                 Assert.Equal(Color.Blue.ToArgb(), output.GetPixel(0, 0).ToArgb());
                 Assert.Equal(Color.Green.ToArgb(), output.GetPixel(1, 0).ToArgb());
                 Assert.Empty(manager.GetRenderInputImages(ImageRenderType.Reference));
+
+                // a manager with a longer queue on the same thread rebuilds the thread's buffers and disposes the old ones
+                var longer = new RenderManager(new Size(4, 4));
+                longer.AddRenderStyle(Enumerable.Repeat(Tuple.Create<IRenderStyle, ImageRenderType>(new FillStyle(), ImageRenderType.Texture), 3));
+                Bitmap oldBuffer = null;
+                var thread = new Thread(() =>
+                {
+                    manager.Render(output);
+                    oldBuffer = manager.GetRenderInputImage(ImageRenderType.Texture);
+                    longer.Render(output);
+                });
+                thread.Start();
+                thread.Join();
+                Assert.Throws<ArgumentException>(() => oldBuffer.Width);
             }
         }
     }

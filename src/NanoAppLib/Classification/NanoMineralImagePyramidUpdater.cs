@@ -80,6 +80,7 @@ namespace NanoAppLib.Classification
         public void Dispose()
         {
             Dispose(_mergedMineralPyramid);
+            Dispose(_unclassifiedPyramid.IsValueCreated ? _unclassifiedPyramid.Value : null);
             _mineralPyramids?.Values.ForEach(pyramid => Dispose(pyramid.Value));
             _elementPyramids?.Values.ForEach(pyramid => Dispose(pyramid.Value));
             _texturePyramids?.Values.ForEach(pyramid => Dispose(pyramid.Value));
@@ -237,7 +238,7 @@ namespace NanoAppLib.Classification
 
             if (!_bseHistoLoadTask.IsCompleted)
             {
-                _bseHistoLoadTask.Wait();
+                Task.WaitAny(_bseHistoLoadTask);
             }
 
             if (_bseHistoLoadTask.IsFaulted)

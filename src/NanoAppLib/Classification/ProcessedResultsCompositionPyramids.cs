@@ -48,6 +48,7 @@ namespace NanoAppLib.Classification
         private IRawPyramidAccess _unclassifiedPyramidRawAccess;
         private readonly IBseReporting _bseReporting;
         private readonly IEmptyTileManager _emptyTileManager;
+        private readonly ImageAttributes _imageAttributes = new ImageAttributes();
 
         public Size MeasurementSize { get; private set; }
 
@@ -193,7 +194,7 @@ namespace NanoAppLib.Classification
                     renderParams.SourceArea,
                     renderParams.DestinationArea,
                     renderParams.Graphics,
-                    new ImageAttributes(),
+                    _imageAttributes,
                     enableLowResFallback,
                     false);
             }
@@ -211,7 +212,7 @@ namespace NanoAppLib.Classification
                 try
                 {
                     gfx.SetClip(new Rectangle(new Point(0, 0), expectedSize), System.Drawing.Drawing2D.CombineMode.Intersect);
-                    _imagePyramid.Paint(new Rectangle(startPoint, srcTileImageSize), drawRectangle, gfx, new ImageAttributes(), false, false);
+                    _imagePyramid.Paint(new Rectangle(startPoint, srcTileImageSize), drawRectangle, gfx, _imageAttributes, false, false);
                 }
                 finally
                 {
@@ -253,13 +254,17 @@ namespace NanoAppLib.Classification
                 }
 
                 _unclassifiedPyramidRawAccess?.Dispose();
+                _imageAttributes.Dispose();
             }
         }
 
         public void RecacheLowResFallback(DisplayOptions displayOptions)
         {
-            _imagePyramidTileProvider.DisplayOptions = displayOptions;
-            _imagePyramidTileProvider.GetImage(0, 0, 0, true);
+            lock (_lock)
+            {
+                _imagePyramidTileProvider.DisplayOptions = displayOptions;
+                _imagePyramidTileProvider.GetImage(0, 0, 0, true);
+            }
         }
 
         public IEnumerable<TextureLayer> TextureLayersAvailable()

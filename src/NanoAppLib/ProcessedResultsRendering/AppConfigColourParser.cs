@@ -50,6 +50,10 @@ namespace NanoAppLib.ProcessedResultsRendering
 			{
 				return Color.Transparent;
 			}
+			if (new[] { alpha, r, g, b }.Any(component => component < 0 || component > 255))
+			{
+				return DefaultColorOnError;
+			}
 			return Color.FromArgb(alpha, r, g, b);
 		}
 	}

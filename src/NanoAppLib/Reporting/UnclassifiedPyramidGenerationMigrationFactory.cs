@@ -95,7 +95,7 @@ namespace NanoAppLib.Reporting
 
 							}
 
-							messageDisplayer.SetBusyProgress(((y + (x * size.Height)) * 100) / pixelCount);
+							messageDisplayer.SetBusyProgress((int)(((y + ((long)x * size.Height)) * 100) / pixelCount));
 						}
 					}
 
@@ -175,7 +175,7 @@ namespace NanoAppLib.Reporting
 
 					var pyramid = _grayScalePyramidFactory(tempDirectoryWhileGenerating, size, _pyramidImageCache);
 
-					var command = connection.CreateCommand();
+					using var command = connection.CreateCommand();
 					command.CommandText = RawSql.FindUnclassifiedPoints;
 
 					var buffer = new UpdateQueue<double>(pyramid);

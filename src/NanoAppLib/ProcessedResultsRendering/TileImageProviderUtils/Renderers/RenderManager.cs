@@ -107,6 +107,7 @@ namespace NanoAppLib.ProcessedResultsRendering.TileImageProviderUtils.Renderers
             {
                 lock(this)
                 {
+                    _renderOutput?.ForEach(r => r.Image.Dispose());
                     _renderOutput = new List<RenderImage>(_renderQueue.Count - 1);
                     for(int i = 0; i < _renderQueue.Count - 1; i++)
                     {
